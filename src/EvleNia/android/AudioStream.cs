@@ -1,0 +1,264 @@
+using System;
+using Android.App;
+using Android.Content;
+using Android.Media;
+using Android.Media.Audiofx;
+using Android.OS;
+using OBDAVIO.Models.Settings;
+
+namespace EvleNia.android
+{
+    public class AudioStream : IAudioStream
+    {
+        private AudioTrack audioTrack;
+        private AudioManager audioManager;
+        private bool isStarted;
+
+        private int _SampleRate { get; set; }
+        private int _BufferByteSize { get; set; } = Xing.AudioStreamSampleSize;
+        private int _MaxVolume { get; set; }
+        private float _Volume { get; set; }
+
+        Encoding audioFormat = Xing.AudioBitPerSample == 16 ? Encoding.Pcm16bit : Encoding.Pcm8bit;
+
+        public AudioStream()
+        {
+            audioManager = (AudioManager)Application.Context.GetSystemService(Context.AudioService);
+            _MaxVolume = audioManager.GetStreamMaxVolume(Android.Media.Stream.VoiceCall);
+        }
+
+        ~AudioStream()
+        {
+
+        }
+        public void Initialize(int sampleRate, float volume)
+        {
+            _SampleRate = sampleRate;
+            _Volume = volume;
+        }
+
+        public bool Start()
+        {
+            if (!isStarted)
+            {
+                try
+                {
+                    var attributes = new AudioAttributes.Builder()
+                        .SetLegacyStreamType(Android.Media.Stream.VoiceCall)
+                        .SetContentType(AudioContentType.Speech)
+                        .SetUsage(AudioUsageKind.VoiceCommunication)
+                        .Build();
+
+                    var format = new AudioFormat.Builder()
+                        .SetEncoding(audioFormat)
+                        .SetSampleRate(_SampleRate)
+                        .SetChannelMask(ChannelOut.Mono)
+                        .Build();
+
+                    // Three construction paths by API level. Above O the attributes/format
+                    // constructor is used, at M and below the legacy stream-type constructor, and
+                    // in between the builder with low-latency mode.
+                    if (Build.VERSION.SdkInt > BuildVersionCodes.O)
+                        audioTrack = new AudioTrack(attributes, format, _BufferByteSize, AudioTrackMode.Stream, 0);
+                    else if (Build.VERSION.SdkInt <= BuildVersionCodes.M)
+                        audioTrack = new AudioTrack(Android.Media.Stream.VoiceCall, _SampleRate, ChannelOut.Mono, audioFormat, _BufferByteSize, AudioTrackMode.Stream);
+                    else
+                    {
+                        audioTrack = new AudioTrack.Builder()
+                            .SetBufferSizeInBytes(_BufferByteSize)
+                            .SetAudioAttributes(attributes)
+                            .SetAudioFormat(format)
+                            .SetTransferMode(AudioTrackMode.Stream)
+                            .SetPerformanceMode(AudioTrackPerformanceMode.LowLatency)
+                            .Build();
+                    }
+
+                    // The echo canceler is attached to the playback session id. The returned
+                    // effect object is not kept.
+                    if (AcousticEchoCanceler.IsAvailable)
+                        AcousticEchoCanceler.Create(audioTrack.AudioSessionId);
+
+                    // Routes output to the earpiece at start. This also sets the mode to
+                    // InCommunication on every API level.
+                    SetSpeakerPhone(false);
+
+                    // AudioTrack.SetVolume is only called from Lollipop up. Below that the volume
+                    // set by Initialize is not applied here.
+                    if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
+                        audioTrack.SetVolume(_Volume);
+
+                    audioTrack.Play();
+
+                    // Above O the mode is set again after Play, so it still holds after playback
+                    // begins.
+                    if (Build.VERSION.SdkInt > BuildVersionCodes.O)
+                        audioManager.Mode = Mode.InCommunication;
+
+                    isStarted = true;
+                }
+
+                catch (Exception) { }
+            }
+            // Any exception during setup is swallowed, so a false return is the only sign of
+            // failure.
+            return isStarted;
+        }
+
+        public void Stop()
+        {
+            if (isStarted)
+            {
+                try
+                {
+                    // Flush drops queued but unplayed data before Stop, so no leftover audio plays
+                    // on the next start.
+                    audioTrack.Flush();
+                    audioTrack.Stop();
+                    audioTrack.Release();
+                }
+                catch (Exception) { }
+                finally
+                {
+                    // The mode is reset even when Stop or Release throws, because this runs in
+                    // finally.
+                    if (audioManager != null) audioManager.Mode = Mode.Normal;
+                    isStarted = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Write errors are swallowed, and writes before Start hit a null track and are silently
+        /// dropped.
+        /// </summary>
+        public void AddAudioPacket(byte[] packet)
+        {
+            try
+            {
+                audioTrack.Write(packet, 0, packet.Length);
+            }
+            catch (Exception) { }
+        }
+
+        public void AddAudioPacket(byte[] packet, int offset, int count)
+        {
+            try
+            {
+                audioTrack.Write(packet, offset, count);
+            }
+            catch (Exception) { }
+        }
+
+        public void SetVolume(float val)
+        {
+            try
+            {
+                // The value is stored even if no track exists yet, so a later Start applies it.
+                _Volume = val;
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
+                {
+                    if (audioTrack != null)
+                        audioTrack.SetVolume(val);
+                }
+                else
+                {
+                    // Before Lollipop the volume goes through the voice-call stream index. For
+                    // example, val 0.5 with a maximum of 7 gives (int)3.5 = 3.
+                    if (audioManager != null)
+                        audioManager.SetStreamVolume(Android.Media.Stream.VoiceCall, (int)(val * _MaxVolume), VolumeNotificationFlags.PlaySound);
+                }
+            }
+            catch { }
+        }
+
+        public void SetSpeakerPhone(bool isSpeaker)
+        {
+            try
+            {
+                if (audioManager != null)
+                {
+                    if (isSpeaker)
+                    {
+                        audioManager.Mode = Mode.InCommunication;
+                        audioManager.SpeakerphoneOn = true;
+                    }
+                    else
+                    {
+                        audioManager.Mode = Mode.InCommunication;
+                        audioManager.SpeakerphoneOn = false;
+                    }
+                }
+            }
+            catch { }
+        }
+
+        private bool isToneGenerating { get; set; }
+        /// <summary>
+        /// Builds interleaved stereo 16-bit samples for the whole duration and plays them on a
+        /// fresh AudioTrack. This replaces the streaming track field.
+        /// </summary>
+        public void GenerateTone(double freqHz, int durationMs, double volume, bool infinite = false)
+        {
+            // An out-of-range volume falls back to full scale, not to a clamped value.
+            if (volume > 1 || volume < 0) volume = 1;
+            // 88200 is 44100 frames times two channels. The count is forced even so left/right
+            // pairs never split, e.g. 250 ms gives 22050 & ~1 = 22050.
+            int mNumSamples = (int)(88200 * (durationMs / 1000d)) & ~1; //clears the least significant bit
+            short[] mSamples = new short[mNumSamples];
+            //generating the sound wave
+            for (int i = 0; i < mNumSamples; i += 2)
+            {
+                // The phase uses i, which steps by 2 per frame, so the tone is synthesized against
+                // a 44100 sample period. The track itself uses _SampleRate.
+                short sample = (short)(volume * Math.Sin(2 * Math.PI * i / (44100d / freqHz)) * 32767);
+                mSamples[i] = sample;
+                mSamples[i + 1] = sample;
+            }
+
+            // The buffer size is derived from the sample count. It is not a byte count of the data
+            // written.
+            _BufferByteSize = mNumSamples * 4095;
+            //creating an AudioTrack object
+            if (Build.VERSION.SdkInt > BuildVersionCodes.O)
+            {
+                var attributes = new AudioAttributes.Builder()
+                .SetLegacyStreamType(Android.Media.Stream.Music)
+                .SetContentType(AudioContentType.Music)
+                .SetUsage(AudioUsageKind.Game)
+                .Build();
+
+                var format = new AudioFormat.Builder()
+                    .SetEncoding(audioFormat)
+                    .SetSampleRate(_SampleRate)
+                    .SetChannelMask(ChannelOut.Stereo)
+                    .Build();
+
+                audioTrack = new AudioTrack(attributes, format, _BufferByteSize, AudioTrackMode.Stream, 0);
+            }
+            else
+                audioTrack = new AudioTrack(Android.Media.Stream.VoiceCall, _SampleRate, ChannelOut.Stereo, audioFormat, _BufferByteSize, AudioTrackMode.Static);
+            //writing the sound wave to AudioTrack
+            audioTrack.Write(mSamples, 0, mNumSamples);
+            // The loop end is in frames, i.e. the sample count divided by two channels, and -1
+            // loops until stopped.
+            if (infinite)
+                audioTrack.SetLoopPoints(0, mSamples.Length / 2, -1);
+            isToneGenerating = true;
+
+            audioTrack.Play();
+        }
+
+        /// <summary>
+        /// Only stops the track. It is not released, and the audioTrack field still points to the
+        /// tone track.
+        /// </summary>
+        public void StopTone()
+        {
+            if (isToneGenerating)
+            {
+                isToneGenerating = false;
+                audioTrack?.Stop();
+            }
+        }
+    }
+}

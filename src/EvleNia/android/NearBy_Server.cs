@@ -1,0 +1,550 @@
+using System;
+using System.Collections.Generic;
+using Android.Bluetooth;
+using Android.Bluetooth.LE;
+using Android.OS;
+using Android.Runtime;
+using Xamarin.Forms;
+using Xamarin.Forms.Xml;
+using System.Threading.Tasks;
+using Xamarin.Essentials;
+using Xing = EvleNia.Xing;
+using System.Linq;
+
+namespace EvleNia.android
+{
+
+    public partial class NearBy : INearBy
+    {
+        public partial class Server : Java.Lang.Object, IDisposable
+        {
+            enum Step { Idle, Connect, Connecting, RequestMTU, GetServices, GetCharacteristic, GetValue, WaitForValueRead, ReadyToSetValue, SetValue, WaitForValueSet, Error, Done }
+
+            public async Task<bool> ConnectDevice(string userid, string nbid)
+            {
+                CurrentConnection = FindExistingConnection(nbid);
+                if (CurrentConnection == null)
+                {
+                    return false;
+                }
+
+                CurrentConnection.UserID = userid;
+                if (CurrentConnection.IsConnected)
+                {
+                    return true;
+                }
+
+                CurrentConnection.IsConnected = false;
+                CurrentConnection.Next = Step.Done;
+                CurrentConnection.State = Step.Connect;
+                if (await Communicating(10000))
+                {
+                    return true;
+
+                }
+                return false;
+            }
+
+            public async Task<bool> ConnectPairDevice(string userid, string nbid)
+            {
+                using (System.Threading.CancellationTokenSource cts = new System.Threading.CancellationTokenSource(10000))
+                {
+                    bool rc = false;
+                    try
+                    {
+                        CurrentConnection = RetrieveConnection(userid, nbid);
+                        if (CurrentConnection == null)
+                        {
+                            return false;
+                        }
+                        if (CurrentConnection.IsConnected)
+                        {
+                            rc = true;
+                        }
+                        else
+                        {
+                            rc = await apiConnecton.RequestConnectionAsync(CurrentConnection.UserID, CurrentConnection.NBID);
+                            if (rc)
+                            {
+                                CurrentConnection.IsConnected = true;
+                            }
+                        }
+
+                        if (rc == true)
+                        {
+                            OnServerEventRedirect?.Invoke(this, new ServerEventArgs { EventSource = ServerEventSource.ApiConnection, EventType = ServerEventTypes.ConnectionAccepted, NBID = nbid });
+                        }
+                    }
+                    catch (TaskCanceledException) { }
+                    catch (Exception) { }
+                    return rc;
+                }
+
+            }
+
+            public async Task<bool> SendPayload(byte[] bytes)
+            {
+                using (System.Threading.CancellationTokenSource cts = new System.Threading.CancellationTokenSource(10000))
+                {
+                    try
+                    {
+                        return await apiConnecton.SendPayloadAsync(CurrentConnection.NBID, bytes);
+                    }
+                    catch (TaskCanceledException) { }
+                    catch (Exception) { }
+                    return false;
+                }
+            }
+
+            private Connection FindExistingConnection(string nbid)
+            {
+                lock (oConnection)
+                {
+                    return Connections.FirstOrDefault(o => o.NBID == nbid);
+                }
+            }
+
+            private void TakeOutGarbage()
+            {
+                lock (oConnection)
+                {
+                    var fail = Connections.Where(o => !ClientDB.IsValidUserID(o.UserID) && o.FailValidationCount < 3)
+                                            .Select(o => o.NBID).ToList();
+                    foreach (var nbid in fail)
+                    {
+                        RetrieveConnection("", nbid);
+                    }
+
+                }
+            }
+
+            private Connection RetrieveConnection(string userid, string nbid)
+            {
+                lock (oConnection)
+                {
+                    var connection = System.Linq.Enumerable.FirstOrDefault<Connection>(Connections, o => o.NBID == nbid);
+                    if (connection == null)
+                    {
+                        if ((!string.IsNullOrEmpty(userid)))
+                        {
+                            connection = new Connection { UserID = userid, NBID = nbid, LastActive = DateTime.Now };
+                            Connections.Add(connection);
+                        }
+                    }
+                    else
+                    {
+
+                        if ((!string.IsNullOrEmpty(userid)))
+                        {
+
+                            if (!string.IsNullOrEmpty(connection.UserID))
+                            {
+                                if (connection.UserID == userid)
+                                {
+                                    connection.LastActive = DateTime.Now;
+                                }
+                                else
+                                {
+                                    if ((!ClientDB.IsValidUserID(connection.UserID)) && (!ClientDB.IsValidCustomerID(connection.UserID)))
+                                    {
+
+                                        connection.UserID = userid;
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                connection.UserID = userid;
+                                connection.LastActive = DateTime.Now;
+
+                            }
+                        }
+                        else
+                        {
+                            Connections.Remove(connection);
+                            connection = null;
+                        }
+                    }
+                    return connection;
+                }
+            }
+            private async Task CleanConnection()
+            {
+
+                var list = await Connection.GetConnectedNBIDs();
+                if (list == null)
+                {
+                    list = new List<ConnectedDevice>();
+                }
+                lock (oConnection)
+                {
+                    foreach (var o in Connections)
+                    {
+                        if (o.IsConnected)
+                        {
+                            if (list.FirstOrDefault(n => n.NBID == o.NBID) == null)
+                            {
+                                o.IsConnected = false;
+
+                            }
+
+                        }
+                    }
+                }
+
+                if (serverSocket != null)
+                {
+                    await DeviceConnected.UpdateConnectedDevicesPair(serverSocket.GetConnections());
+                }
+            }
+            private async Task CheckConnection()
+            {
+
+                var list = await Connection.GetConnectedNBIDs();
+                if (list == null)
+                    return;
+
+                lock (oConnection)
+                {
+                    foreach (var o in list)
+                    {
+                        if (apiConnecton.IsConnectedNearbyID(o.NBID))
+                        {
+                            if (Connections.FirstOrDefault(n => n.NBID == o.NBID) == null)
+                            {
+                                Connections.Add(new Connection { NBID = o.NBID, IsConnected = true });
+                            }
+                        }
+
+                    }
+                }
+            }
+            public async Task RefreshConnection()
+            {
+                await CleanConnection();
+            }
+
+            public async Task RetrieveLastActiveToday()
+            {
+                await CheckConnection();
+                TakeOutGarbage();
+            }
+
+        }
+
+        public partial class LeSocketServer : BluetoothGattServerCallback, IDisposable
+        {
+            private const int GATT_MAX_APPS = 10;
+            PACKAGE Package;
+            public NearbyLEPacket Packet;
+            Android.App.Activity _Activity = null;
+            Android.Content.Context _Context = null;
+            BluetoothManager _BluetoothManager = null;
+            BluetoothAdapter _BluetoothAdapter = null;
+            BluetoothGattServer GattServer;
+            private Android.Bluetooth.LE.BluetoothLeAdvertiser _bluetoothLeAdvertiser;
+            AdvertiserCallback _bluetoothLeAdvertiserCallback;
+            EventHandler<StreamEventArgs> OnStreamEventRedirect = null;
+            string UserID = ClientDB.EvleNia_UserID;
+            private Java.Util.UUID SID = Java.Util.UUID.FromString(Xing.LESID);
+            private Java.Util.UUID CID = Java.Util.UUID.FromString(Xing.LECID);
+            private Java.Util.UUID DID = Java.Util.UUID.FromString(Xing.LEDID);
+
+            List<BluetoothLEDevice> BluetoothLEDevices = new List<BluetoothLEDevice>();
+            object oBluetoothLEDevice = new object();
+
+            public LeSocketServer(EventHandler<ServerEventArgs> onServerEventRedirect, EventHandler<SocketEventArgs> onSocketEventRedirect, EventHandler<StreamEventArgs> onStreamEventRedirect)
+            {
+                _Context = Platform.AppContext;
+                _Activity = Platform.CurrentActivity;
+                _BluetoothManager = (BluetoothManager)_Context.GetSystemService(Xing.Context.BluetoothService);
+                _BluetoothAdapter = _BluetoothManager.Adapter;
+                Packet = new NearbyLEPacket(onServerEventRedirect, onSocketEventRedirect);
+                Package = new PACKAGE(onServerEventRedirect, onSocketEventRedirect);
+                OnStreamEventRedirect = onStreamEventRedirect;
+            }
+            public void Dispose()
+            {
+                OnStreamEventRedirect = null;
+                Package = null;
+                Packet = null;
+            }
+            private bool IsGattServerStarted { get; set; }
+            public void Start(string userid)
+            {
+                UserID = userid;
+                try
+                {
+                    GattServer = _BluetoothManager.OpenGattServer(_Context, this);
+                    GattServer.ClearServices();
+
+                    BluetoothGattService mBtGattService = new BluetoothGattService(SID, GattServiceType.Primary);
+                    BluetoothGattCharacteristic writeCharacteristic = new BluetoothGattCharacteristic(CID, GattProperty.Write, GattPermission.Write);
+                    mBtGattService.AddCharacteristic(writeCharacteristic);
+                    GattServer.AddService(mBtGattService);
+                    IsGattServerStarted = true;
+
+
+                }
+                catch (Exception)
+                {
+                    IsGattServerStarted = false;
+                }
+            }
+            private void DisconnectBluetoothDevices()
+            {
+                try
+                {
+                    var devices = _BluetoothManager.GetConnectedDevices(ProfileType.Gatt);
+                    if (devices != null)
+                    {
+                        if (devices.Count > 0)
+                        {
+                            foreach (var device in devices)
+                            {
+                                GattServer.CancelConnection(device);
+                            }
+                        }
+                    }
+
+                }
+                catch (Exception) { }
+            }
+            public void Stop()
+            {
+                if (IsGattServerStarted)
+                {
+                    try
+                    {
+                        Packet.ClearConnection();
+                        DisconnectBluetoothDevices();
+                        if (GattServer != null)
+                        {
+                            GattServer.ClearServices();
+                            GattServer.Close();
+                            GattServer = null;
+                        }
+                        return;
+                    }
+                    catch (Exception)
+                    {
+                        return;
+                    }
+                    finally
+                    {
+                        IsGattServerStarted = false;
+
+                    }
+                }
+            }
+            private void StartAdvertising()
+            {
+                AdvertiseSettings settings = new AdvertiseSettings.Builder()
+                    .SetAdvertiseMode(AdvertiseMode.LowLatency)
+                    .SetConnectable(true)
+                    .SetTimeout(0)
+                    .SetTxPowerLevel(AdvertiseTx.PowerHigh)
+                    .Build();
+                AdvertiseData data = new AdvertiseData.Builder()
+                    .AddServiceUuid(ParcelUuid.FromString(Xing.LESID))
+                    .SetIncludeDeviceName(false)
+                    .SetIncludeTxPowerLevel(false)
+                    .Build();
+                _bluetoothLeAdvertiser = _BluetoothAdapter.BluetoothLeAdvertiser;
+                _bluetoothLeAdvertiserCallback = new AdvertiserCallback();
+                _bluetoothLeAdvertiser.StartAdvertising(settings, data, _bluetoothLeAdvertiserCallback);
+            }
+            private void StopAdvertising()
+            {
+                _bluetoothLeAdvertiser.StopAdvertising(_bluetoothLeAdvertiserCallback);
+                if (_bluetoothLeAdvertiserCallback != null)
+                {
+                    _bluetoothLeAdvertiserCallback = null;
+                }
+                if (_bluetoothLeAdvertiser != null)
+                {
+                    _bluetoothLeAdvertiser = null;
+                }
+                OnAdvertisingStopped();
+            }
+            public override void OnConnectionStateChange(BluetoothDevice device, [GeneratedEnum] ProfileState status, [GeneratedEnum] ProfileState newState)
+            {
+                try
+                {
+                    string deviceName = device.Name;
+                    string deviceAddress = device.Address;
+                    bool isConnected = newState == ProfileState.Connected;
+                    BluetoothDeviceType type = device.Type;
+                    switch (type)
+                    {
+                        case BluetoothDeviceType.Dual:
+                        case BluetoothDeviceType.Le:
+                            {
+                                if (isConnected)
+                                {
+
+
+                                    if (!string.IsNullOrEmpty(deviceName))
+                                    {
+                                        // check for userid and check for shortid
+                                        var userid = Xing.GetUserIDFromName(deviceName, deviceAddress);
+                                        if (!string.IsNullOrEmpty(userid))
+                                        {
+                                            // so we assume the device is a pair device
+                                            Packet.UpdateConnection(userid, ClientDB.EvleNia_UserID, ClientDB.EvleNia_UserID, device.Address, null, false, false, true);
+                                        }
+                                        else
+                                        {
+                                            var shortid = Xing.TryParseShortID(deviceName);
+                                            if (!string.IsNullOrEmpty(shortid))
+                                            {
+                                                // we assume the device is a user device
+                                                Packet.UpdateConnection(Xing.FailSafe.EvleNiaAppUser.UserID, shortid, ClientDB.EvleNia_UserID, device.Address, null, false, false, true);
+
+                                            }
+                                            else
+                                            {
+                                                if (Xing.IsEvleNia(deviceName))
+                                                {
+                                                    Packet.UpdateConnection(Xing.FailSafe.EvleNiaAppUser.UserID, ClientDB.EvleNia_UserID, ClientDB.EvleNia_UserID, device.Address, null, false, false, true);
+                                                }
+
+                                            }
+                                        }
+
+                                    }
+                                    else
+                                    {
+                                        // no name: we assume the device is a user device
+                                        Packet.UpdateConnection(Xing.FailSafe.EvleNiaAppUser.UserID, ClientDB.EvleNia_UserID, ClientDB.EvleNia_UserID, device.Address, null, false, false, true);
+                                    }
+
+                                }
+                                else
+                                {
+                                    Packet.Disconnect(device.Address);
+                                }
+                                // Add remove from set
+                                BluetoothConnected(device, isConnected);
+                            }
+                            break;
+                        default:
+                            break;
+                    }
+
+
+                }
+                catch (Exception)
+                {
+
+                }
+            }
+
+            public override void OnMtuChanged(BluetoothDevice device, int mtu)
+            {
+                try
+                {
+                    if (mtu > 185)
+                    {
+                        mtu = 185;
+                    }
+                    Packet.UpdateConnection(device.Address, mtu);
+                }
+                catch (Exception) { }
+            }
+
+            public override void OnCharacteristicReadRequest(BluetoothDevice device, int requestId, int offset, BluetoothGattCharacteristic characteristic)
+            {
+                try
+                {
+                    if (characteristic.Uuid.Equals(CID))
+                    {
+                        GattServer.SendResponse(device, requestId, GattStatus.Success, 0, System.Text.Encoding.ASCII.GetBytes(UserID));
+                    }
+                    else
+                    {
+                        var connection = Packet.GetConnection(device.Address);
+                        GattServer.SendResponse(device, requestId, GattStatus.Success, 0, System.Text.Encoding.ASCII.GetBytes(connection.MTU.ToString()));
+                    }
+                    Packet.UpdateConnection(Xing.FailSafe.EvleNiaAppUser.UserID, ClientDB.EvleNia_UserID, ClientDB.EvleNia_UserID, device.Address, null, false, false, true);
+
+                }
+                catch (Exception) { }
+            }
+
+            public override void OnCharacteristicWriteRequest(BluetoothDevice device, int requestId, BluetoothGattCharacteristic characteristic, bool preparedWrite, bool responseNeeded, int offset, byte[] value)
+            {
+                try
+                {
+                    UpgradeLazyConnection(device);
+                    if (characteristic.Uuid.Equals(CID))
+                    {
+
+                        Packet.UpdateConnection(Xing.FailSafe.EvleNiaAppUser.UserID, ClientDB.EvleNia_UserID, ClientDB.EvleNia_UserID, device.Address, null, false, false, true);
+                        Package.ProcessPacket(device.Address, -2, value);
+                    }
+                    else if (characteristic.Uuid.Equals(DID))
+                    {
+                        Packet.UpdateConnection(Xing.FailSafe.EvleNiaAppUser.UserID, ClientDB.EvleNia_UserID, ClientDB.EvleNia_UserID, device.Address, null, false, false, true);
+                        OnStreamEventRedirect?.Invoke(this, new StreamEventArgs { Address = device.Address, TypeOfEvent = StreamEventTypes.DataOnReceive, Packet = value, Length = value == null ? 0 : value.Length, Status = true });
+
+                    }
+
+                    if (responseNeeded)
+                    {
+                        GattServer.SendResponse(device, requestId, GattStatus.Success, 0, null);
+                    }
+
+
+                }
+                catch (Exception) { }
+
+            }
+
+
+
+            public override void OnNotificationSent(BluetoothDevice device, GattStatus status)
+            {
+            }
+            void BluetoothConnected(BluetoothDevice device, bool isOnline)
+            {
+                lock (oBluetoothLEDevice)
+                {
+                    var ble = System.Linq.Enumerable.FirstOrDefault(BluetoothLEDevices, o => o.Device.Address == device.Address);
+                    if (ble != null)
+                    {
+                        if (isOnline)
+                        {
+                            return;
+                        }
+                        BluetoothLEDevices.Remove(ble);
+                    }
+                    else
+                    {
+                        if (isOnline)
+                        {
+                            try
+                            {
+                                BluetoothLEDevices.Add(new BluetoothLEDevice { Device = device });
+                                return;
+                            }
+                            catch (Exception) { }
+                        }
+                    }
+
+                }
+            }
+            void UpgradeLazyConnection(BluetoothDevice device)
+            {
+                lock (oBluetoothLEDevice)
+                {
+                    var ble = System.Linq.Enumerable.FirstOrDefault(BluetoothLEDevices, o => o.Device.Address == device.Address);
+                    if (ble != null)
+                    {
+                        ble.LastActive = DateTime.Now;
+                    }
+                }
+            }
+        }
+    }
+}
