@@ -8,7 +8,6 @@ using Android.Bluetooth;
 using Android.Content;
 using Android.Gms.Nearby;
 using Android.Gms.Nearby.Connection;
-using Java.Nio;
 using Java.Util;
 using Xamarin.Forms.Xml;
 using static EvleNia.bf.dr;
@@ -219,7 +218,7 @@ namespace EvleNia
 
 				OnServerEventRedirect = onServerEventRedirect;
 				OnSocketEventRedirect = onSocketEventRedirect;
-				OnConnectionEventRedirect = onConnectionEventRedirect;
+				OnConnectionEventRedirect = (o, e) => { TrackEndpoint(e); onConnectionEventRedirect?.Invoke(o, e); };
 			}
 
 			public void Initialize(string serviceid)
@@ -253,11 +252,16 @@ namespace EvleNia
 				catch (Exception) { }
 			}
 
+			// The endpoint last asked for: Connect asks for it again after a failed link, Reconnect
+			// drops the link first, Disconnect drops it.
+			string RequestedUserID, RequestedEndpointID;
+
 			public void Connect()
 			{
 				try
 				{
-
+					if (!string.IsNullOrEmpty(RequestedEndpointID))
+						_ = RequestConnectionAsync(RequestedUserID, RequestedEndpointID);
 				}
 				catch (Exception) { }
 			}
@@ -266,7 +270,8 @@ namespace EvleNia
 			{
 				try
 				{
-
+					Disconnect();
+					Connect();
 				}
 				catch (Exception) { }
 			}
@@ -274,9 +279,28 @@ namespace EvleNia
 			{
 				try
 				{
-
+					if (!string.IsNullOrEmpty(RequestedEndpointID))
+						DisconnectFromEndpoint(RequestedEndpointID);
 				}
 				catch (Exception) { }
+			}
+
+			// Endpoints whose link is up, as the lifecycle callbacks report them (ContectorState).
+			HashSet<string> ConnectedEndpoints = new HashSet<string>();
+			public List<string> ConnectedNBIDs { get { lock (ConnectedEndpoints) return ConnectedEndpoints.ToList(); } }
+			public bool IsConnectedNearbyID(string nbid) { lock (ConnectedEndpoints) return ConnectedEndpoints.Contains(nbid); }
+
+			void TrackEndpoint(ServerEventArgs e)
+			{
+				if (e.EventType != ServerEventTypes.ContectorState || e.NBID == null)
+					return;
+				lock (ConnectedEndpoints)
+				{
+					if (e.Value is bool up && up)
+						ConnectedEndpoints.Add(e.NBID);
+					else
+						ConnectedEndpoints.Remove(e.NBID);
+				}
 			}
 
 			/* ----------------- Google Advertising (SERVER) -------------- */
@@ -357,6 +381,8 @@ namespace EvleNia
 			{
 				try
 				{
+					RequestedUserID = userid;
+					RequestedEndpointID = endpointid;
 					ClientLifecycleCallback callbackServer = new ClientLifecycleCallback(ApiClient, OnConnectionEventRedirect, OnSocketEventRedirect);
 					await ApiClient.RequestConnectionAsync(userid, endpointid, callbackServer);
 					return true;
@@ -468,7 +494,7 @@ namespace EvleNia
 						action == ActionRequestDiscoverable)
 					{
 						BluetoothDevice device = (BluetoothDevice)intent.GetParcelableExtra(ExtraDevice);
-						string mode = (string)intent.GetParcelableExtra(BluetoothAdapter.ExtraScanMode);
+						int mode = intent.GetIntExtra(BluetoothAdapter.ExtraScanMode, -1);
 					}
 					else if (action == BluetoothDevice.ActionFound)
 					{

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Android.Media;
-using OBDAVIO.Models.Settings;
 
 namespace EvleNia.android
 {

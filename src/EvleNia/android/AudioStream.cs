@@ -4,7 +4,6 @@ using Android.Content;
 using Android.Media;
 using Android.Media.Audiofx;
 using Android.OS;
-using OBDAVIO.Models.Settings;
 
 namespace EvleNia.android
 {

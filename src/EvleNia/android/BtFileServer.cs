@@ -35,7 +35,7 @@ namespace EvleNia.android
                             case BTCONNECTION.STATE.Connect:
                                 
                                 // An already connected outgoing socket for this address is reused.
-                                CurrentSocket = GetOutging(address);
+                                CurrentSocket = GetOutgoingSocket(address);
                                 if (CurrentSocket != null && CurrentSocket.IsConnected)
                                 {
                                     return BTCONNECTION.RESULT.Success;

@@ -409,7 +409,7 @@ namespace EvleNia.android
             /// </summary>
             public async Task<BTCONNECTION.RESULT> Connect(string btid)
             {
-                var result = await ConnectWithTimeout(btid, 5000);
+                var result = await ConnectBTStreamAsync(btid, 5000);
                 if (result != BTCONNECTION.RESULT.Success)
                     OnServerEventRedirect?.Invoke(this, new ServerEventArgs() { EventSource = ServerEventSource.BT, EventType = ServerEventTypes.STREAMCLIENT_STATUS, UserID = CurrentUserID, BTID = CurrentAddress, Value = false });
                 return result;
@@ -458,6 +458,34 @@ namespace EvleNia.android
                         }
                     }
                 }
+            }
+
+            // A and the close helpers of NearBy.cs are one.
+            static void A(BluetoothSocket socket) => OnBTSocketClosedCallback(socket);
+            static void A(BluetoothServerSocket socket) => OnBTListenerClosedCallback(socket);
+
+            // The outgoing socket already made to the address, if any; ConnectBTStreamAsync reuses it
+            // while it is connected.
+            private BluetoothSocket CreateBTSocket(string address)
+            {
+                return GetOutgoingSocket(address);
+            }
+
+            // Tracks a new outgoing socket in place of a stale one to the same address, so that
+            // Disconnect and a failed write close it.
+            private void FixHook(BluetoothSocket socket)
+            {
+                if (socket == null)
+                    return;
+                RemoveOutgoingSocket(socket.RemoteDevice.Address);
+                AddOutgoingSocket(socket);
+            }
+
+            // Drops the outgoing socket to the address after a broken pipe.
+            private void CancelBTConnect(string address)
+            {
+                RemoveOutgoingSocket(address);
+                CurrentSocket = null;
             }
 
             public void SetVolume(float vol)

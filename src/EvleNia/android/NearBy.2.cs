@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using System.Linq;
 using Android.Bluetooth;
 using static Xamarin.Forms.Xml.ClientDB;
+using ConnectionState = EvleNia.android.NearBy.Server.Step;
 
 namespace EvleNia.android
 {
@@ -12,7 +13,7 @@ namespace EvleNia.android
 
         public partial class Server : Java.Lang.Object, IDisposable
         {
-            private class Connection
+            internal class Connection
             {
                 public bool IsConnected { get; set; } = false;
                 public bool IsMTUReply { get; set; } = false;
@@ -33,6 +34,7 @@ namespace EvleNia.android
                 /// </summary>
                 public int MTU = 23;
                 public DateTime LastScan { get; set; } = DateTime.Now;
+                public DateTime LastActive { get => LastScan; set => LastScan = value; }
                 public int FailValidationCount = 0;
             }
 

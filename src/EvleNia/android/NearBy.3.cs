@@ -60,7 +60,13 @@ namespace EvleNia.android
                 /// </summary>
                 public DateTime LastActive = DateTime.Now;
             }
+            // NearBy_Server names these two AdvertiserCallback and BluetoothLEDevice.
+            class AdvertiserCallback : AdvertiseCallbackHandler { }
+            class BluetoothLEDevice : ConnectedDevice { }
         }
+        // Close2 is OnBTSocketClosedCallback / OnBTListenerClosedCallback (NearBy.cs).
+        static void Close2(BluetoothSocket socket) => OnBTSocketClosedCallback(socket);
+        static void Close2(BluetoothServerSocket socket) => OnBTListenerClosedCallback(socket);
         public partial class BtFileServer : Java.Lang.Object
         {
             BluetoothAdapter Adapter;
@@ -499,10 +505,10 @@ namespace EvleNia.android
             {
                
                 // The whole two-step connect is given 5000 ms for its first step. Any result other
-                // than SUCCESS raises a BtConnection event with Value false.
+                // than Success raises a BtConnection event with Value false.
                 BTCONNECTION.RESULT connected = await Certificate(btid, 5000);
 
-                if(connected != BTCONNECTION.RESULT.SUCCESS)
+                if(connected != BTCONNECTION.RESULT.Success)
                 {
                     OnServerEventRedirect?.Invoke(this, new ServerEventArgs()
                     {
@@ -612,7 +618,7 @@ namespace EvleNia.android
                                 {
                                     NearBy.Close2(socket);
                                     AddOutgoingSocket(socket);
-                                    return BTCONNECTION.RESULT.SUCCESS;
+                                    return BTCONNECTION.RESULT.Success;
                                 }
                                 // Reaching the BTDID service with no connected socket is reported
                                 // as NOTPAIRED.

@@ -16,6 +16,17 @@ using Activity = Android.App.Activity;
 namespace EvleNia.android {
     using Android.Bluetooth;
     public partial class NearBy : INearBy {
+        // Hidden strings of the classic servers (thread and service names, device-name markers, the
+        // broken-pipe text): placeholders, each its own name; Empty is the empty string.
+        const string SERVER_THREAD_NAME = nameof(SERVER_THREAD_NAME), CLIENT_THREAD_NAME = nameof(CLIENT_THREAD_NAME), SERVER_ID = nameof(SERVER_ID);
+        const string XBR = nameof(XBR), BRX = nameof(BRX), PAM = nameof(PAM), IS_BROKEN_PIPE = nameof(IS_BROKEN_PIPE);
+        const string Empty = "";
+
+        // Close is the socket and listener close helper of NearBy.cs.
+        static void Close(BluetoothSocket socket) => OnBTSocketClosedCallback(socket);
+        static void Close(BluetoothServerSocket socket) => OnBTListenerClosedCallback(socket);
+
+        static void ShowMessage(string message) => System.Diagnostics.Debug.WriteLine("NEARBY: " + message);
 
         public partial class BtStreamServer : Java.Lang.Object, System.IDisposable {
             async Task<BTCONNECTION.RESULT> ConnectBTStreamAsync(String address, double timeout = 5000) {
@@ -298,9 +309,20 @@ namespace EvleNia.android {
             CancellationToken PacketTimeoutToken { get { return new CancellationTokenSource(TimeSpan.FromMilliseconds(500)).Token; } }
             CancellationToken ConnectTimeoutToken { get { return new CancellationTokenSource(TimeSpan.FromMilliseconds(5000)).Token; } }
 
-            async public Task<BTCONNECTION.RESULT> Write(Byte[] data, int index, int length) {
-                var buff = new Byte[length]; Buffer.BlockCopy(data, index, buff, 0, length);
-                return await _Write(CurrentConnection.BTID, PT.MSG, buff);
+            BTCONNECTION GetConnection(string m) => getConnection(m);
+
+            public List<BTCONNECTION> GetConnections() {
+                lock (cnxLock) return Connections.ToList();
+            }
+
+            // Drops the link to address after a broken pipe, so the next write connects afresh.
+            void CancelBTConnect(string address) {
+                RemoveConnection(address);
+                lock (cnxLock) Connections.RemoveAll(c => c.BTID == address);
+                if (CurrentConnection.BTID == address) {
+                    NearBy.Close(CurrentConnection.Socket);
+                    CurrentConnection.IsConnected = false;
+                }
             }
 
             BTCONNECTION getConnection(string m) {

@@ -7,9 +7,6 @@ using Android.Bluetooth;
 using Android.Bluetooth.LE;
 using Android.Content;
 using Android.Gms.Nearby.Connection;
-using Android.Gms.Extensions;
-using EvleNia.Interface;
-using Android.Gms.Tasks;
 using Exception = System.Exception;
 using Android.Runtime;
 using Java.Lang;
@@ -450,7 +447,7 @@ namespace EvleNia.android
             /// Initial count 1, maximum 1: only one packet write may run at a time.
             /// </summary>
             SemaphoreSlim semaphore = new SemaphoreSlim(1, 1);
-            AndroidBLEScanCallback BleScanCallback;
+            E BleScanCallback;
             List<ScanFilter> BleScanFilters;
 
             bool IsShow { get; set; }

@@ -451,6 +451,26 @@ namespace EvleNia.android
 
                 return result;
             }
+
+            // The callers name these bodies differently: the state machine, the GATT callbacks and NearBy.
+            Task<bool> Communicating(double timeout) => waiting(timeout);
+            Task<int> A(string address) => GetMTU(address);
+            void A(Connection connection) => ResetConnection(connection);
+            bool A(BluetoothDevice device) => IsDeviceConnected(device);
+            void A(BluetoothGatt gatt) => OnServicesDiscovered(gatt);
+            void B() => DiscoverCharacteristics();
+            void a(string address) => CloseConnection(address);
+            bool ValidatedOnMtu(string address) => IsCurrentConnection(address);
+            void ApplyDiscoveredService(BluetoothGatt gatt) => OnServicesDiscovered(gatt);
+            Task<bool> WriteCID(byte[] bytes) => Write(bytes);
+            Task<bool> ReadCID() => ReadDID();
+            Task<byte[]> GetCIDByte() => Read();
+            public Task<bool> ConnectSocketAsync(string address) => ConnectAsync(address);
+            public Task<bool> DisconnectSocketAsync(string address) => SetAddressAsync(address);
+            public Task<byte[]> GetSocketAsync(string address) => GetCIDByte(address);
+            public Task<bool> ReadSocketAsync(string address) => ReadCIDAsync(address);
+            public Task<bool> WriteSocketAsync(string address, PT packetType, byte[] json) => WritePacketAsync(address, packetType, json);
+            public Task<bool> WriteSocketAsync(string address, byte[] bytes) => WriteDataAsync(address, bytes);
         }
 
     }

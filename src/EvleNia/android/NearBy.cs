@@ -11,7 +11,9 @@ using Android.Net.Wifi;
 using Xamarin.Essentials;
 
 using static bf.dr;
-using Xing.Voip;
+// ServerConnection and ConnectionState are Server's Connection and Step.
+using ServerConnection = EvleNia.android.NearBy.Server.Connection;
+using ConnectionState = EvleNia.android.NearBy.Server.Step;
 
 namespace EvleNia.android
 {
@@ -108,11 +110,6 @@ namespace EvleNia.android
             NBServer.StopDiscovery();
         }
 
-        public async Task<bool> WriteNBSocketAsync(string userid, string address, PT packetType, byte[] json = null)
-        {
-            return true;
-        }
-
         public List<string> GetUnknownNBConnection()
         {
             return NBServer.GetUnknownConnection();
@@ -137,7 +134,7 @@ namespace EvleNia.android
             if (hasBTStream == false)
                 return false;
 
-            return await NBServer.BTStream.Connect(address);
+            return await NBServer.BTStream.Connect(address) == BTCONNECTION.RESULT.Success;
         }
 
         public void DisconnectBTStreamServer(string address)
@@ -183,16 +180,6 @@ namespace EvleNia.android
             NBServer.BTStream.StopListening();
         }
 
-        public async Task WriteBTStreamAsync(string address, byte[] bytes)
-        {
-            if (hasBTStream == false)
-                return;
-
-            // The write is not awaited, so this returns before the bytes are sent and errors are
-            // not seen here.
-            NBServer.BTStream.WriteAsync(address, bytes);
-        }
-
         /// <summary>
         /// The stream members below do nothing, or return false, until the server has built its
         /// Bluetooth stream part. That part exists only when a Bluetooth adapter is present.
@@ -207,7 +194,7 @@ namespace EvleNia.android
             if (hasBtFile == false)
                 return false;
 
-            return await NBServer.BtFile.Connect(address);
+            return await NBServer.BtFile.Connect(address) == BTCONNECTION.RESULT.Success;
         }
 
         public void SyncFileClientDisconnect(string address)

@@ -13,7 +13,6 @@ using Android.OS;
 using Xamarin.Forms.Xml;
 using ZXing;
 using Application = Android.App.Application;
-using Java.Interop;
 using CurrentActivity = Xamarin.Essentials.Platform;
 
 namespace EvleNia.android
@@ -63,6 +62,9 @@ namespace EvleNia.android
 
                 VerificationError,
                 NotUse,
+
+                // Services found: the next step is the one WaitForServiceDiscovered takes.
+                Discovered = WaitForServiceDiscovered,
             }
 
             private async Task<int> GetMTU(string leid)
@@ -175,7 +177,7 @@ namespace EvleNia.android
                 }
                 return false;
             }
-            private async Task<bool> WriteDID(byte[] bytes)
+            public async Task<bool> WriteDID(byte[] bytes)
             {
                 if (CurrentConnection.CharacteristicDID != null)
                 {
@@ -230,6 +232,10 @@ namespace EvleNia.android
                 General = -2,
                 Timeout = -3,
                 Success = 0,
+                Error = -4,
+                FAILED = -5,
+                UNREACHABLE = -6,
+                NOTPAIRED = -7,
             }
             public enum STATE
             {

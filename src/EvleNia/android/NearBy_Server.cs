@@ -18,7 +18,7 @@ namespace EvleNia.android
     {
         public partial class Server : Java.Lang.Object, IDisposable
         {
-            enum Step { Idle, Connect, Connecting, RequestMTU, GetServices, GetCharacteristic, GetValue, WaitForValueRead, ReadyToSetValue, SetValue, WaitForValueSet, Error, Done }
+            internal enum Step { Idle, Connect, Connecting, RequestMTU, GetServices, GetCharacteristic, GetValue, WaitForValueRead, ReadyToSetValue, SetValue, WaitForValueSet, Error, Done }
 
             public async Task<bool> ConnectDevice(string userid, string nbid)
             {
@@ -171,7 +171,7 @@ namespace EvleNia.android
             private async Task CleanConnection()
             {
 
-                var list = await Connection.GetConnectedNBIDs();
+                var list = await GetConnectedNBIDs();
                 if (list == null)
                 {
                     list = new List<ConnectedDevice>();
@@ -200,7 +200,7 @@ namespace EvleNia.android
             private async Task CheckConnection()
             {
 
-                var list = await Connection.GetConnectedNBIDs();
+                var list = await GetConnectedNBIDs();
                 if (list == null)
                     return;
 
@@ -230,6 +230,164 @@ namespace EvleNia.android
                 TakeOutGarbage();
             }
 
+            object oConnection => cnxLock;
+
+            class ConnectedDevice
+            {
+                public string NBID { get; set; }
+            }
+
+            // The endpoints whose Nearby link is up.
+            private Task<List<ConnectedDevice>> GetConnectedNBIDs()
+            {
+                return Task.FromResult(apiConnecton?.ConnectedNBIDs.Select(n => new ConnectedDevice { NBID = n }).ToList());
+            }
+
+            // The classic socket server's peers are the device pairs CleanConnection refreshes.
+            BtSocketServer serverSocket => BTSocket;
+
+            static class DeviceConnected
+            {
+                // A pair stays connected only while its socket is.
+                public static Task UpdateConnectedDevicesPair(List<BTCONNECTION> pairs)
+                {
+                    foreach (var pair in pairs)
+                        pair.IsConnected = pair.Socket != null && pair.Socket.IsConnected;
+                    return Task.CompletedTask;
+                }
+            }
+
+            #region listening
+            // StartAsync and StopAsync take turns, so a stop queued right after a start (or the
+            // reverse) finds the other one finished.
+            System.Threading.SemaphoreSlim listenTurn = new System.Threading.SemaphoreSlim(1, 1);
+
+            // Brings up the sub-servers and the Nearby and LE advertisements (StartListening, Listen,
+            // UpdateAdvertising) if listening is still requested when its turn comes.
+            private async Task StartAsync()
+            {
+                await listenTurn.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    if (IsServiceRequested)
+                        await StartListening().ConfigureAwait(false);
+                }
+                finally
+                {
+                    listenTurn.Release();
+                }
+            }
+
+            // Undoes StartAsync, unless listening was requested again meanwhile.
+            private async Task StopAsync()
+            {
+                await listenTurn.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    if (!IsServiceRequested)
+                        await StopLocalFireServiceAsync().ConfigureAwait(false);
+                }
+                finally
+                {
+                    listenTurn.Release();
+                }
+            }
+
+            // Starts the Bluetooth sub-servers GC built (none without an adapter), with the adapter on.
+            private void Listen()
+            {
+                if (_BluetoothAdapter == null)
+                    return;
+
+                if (!_BluetoothAdapter.IsEnabled)
+                    _BluetoothAdapter.Enable();
+                try { StartBTSocketServer(); } catch { }
+                try { StartBTStreamServer(); } catch { }
+                try { StartBTFileServer(); } catch { }
+                try { StartLESocketServer(UserID); } catch { }
+            }
+
+            // Advertises this device under userid over Nearby and LE while listening is requested and
+            // started; otherwise both advertisements are withdrawn. startAdvertising sets IsAdvertising
+            // before its first await.
+            private void UpdateAdvertising(string userid)
+            {
+                UserID = userid;
+                if (IsServiceRequested && IsAllStarted)
+                {
+                    if (!IsAdvertising)
+                    {
+                        _ = startAdvertising();
+                        try { LEServer?.StartAdvertising(); } catch { }
+                    }
+                }
+                else
+                    _ = stopAdvertising();
+            }
+
+            // The LE advertisement is withdrawn together with the Nearby one.
+            private void PassAdvert()
+            {
+                try { LEServer?.StopAdvertising(); } catch { }
+            }
+
+            // Once advertising runs with Bluetooth on, a classic discovery in progress is cancelled, as
+            // the socket server does before it connects: an inquiry holds the radio that advertising and
+            // RFCOMM links need. stopAdvertising waits for this sequence before it withdraws the advert.
+            Task CancelSequence = Task.CompletedTask;
+
+            private Task startCancelSequence()
+            {
+                return CancelSequence = Task.Run(() =>
+                {
+                    try
+                    {
+                        if (_BluetoothAdapter != null && _BluetoothAdapter.IsDiscovering)
+                            _BluetoothAdapter.CancelDiscovery();
+                    }
+                    catch { }
+                });
+            }
+
+            private Task stopCancelSequence()
+            {
+                return CancelSequence;
+            }
+
+            // After a Nearby link comes up, listening goes on: what is not running yet is started and a
+            // dropped advertisement is renewed, so other peers still find this device.
+            private async Task StartListeningAfterConnectedAsync()
+            {
+                await StartAsync().ConfigureAwait(false);
+                UpdateAdvertising(UserID);
+            }
+
+            // The peer finished disconnecting: the link is marked down and its endpoint released.
+            private async Task DisconnectEventFinishAsync()
+            {
+                IsConnected = false;
+                CurrentConnection.IsConnected = false;
+                await Task.Run(() => ConnectionDispose(CurrentConnection.NBID));
+            }
+
+            // The local services are this device's sub-servers and advertisements.
+            private Task StartLocalFireServiceAsync()
+            {
+                return StartAsync();
+            }
+
+            private async Task StopLocalFireServiceAsync()
+            {
+                IsAllStarted = false;
+                await stopAdvertising().ConfigureAwait(false);
+                PassAdvert();
+                try { StopBTSocketServer(); } catch { }
+                try { StopBTStreamServer(); } catch { }
+                try { StopBTFileServer(); } catch { }
+                try { StopLESocketServer(); } catch { }
+            }
+            #endregion
+
         }
 
         public partial class LeSocketServer : BluetoothGattServerCallback, IDisposable
@@ -245,6 +403,7 @@ namespace EvleNia.android
             private Android.Bluetooth.LE.BluetoothLeAdvertiser _bluetoothLeAdvertiser;
             AdvertiserCallback _bluetoothLeAdvertiserCallback;
             EventHandler<StreamEventArgs> OnStreamEventRedirect = null;
+            EventHandler<ServerEventArgs> OnServerEventRedirect = null;
             string UserID = ClientDB.EvleNia_UserID;
             private Java.Util.UUID SID = Java.Util.UUID.FromString(Xing.LESID);
             private Java.Util.UUID CID = Java.Util.UUID.FromString(Xing.LECID);
@@ -257,11 +416,12 @@ namespace EvleNia.android
             {
                 _Context = Platform.AppContext;
                 _Activity = Platform.CurrentActivity;
-                _BluetoothManager = (BluetoothManager)_Context.GetSystemService(Xing.Context.BluetoothService);
+                _BluetoothManager = (BluetoothManager)_Context.GetSystemService(Android.Content.Context.BluetoothService);
                 _BluetoothAdapter = _BluetoothManager.Adapter;
                 Packet = new NearbyLEPacket(onServerEventRedirect, onSocketEventRedirect);
                 Package = new PACKAGE(onServerEventRedirect, onSocketEventRedirect);
                 OnStreamEventRedirect = onStreamEventRedirect;
+                OnServerEventRedirect = onServerEventRedirect;
             }
             public void Dispose()
             {
@@ -337,7 +497,7 @@ namespace EvleNia.android
                     }
                 }
             }
-            private void StartAdvertising()
+            internal void StartAdvertising()
             {
                 AdvertiseSettings settings = new AdvertiseSettings.Builder()
                     .SetAdvertiseMode(AdvertiseMode.LowLatency)
@@ -354,7 +514,7 @@ namespace EvleNia.android
                 _bluetoothLeAdvertiserCallback = new AdvertiserCallback();
                 _bluetoothLeAdvertiser.StartAdvertising(settings, data, _bluetoothLeAdvertiserCallback);
             }
-            private void StopAdvertising()
+            internal void StopAdvertising()
             {
                 _bluetoothLeAdvertiser.StopAdvertising(_bluetoothLeAdvertiserCallback);
                 if (_bluetoothLeAdvertiserCallback != null)
@@ -366,6 +526,10 @@ namespace EvleNia.android
                     _bluetoothLeAdvertiser = null;
                 }
                 OnAdvertisingStopped();
+            }
+            private void OnAdvertisingStopped()
+            {
+                OnServerEventRedirect?.Invoke(this, new ServerEventArgs { EventSource = ServerEventSource.BLE, EventType = ServerEventTypes.ADVERT_STATE_CHANGED, Value = false });
             }
             public override void OnConnectionStateChange(BluetoothDevice device, [GeneratedEnum] ProfileState status, [GeneratedEnum] ProfileState newState)
             {

@@ -304,7 +304,7 @@ namespace EvleNia.android
                         // Callback, settings, filters and scanner are all released, so the next
                         // start fetches the scanner again from the adapter and builds new
                         // settings.
-                        BleScanCallback.Release();
+                        BleScanCallback.Dispose();
                         BLeScannerSettings = null;
                         BleScanCallback = null;
                         BleScanFilters = null;
@@ -326,6 +326,7 @@ namespace EvleNia.android
             	{
             	    public string UserID { get; set; } = BaseConverter.Empty;
             	    public string LEID { get; set; } = BaseConverter.Empty;
+            	    public string BTID => LEID;
                     public BluetoothDevice Device;
                     public BluetoothGatt Gatt;
                     public BluetoothGattService Service;

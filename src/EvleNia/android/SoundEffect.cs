@@ -4,6 +4,7 @@ using Android.Media;
 using Android.OS;
 using Android.Content;
 using Android.Content.Res;
+using Android.Provider;
 using Xamarin.Essentials;
 
 namespace EvleNia.android

@@ -1,4 +1,3 @@
-using Rg.Plugins.Popup.Extensions;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -19,14 +18,12 @@ using Platform = Xamarin.Essentials.Platform;
 using Path = System.IO.Path;
 using Environment = System.Environment;
 using View = Android.Views.View;
+using Activity = Android.App.Activity;
 using Color = Xamarin.Forms.Color;
 using Xamarin.Forms.Platform.Android;
 using Android.App;
 using System.Runtime.CompilerServices;
-using Android.Preferences;
 using Xamarin.Forms.Internals;
-using Android.Gms.Nearby.Messages;
-using Android.Service.Autofill;
 using Android.Graphics.Drawables;
 using landenex;
 

@@ -43,10 +43,9 @@ namespace landenex.Droid
                 {
                     isFullScreen = _inputManager.IsFullscreenMode;
 
-                    // Subscribers get the message name as both sender key and argument, with 1 for
-                    // full-screen and 0 otherwise; a message goes out only when the mode flips.
+                    // Subscribers get the message name with 1 for full-screen and 0 otherwise; a
+                    // message goes out only when the mode flips.
                     Xamarin.Forms.MessagingCenter.Send(Xamarin.Forms.Application.Current,
-                                                        $"{landenex.Droid.Enums.MessageActions.OnGlobalLayoutChanged}",
                                                         $"{landenex.Droid.Enums.MessageActions.OnGlobalLayoutChanged}",
                                                         (isFullScreen ? 1 : 0));
                 }

@@ -124,7 +124,6 @@ namespace landenex.Droid
         {
             switch (e.State)
             {
-                case Xamarin.Essentials.ActivityState.Unknown: break;
                 case Xamarin.Essentials.ActivityState.Created: break;
                 case Xamarin.Essentials.ActivityState.Started: break;
                 case Xamarin.Essentials.ActivityState.Resumed: break;
@@ -447,7 +446,7 @@ namespace landenex.Droid
                 try
                 {
                     UiModeManager uiModeManager = GetSystemService(UiModeService) as UiModeManager;
-                    return uiModeManager.CurrentModeType == UiMode.TypeTelevision;
+                    return uiModeManager.CurrentModeType == Android.Content.Res.UiMode.TypeTelevision;
 
                 }
                 catch

@@ -4,6 +4,32 @@ namespace landenex.Droid {
 	
 	
 	public partial class Resource {
+		public partial class Drawable {
+			
+			public const int ic_outline_mark_email_unread_24px = 2131165184;
+			
+			private Drawable() {
+			}
+		}
+		
+		public partial class Layout {
+			
+			public const int Tabbar = 2131427328;
+			
+			public const int Toolbar = 2131427329;
+			
+			private Layout() {
+			}
+		}
+		
+		public partial class Style {
+			
+			public const int MainTheme = 2131951616;
+			
+			private Style() {
+			}
+		}
+		
 		public partial class Styleable {
 			
 			private Styleable() {

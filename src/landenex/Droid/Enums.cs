@@ -1,0 +1,8 @@
+namespace landenex.Droid.Enums
+{
+    // Message names sent through Xamarin.Forms' MessagingCenter by the Android head.
+    public enum MessageActions
+    {
+        OnGlobalLayoutChanged,
+    }
+}
