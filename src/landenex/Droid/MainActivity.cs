@@ -221,10 +221,10 @@ namespace landenex.Droid
             {
                 // Every key-down is forwarded with the key code name, such as "KEYCODE_VOLUME_UP".
                 // Repeats of a held key arrive as further Down actions.
-                case KeyEventActions.Down: { Messenger.SendMessage(MessageType.KEYUP, ClientCommand.DEVICE_EVENT, "", e.KeyCode.ToString()); break; }
+                case KeyEventActions.Down: { Messenger.SendMessage(MessageType.KEYUP, ClientCommand.DEVICE_EVENT, "", KeyEvent.KeyCodeToString(e.KeyCode)); break; }
                 case KeyEventActions.Up:
                     {
-                        string key = e.KeyCode.ToString();
+                        string key = KeyEvent.KeyCodeToString(e.KeyCode);
                         // Pressing back can bring the system bars back, so immersive mode is
                         // applied again when the key is released.
                         if (key == "KEYCODE_BACK") { HideNavigationBar(); }
