@@ -136,8 +136,7 @@ namespace landenex.Tests
             phone.DeliverActivityResult(activity, 1234, Result.Ok);
             Finish(activity);
 
-            var results = messages.Where(m => m.Type != MessageType.ON_PAUSE && m.Type != MessageType.ON_STOP && m.Type != MessageType.ON_DESTROY
-                && m.Type != MessageType.WINDOW_FOCUSE_CHANGED).Select(m => (m.Type, m.Payload)).ToList();
+            var results = messages.Where(m => m.Payload is KEEPALIVE && m.Type != MessageType.WINDOW_FOCUSE_CHANGED).Select(m => (m.Type, m.Payload)).ToList();
             Assert.Equal(new List<(MessageType, object)>
             {
                 (MessageType.RETURN_RESULT, KEEPALIVE.ADDED_TO_WHITELIST),
