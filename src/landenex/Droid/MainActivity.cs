@@ -561,7 +561,7 @@ namespace landenex.Droid
                     else
                     {
                         Intent intent = new Intent();
-                        intent.SetAction(Android.Provider.Settings.ActionIgnoreBatteryOptimizationSettings);
+                        intent.SetAction(Android.Provider.Settings.ActionRequestIgnoreBatteryOptimizations);
                         intent.SetData(Android.Net.Uri.Parse("package:" + packageName));
                         StartActivityForResult(intent, requestCode);
                         return false;
@@ -578,7 +578,7 @@ namespace landenex.Droid
             try
             {
                 string packageName = PackageName;
-                Intent intent = new Intent(Settings.ActionRequestIgnoreBatteryOptimizations, Android.Net.Uri.Parse("package:" + packageName));
+                Intent intent = new Intent(Settings.ActionApplicationDetailsSettings, Android.Net.Uri.Parse("package:" + packageName));
                 StartActivityForResult(intent, requestCode);
             }
             catch { }
