@@ -14,7 +14,24 @@ using Application = Xamarin.Forms.Application;
 using XColor = Xamarin.Forms.Color;
 using AColor = Android.Graphics.Color;
 using Xamarin.Essentials;
+using EvleNia.android;
 
+// Label and Button keep the font renderers, and Entry the plain one: the other renderer written for each ranks below.
+[assembly: ExportRenderer(typeof(ContentPage), typeof(MyCustomContentPageRenderer))]
+[assembly: ExportRenderer(typeof(Label), typeof(MyCustomLabelRenderer), Priority = -1)]
+[assembly: ExportRenderer(typeof(EvleNia.CustomMultiLineLabel), typeof(MyCustomMultiLineLabelRenderer))]
+[assembly: ExportRenderer(typeof(Entry), typeof(MyCustomNumericEntryRenderer), Priority = -1)]
+[assembly: ExportRenderer(typeof(Entry), typeof(MyCustomEntryRenderer))]
+[assembly: ExportRenderer(typeof(EvleNia.CustomPicker), typeof(MyCustomPickerRenderer))]
+[assembly: ExportRenderer(typeof(Switch), typeof(MyCustomSwitchRenderer))]
+[assembly: ExportRenderer(typeof(SearchBar), typeof(MyCustomSearchbarRenderer))]
+[assembly: ExportRenderer(typeof(Slider), typeof(MyCustomSliderRenderer))]
+[assembly: ExportRenderer(typeof(Button), typeof(MyCustomButtonRenderer), Priority = -1)]
+[assembly: ExportRenderer(typeof(Frame), typeof(MyCustomFrameRenderer))]
+[assembly: ExportRenderer(typeof(EvleNia.CustomEditor), typeof(MyCustomEditorRenderer))]
+[assembly: ExportRenderer(typeof(EvleNia.CustomNumericEditor), typeof(MyCustomNumericEditorRenderer))]
+[assembly: ExportRenderer(typeof(ViewCell), typeof(MyCustomViewCellRenderer))]
+[assembly: ExportRenderer(typeof(EvleNia.CustomWebView), typeof(MyCustomWebViewRenderer))]
 namespace EvleNia.android
 {
     public class MyCustomContentPageRenderer : PageRenderer
@@ -42,7 +59,7 @@ namespace EvleNia.android
             {
                 // Android 10 (API 29) adds BlendModeColorFilter; older versions take the
                 // PorterDuff overload.
-                if (DeviceInfo.Version.Major >= 29)
+                if ((int)Android.OS.Build.VERSION.SdkInt >= 29)
                 {
                     // Tinting the background with transparent in SrcIn mode hides the native
                     // underline while keeping the drawable and its padding.
@@ -97,7 +114,7 @@ namespace EvleNia.android
             {
                 if (Control.Background != null)
                 {
-                    if (DeviceInfo.Version.Major >= 29)
+                    if ((int)Android.OS.Build.VERSION.SdkInt >= 29)
                     {
                         Control.Background.SetColorFilter(new BlendModeColorFilter(AColor.Transparent, BlendMode.SrcIn));
                     }
@@ -132,7 +149,7 @@ namespace EvleNia.android
             {
                 if (Control.Background != null)
                 {
-                    if (DeviceInfo.Version.Major >= 29)
+                    if ((int)Android.OS.Build.VERSION.SdkInt >= 29)
                     {
                         Control.Background.SetColorFilter(new BlendModeColorFilter(AColor.Transparent, BlendMode.SrcIn));
 
@@ -190,7 +207,7 @@ namespace EvleNia.android
         /// The API level and theme colours are read once at construction, so a theme change made
         /// later does not reach switches that already exist.
         /// </summary>
-        int version = DeviceInfo.Version.Major;
+        int version = (int)Android.OS.Build.VERSION.SdkInt;
         XColor offColor = UI.CurrentTheme == UI.UITheme.Raltarex ? Theme.Raltarex.Dull : Theme.EvleNia.SandDuneFaint;
         XColor onColor = UI.CurrentTheme == UI.UITheme.Raltarex ? Theme.Raltarex.Mist : Theme.EvleNia.SandDuneDarker;
         public MyCustomSwitchRenderer(Context context) : base(context)
@@ -401,7 +418,7 @@ namespace EvleNia.android
 
                 if (Control.Background != null)
                 {
-                    if (DeviceInfo.Version.Major >= 29)
+                    if ((int)Android.OS.Build.VERSION.SdkInt >= 29)
                     {
                         Control.Background.SetColorFilter(new BlendModeColorFilter(AColor.Transparent, BlendMode.SrcIn));
                     }
@@ -505,7 +522,7 @@ namespace EvleNia.android
 
                 if (Control.Background != null)
                 {
-                    if (DeviceInfo.Version.Major >= 29)
+                    if ((int)Android.OS.Build.VERSION.SdkInt >= 29)
                     {
                         Control.Background.SetColorFilter(new BlendModeColorFilter(AColor.Transparent, BlendMode.SrcIn));
                     }
@@ -518,10 +535,10 @@ namespace EvleNia.android
                     Control.Background = GetBorderBackground(XColor.Transparent, XColor.Transparent, 1, 0);
                 }
 
-                Control.KeyListener = DigitsKeyListener.GetInstance(Dr.b());
-                // This is set after KeyListener, so it overrides the input type that the listener
-                // chose while still filtering to its accepted characters.
+                // Set before KeyListener: setting the input type replaces the key listener, so the
+                // other order would drop the accepted characters.
                 Control.InputType = global::Android.Text.InputTypes.ClassNumber | global::Android.Text.InputTypes.NumberFlagDecimal;
+                Control.KeyListener = DigitsKeyListener.GetInstance(Dr.b());
                 // The keyboard's action key moves on to the next field.
                 Control.ImeOptions = Android.Views.InputMethods.ImeAction.Next;
             }

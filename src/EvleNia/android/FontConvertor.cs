@@ -21,6 +21,7 @@ namespace EvleNia.android
     {
         private Context _Context;
         private Typeface textTypeface;
+        private string textTypefaceName;
         public FontConvertor()
         {
             // The application context is captured once, so this service never holds an activity.
@@ -69,11 +70,11 @@ namespace EvleNia.android
             if (fontFamily == null)
                 return Typeface.Default;
 
-            // Only the first non-null font name is cached. Later calls with a different name still
-            // get that first typeface.
-            if (this.textTypeface == null)
+            // The typeface of the last font name asked for is cached.
+            if (this.textTypeface == null || this.textTypefaceName != fontFamily)
             {
                 this.textTypeface = Typeface.Create(fontFamily, TypefaceStyle.Normal);
+                this.textTypefaceName = fontFamily;
             }
 
             return this.textTypeface;
