@@ -15,6 +15,7 @@ using static bf.dr;
 using ServerConnection = EvleNia.android.NearBy.Server.Connection;
 using ConnectionState = EvleNia.android.NearBy.Server.Step;
 
+[assembly: Xamarin.Forms.Dependency(typeof(EvleNia.android.NearBy))]
 namespace EvleNia.android
 {
     public partial class NearBy : INearBy
@@ -28,7 +29,7 @@ namespace EvleNia.android
         #region LE Stream
         public async Task<bool> ConnectLEStreamServer(string address)
         {
-            return true;
+            return await ConnectSocket(address);
         }
 
         public void DisconnectLEStreamServer()
@@ -38,7 +39,7 @@ namespace EvleNia.android
 
         public async Task<bool> WriteLEStreamAsync(byte[] bytes)
         {
-            return true;
+            return await WriteDID(bytes);
         }
 
         public string LeGetNotVerify()
@@ -88,11 +89,12 @@ namespace EvleNia.android
         #region Server API
         public async Task StartServer(string userid)
         {
+            StartListening(userid);
         }
 
         public void StopServer()
         {
-
+            StopListening();
         }
 
         public bool IsInDiscovery
@@ -125,7 +127,7 @@ namespace EvleNia.android
         #region  Bluetooth Classic API
         public async Task<bool> WriteBTSocketAsync(string address, PT packetType, byte[] json = null)
         {
-            return true;
+            return await WriteBTFileAsync(address, packetType, json);
         }
         #endregion
 
@@ -243,32 +245,32 @@ namespace EvleNia.android
         #region Bluetooth LE
         public async Task<bool> WriteLESocketAsync(string address, PT packetType, byte[] json = null)
         {
-            return true;
+            return await WriteLEPacketAsync(address, packetType, json);
         }
 
         public async Task<bool> WriteLESocketAsync(string address, byte[] bytes)
         {
-            return true;
+            return await WriteLEPacketAsync(address, bytes);
         }
 
         public async Task<bool> ConnectLESocketAsync(string address)
         {
-            return true;
+            return await ConnectSocket(address);
         }
 
         public async Task<bool> DisconnectLESocketAsync(string address)
         {
-            return true;
+            return await DisconnectSocket(address);
         }
 
         public async Task<byte[]> GetLESocketAsync(string address)
         {
-            return null;
+            return await GetSocket(address);
         }
 
         public async Task<bool> ReadLESocketAsync(string address)
         {
-            return true;
+            return await ReadSocket(address);
         }
         /// <summary>
         /// LE scanning calls are skipped while the LE server is absent. The connection helpers
@@ -623,9 +625,10 @@ namespace EvleNia.android
                 // a second call while discovery is active does nothing.
                 if (!IsInDiscovery)
                 {
-                    LEServer.Packet.StartLeScan();
-                    // apiConnecton and LEServer must already exist, which means StartListening has
-                    // run. Otherwise this call throws.
+                    // Builds apiConnecton and LEServer (none without an adapter) if StartListening has
+                    // not run yet.
+                    GC();
+                    LEServer?.Packet.StartLeScan();
                     apiConnecton.StartDiscovery(Xing.NBSID);
                 }
             }
@@ -636,7 +639,7 @@ namespace EvleNia.android
                 if (IsInDiscovery)
                 {
                     apiConnecton.StopDiscovery();
-                    LEServer.Packet.StopLeScan();
+                    LEServer?.Packet.StopLeScan();
                 }
             }
             #endregion
@@ -684,7 +687,7 @@ namespace EvleNia.android
                 LEServer.Stop();
             }
 
-            public NearbyLEPacket LEPacket => LEServer.Packet;
+            public NearbyLEPacket LEPacket => LEServer?.Packet;
 
             private void ClearLEConnection()
             {
@@ -796,9 +799,12 @@ namespace EvleNia.android
 
             private void OnNearbyConnectionEvent(object o, ServerEventArgs e)
             {
+                // GNB raises the advertiser's lifecycle as Vault and the requester's (and incoming
+                // requests) as GoogleNearby; its receiver's Bluetooth and BLE sightings go up as they are.
                 switch (e.EventSource)
                 {
                     case ServerEventSource.SERVER:
+                    case ServerEventSource.Vault:
                         {
                             switch (e.EventType)
                             {
@@ -838,6 +844,7 @@ namespace EvleNia.android
                                     }
                                     break;
                                 case ServerEventTypes.ONSERVERSTARTED:
+                                case ServerEventTypes.ContectorState:
                                     {
                                         bool started = (bool)e.Value;
                                         // The connection record is updated before the event is
@@ -871,6 +878,7 @@ namespace EvleNia.android
                         break;
 
                     case ServerEventSource.SOCKET:
+                    case ServerEventSource.GoogleNearby:
                         {
                             switch (e.EventType)
                             {
@@ -879,6 +887,7 @@ namespace EvleNia.android
                                 case ServerEventTypes.ONPROGRESSED:
                                     break;
                                 case ServerEventTypes.ONCHANNELFOUND:
+                                case ServerEventTypes.Connection:
                                     // Records the channel with false, without notifying listeners.
                                     UpdateConnection(e.UserID, e.NBID, false);
                                     break;
@@ -886,6 +895,7 @@ namespace EvleNia.android
                                     OnServerEventRedirect?.Invoke(this, e);
                                     break;
                                 case ServerEventTypes.ONSERVERSTARTED:
+                                case ServerEventTypes.ContectorState:
                                     {
                                         bool value = (bool)e.Value;
                                         // Only the connection currently in use changes its state.
@@ -899,9 +909,9 @@ namespace EvleNia.android
                                                 CurrentConnection.State = ConnectionState.Error;
                                             }
                                         }
-                                        // Every connection record is updated by user id, whether
+                                        // Every connection record is updated by endpoint id, whether
                                         // or not it matches the current connection.
-                                        UpdateConnection(e.UserID, value);
+                                        UpdateConnection(e.NBID, value);
                                         OnServerEventRedirect?.Invoke(this, e);
                                     }
                                     break;
@@ -962,6 +972,9 @@ namespace EvleNia.android
                             }
                         }
                         break;
+                    default:
+                        OnServerEventRedirect?.Invoke(this, e);
+                        break;
                 }
             }
 
@@ -971,7 +984,7 @@ namespace EvleNia.android
                 if (apiConnecton == null)
                     return false;
 
-                return await Task.FromResult(true);
+                return await Write(packetType, userid, json, address);
             }
 
             // 상대방에게 연결을 받은 상태인가 체크(타이밍 체크)
@@ -1000,19 +1013,19 @@ namespace EvleNia.android
                 if (apiConnecton == null)
                     return false;
 
-                return await Task.FromResult(true);
+                return await Connect(userid, nbid);
             }
 
             // 상대방에게 연결을 요청한다.
             public async Task<bool> Connect(string userid, string nbid)
             {
-                return true;
+                return RetrieveConnection(userid, nbid) != null && await ConnectDevice(userid, nbid);
             }
 
             // 연결된 서버에 데이터 전송
             public async Task<bool> Write(byte[] bytes)
             {
-                return true;
+                return await SendPayload(bytes);
             }
 
             #region nb server private func

@@ -37,7 +37,7 @@ namespace EvleNia.android
                 CurrentConnection.IsConnected = false;
                 CurrentConnection.Next = Step.Done;
                 CurrentConnection.State = Step.Connect;
-                if (await Communicating(10000))
+                if (await requestConnection(10000))
                 {
                     return true;
 
@@ -439,8 +439,10 @@ namespace EvleNia.android
                     GattServer.ClearServices();
 
                     BluetoothGattService mBtGattService = new BluetoothGattService(SID, GattServiceType.Primary);
-                    BluetoothGattCharacteristic writeCharacteristic = new BluetoothGattCharacteristic(CID, GattProperty.Write, GattPermission.Write);
+                    // CID carries packets and answers reads with the user id; DID carries stream data.
+                    BluetoothGattCharacteristic writeCharacteristic = new BluetoothGattCharacteristic(CID, GattProperty.Read | GattProperty.Write, GattPermission.Read | GattPermission.Write);
                     mBtGattService.AddCharacteristic(writeCharacteristic);
+                    mBtGattService.AddCharacteristic(new BluetoothGattCharacteristic(DID, GattProperty.Write, GattPermission.Write));
                     GattServer.AddService(mBtGattService);
                     IsGattServerStarted = true;
 
