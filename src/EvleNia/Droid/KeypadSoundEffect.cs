@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Android.Media;
 
+[assembly: Xamarin.Forms.Dependency(typeof(EvleNia.Droid.KeypadSoundEffect))]
 namespace EvleNia.Droid
 {
     public class KeypadSoundEffect : IKeypadSound, IDisposable
@@ -53,10 +54,8 @@ namespace EvleNia.Droid
 
         private void LoadSoundComplete(object sender, SoundPool.LoadCompleteEventArgs e)
         {
-            // Only the QWERTY sample's completion sets the loaded flag, so the other sounds may
-            // still be loading when playback is allowed.
-            if (e.SampleId == soundResources[(int)KeypadSound.QWERTY])
-                isSoundPoolLoaded = true;
+            // The pool's one load listener hands each completion to OnLoadComplete.
+            OnLoadComplete(soundPool, e.SampleId, e.Status);
         }
 
         void LoadSound()
@@ -122,7 +121,7 @@ namespace EvleNia.Droid
         }
 
         /// <summary>
-        /// Ignored until the QWERTY sample has reported load complete; soundId must be a sample ID
+        /// Ignored until the last sample has reported load complete; soundId must be a sample ID
         /// returned by SoundPool.Load.
         /// </summary>
         public void PlaySound(int soundId)

@@ -2,6 +2,7 @@ using System;
 using System.Threading.Tasks;
 using Android.Media;
 
+[assembly: Xamarin.Forms.Dependency(typeof(EvleNia.android.AudioRecorder))]
 namespace EvleNia.android
 {
     public class AudioRecorder : IAudioRecorder

@@ -5,6 +5,7 @@ using Android.Media;
 using Android.Media.Audiofx;
 using Android.OS;
 
+[assembly: Xamarin.Forms.Dependency(typeof(EvleNia.android.AudioStream))]
 namespace EvleNia.android
 {
     public class AudioStream : IAudioStream
@@ -207,16 +208,14 @@ namespace EvleNia.android
             //generating the sound wave
             for (int i = 0; i < mNumSamples; i += 2)
             {
-                // The phase uses i, which steps by 2 per frame, so the tone is synthesized against
-                // a 44100 sample period. The track itself uses _SampleRate.
-                short sample = (short)(volume * Math.Sin(2 * Math.PI * i / (44100d / freqHz)) * 32767);
+                // The phase counts frames (i / 2) at the 44100 frames a second the buffer is sized for.
+                short sample = (short)(volume * Math.Sin(2 * Math.PI * (i / 2) / (44100d / freqHz)) * 32767);
                 mSamples[i] = sample;
                 mSamples[i + 1] = sample;
             }
 
-            // The buffer size is derived from the sample count. It is not a byte count of the data
-            // written.
-            _BufferByteSize = mNumSamples * 4095;
+            // The tone's own buffer holds the 16-bit samples written; the voice buffer stays as it was.
+            var toneByteSize = mNumSamples * 2;
             //creating an AudioTrack object
             if (Build.VERSION.SdkInt > BuildVersionCodes.O)
             {
@@ -228,14 +227,14 @@ namespace EvleNia.android
 
                 var format = new AudioFormat.Builder()
                     .SetEncoding(audioFormat)
-                    .SetSampleRate(_SampleRate)
+                    .SetSampleRate(44100)
                     .SetChannelMask(ChannelOut.Stereo)
                     .Build();
 
-                audioTrack = new AudioTrack(attributes, format, _BufferByteSize, AudioTrackMode.Stream, 0);
+                audioTrack = new AudioTrack(attributes, format, toneByteSize, AudioTrackMode.Stream, 0);
             }
             else
-                audioTrack = new AudioTrack(Android.Media.Stream.VoiceCall, _SampleRate, ChannelOut.Stereo, audioFormat, _BufferByteSize, AudioTrackMode.Static);
+                audioTrack = new AudioTrack(Android.Media.Stream.VoiceCall, 44100, ChannelOut.Stereo, audioFormat, toneByteSize, AudioTrackMode.Static);
             //writing the sound wave to AudioTrack
             audioTrack.Write(mSamples, 0, mNumSamples);
             // The loop end is in frames, i.e. the sample count divided by two channels, and -1

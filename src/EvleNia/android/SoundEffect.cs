@@ -7,6 +7,7 @@ using Android.Content.Res;
 using Android.Provider;
 using Xamarin.Essentials;
 
+[assembly: Xamarin.Forms.Dependency(typeof(EvleNia.android.SoundEffect))]
 namespace EvleNia.android
 {
     /// <summary>
@@ -24,6 +25,8 @@ namespace EvleNia.android
         private Context _Context;
         private SoundPool soundPool;
         private int CurrentMediaID { get; set; } = -1;
+        // The last stream id Play gave each sound type, for SetVolume.
+        private int[] streamIds = new int[Enum.GetNames(typeof(Media.SoundType)).Length];
         #endregion property member
 
         #region Constructor
@@ -105,9 +108,8 @@ namespace EvleNia.android
         void LoadSounds()
         {
 
-            // Sample ids come from load order, and playSound finds a sound by (int)es + 1. That
-            // only holds if "none" is the first enum value (0), it is skipped, and every other
-            // file loads in enum order.
+            // Sample ids come from load order, and playSound finds a sound by (int)es: "none" is
+            // the first enum value (0) and is skipped, so every other file loads as sample (int)es.
             foreach (var s in Enum.GetValues(typeof(Media.SoundType)))
             {
                 if ((Media.SoundType)s == Media.SoundType.none)
@@ -143,7 +145,7 @@ namespace EvleNia.android
             try
             {
                 if (es != Media.SoundType.none)
-                    strmId = soundPool.Play((int)es + 1, vol, vol, 1, loop, 1);
+                    strmId = streamIds[(int)es] = soundPool.Play((int)es, vol, vol, 1, loop, 1);
             }
             catch
             { }
@@ -179,9 +181,8 @@ namespace EvleNia.android
             var len = Enum.GetNames(typeof(Media.SoundType)).Length;
             for (var i = 0; i < len; i++)
             {
-                // SoundPool.SetVolume takes a stream id, but this loop passes the indexes 0 to
-                // len-1, not ids returned by Play.
-                soundPool.SetVolume(i, volume, volume);
+                // SoundPool.SetVolume takes the stream id Play returned for each type.
+                soundPool.SetVolume(streamIds[i], volume, volume);
             }
         }
 
