@@ -9,7 +9,6 @@ namespace landenex
     public class App : Application
     {
         public static CLIENT_TYPE ClientType { get; private set; }
-        public static bool IsPrimary { get; private set; }
 
         public static INative Native { get; private set; }
         public static IPushNotification PushNotification { get; private set; }
@@ -27,7 +26,6 @@ namespace landenex
         public App(CLIENT_TYPE clientType, bool isPrimary)
         {
             ClientType = clientType;
-            IsPrimary = isPrimary;
         }
 
         public static void INativeInit(INative native)
