@@ -283,6 +283,9 @@ namespace Android.Host
             var name = ComponentName.ClassNameOf(typeof(T));
             if (fwPackageName == null && name.Contains('.') && name != typeof(T).FullName) fwPackageName = name.Substring(0, name.LastIndexOf('.'));
             VersionName ??= typeof(T).Assembly.GetName().Version?.ToString();
+            // On Xamarin.Android SpecialFolder.Personal is the app's files folder; .NET here takes it from XDG_DOCUMENTS_DIR.
+            // One process hosts every device, so the device that launched an activity last holds it.
+            System.Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Directory.CreateDirectory(Path.Combine(StorageRoot, "data", "data", PackageName, "files")).FullName);
             a.Intent = intent ?? new Intent(Intent.ActionMain).AddCategory(Intent.CategoryLauncher).SetComponent(new ComponentName(a, typeof(T)));
             lock (fwTask) fwTask.Add(a);
             a.PerformCreate(null);

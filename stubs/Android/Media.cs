@@ -25,7 +25,7 @@ namespace Android.Host
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void RegisterAudio()
         {
-            ServiceFactories["audio"] = d => new Android.Media.AudioManager(d);
+            ServiceFactories[Android.Content.Context.AudioService] = d => new Android.Media.AudioManager(d);
         }
     }
 
@@ -322,8 +322,8 @@ namespace Android.Media
                 if (readMode == ReadBlocking)
                 {
                     var due = TimeSpan.FromSeconds((framesDelivered + frames) / (double)SampleRate);
-                    while (RecordingState == RecordState.Recording && clock.Elapsed < due)
-                        Monitor.Wait(gate, due - clock.Elapsed);
+                    for (var left = due - clock.Elapsed; RecordingState == RecordState.Recording && left > TimeSpan.Zero; left = due - clock.Elapsed)
+                        Monitor.Wait(gate, (int)Math.Ceiling(left.TotalMilliseconds));
                     if (RecordingState != RecordState.Recording) return 0;
                 }
                 else

@@ -13,6 +13,7 @@ using Java.Lang;
 using Xamarin.Essentials;
 using File = Java.IO.File;
 
+[assembly: Xamarin.Forms.Dependency(typeof(EvleNia.android.MultiFileSelector))]
 namespace EvleNia.android
 {
     public class MultiFileSelector : IMultiFileSelector
@@ -36,7 +37,7 @@ namespace EvleNia.android
                 intent.PutExtra(Intent.ExtraMimeTypes, mimetypes);
                 intent.PutExtra(Intent.ExtraAllowMultiple, true);
                 intent.PutExtra(Intent.ExtraLocalOnly, true);
-                intent.PutExtra(Intent.CategoryOpenable, true);
+                intent.AddCategory(Intent.CategoryOpenable);
                 // The result arrives in the activity's OnActivityResult under request code 7075,
                 // which must match what that handler checks before it calls GetFileSelected.
                 activity.StartActivityForResult(
@@ -156,7 +157,7 @@ namespace EvleNia.android
                                         contentInternalUri = MediaStore.Images.Media.InternalContentUri;
                                         contentExternalUri = MediaStore.Images.Media.ExternalContentUri;
                                         selection = MainActivity.sFILESELECTED07;
-                                        columns = new string[] { MainActivity.sFILESELECTED05 };
+                                        columns = new string[] { MainActivity.sFILESELECTED05, MainActivity.sFILESELECTED02 };
                                         break;
                                     }
                                 case MainActivity.sFILESELECTED09:
@@ -164,7 +165,7 @@ namespace EvleNia.android
                                         contentInternalUri = MediaStore.Video.Media.InternalContentUri;
                                         contentExternalUri = MediaStore.Video.Media.ExternalContentUri;
                                         selection = MainActivity.sFILESELECTED07;
-                                        columns = new string[] { MainActivity.sFILESELECTED05 }; ;
+                                        columns = new string[] { MainActivity.sFILESELECTED05, MainActivity.sFILESELECTED02 }; ;
                                         break;
                                     }
                                 case MainActivity.sFILESELECTED10:
@@ -172,7 +173,7 @@ namespace EvleNia.android
                                         contentInternalUri = MediaStore.Audio.Media.InternalContentUri;
                                         contentExternalUri = MediaStore.Audio.Media.ExternalContentUri;
                                         selection = MainActivity.sFILESELECTED07;
-                                        columns = new string[] { MainActivity.sFILESELECTED05 };
+                                        columns = new string[] { MainActivity.sFILESELECTED05, MainActivity.sFILESELECTED02 };
                                         break;
                                     }
                             }

@@ -27,6 +27,7 @@ using Xamarin.Forms.Internals;
 using Android.Graphics.Drawables;
 using landenex;
 
+[assembly: Xamarin.Forms.Dependency(typeof(landenex.Droid.FileIO))]
 namespace landenex.Droid
 {
     public class FileIO : IFileIO
