@@ -401,6 +401,7 @@ namespace EvleNia.android
             /// </summary>
             private void RaiseDataAvailable(string address, byte[] data, int length)
             {
+                ApplyVolume(data, length);
                 OnStreamEventRedirect?.Invoke(this, new StreamEventArgs() { Address = address, TypeOfEvent = StreamEventTypes.DATAAVAILABLE, Packet = data, Length = length, Status = true });
             }
 
@@ -488,14 +489,32 @@ namespace EvleNia.android
                 CurrentSocket = null;
             }
 
+            // The stream is 16-bit PCM (Xing.AudioBitPerSample); each delivered sample is scaled by the
+            // volume, a fraction from 0 to 1.0, and a muted stream is delivered as silence.
+            float Volume = 1.0f;
+            bool IsMute;
+
             public void SetVolume(float vol)
             {
-
+                Volume = vol;
             }
 
             public void SetMute(bool isMute)
             {
+                IsMute = isMute;
+            }
 
+            void ApplyVolume(byte[] data, int length)
+            {
+                float gain = IsMute ? 0f : Volume;
+                if (gain == 1.0f)
+                    return;
+                for (int i = 0; i + 1 < length; i += 2)
+                {
+                    short sample = (short)System.Math.Clamp(BitConverter.ToInt16(data, i) * gain, short.MinValue, short.MaxValue);
+                    data[i] = (byte)sample;
+                    data[i + 1] = (byte)(sample >> 8);
+                }
             }
         }
     }

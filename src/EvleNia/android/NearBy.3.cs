@@ -340,9 +340,9 @@ namespace EvleNia.android
                                     using(CancellationTokenRegistration ctr = cts.Token.Register(() => { NearBy.Close2(client); }))
                                     {
                                         // A null packet means end of stream, a bad header, a None
-                                        // type, an oversized length or a read that failed or timed
-                                        // out; any of these ends the loop and the socket is then
-                                        // removed.
+                                        // type, an oversized length or a read that timed out; any of
+                                        // these ends the loop and the socket is then removed. A lost
+                                        // socket throws instead.
                                         SyncFilePacket packet = await ReadNextAsync(client, SYNCFILE_NB.PACKET_TIMEOUT).ConfigureAwait(false);
                                         try
                                         {
@@ -490,6 +490,11 @@ namespace EvleNia.android
                     }
 
                 }
+                catch (System.IO.IOException)
+                {
+                    // The socket is gone: ClientThread raises ConnectionLost.
+                    throw;
+                }
                 catch (System.Exception ex)
                 {
                     syncSyncFilePacket = null;
@@ -616,9 +621,9 @@ namespace EvleNia.android
                                 task.Wait(cts.Token);
                                 if (socket != null && socket.IsConnected)
                                 {
-                                    NearBy.Close2(socket);
+                                    // The socket is listed, and the overload in BtFileServer.cs makes it current.
                                     AddOutgoingSocket(socket);
-                                    return BTCONNECTION.RESULT.Success;
+                                    return await Connect(address, timeout);
                                 }
                                 // Reaching the BTDID service with no connected socket is reported
                                 // as NOTPAIRED.

@@ -16,10 +16,11 @@ using Activity = Android.App.Activity;
 namespace EvleNia.android {
     using Android.Bluetooth;
     public partial class NearBy : INearBy {
-        // Hidden strings of the classic servers (thread and service names, device-name markers, the
-        // broken-pipe text): placeholders, each its own name; Empty is the empty string.
+        // Hidden strings of the classic servers (thread and service names, device-name markers):
+        // placeholders, each its own name; Empty is the empty string. IS_BROKEN_PIPE is the text a
+        // lowercased broken-pipe message holds, "broken", as BtSocketServer.Write (NearBy.5) matches it.
         const string SERVER_THREAD_NAME = nameof(SERVER_THREAD_NAME), CLIENT_THREAD_NAME = nameof(CLIENT_THREAD_NAME), SERVER_ID = nameof(SERVER_ID);
-        const string XBR = nameof(XBR), BRX = nameof(BRX), PAM = nameof(PAM), IS_BROKEN_PIPE = nameof(IS_BROKEN_PIPE);
+        const string XBR = nameof(XBR), BRX = nameof(BRX), PAM = nameof(PAM), IS_BROKEN_PIPE = "broken";
         const string Empty = "";
 
         // Close is the socket and listener close helper of NearBy.cs.
@@ -292,16 +293,15 @@ namespace EvleNia.android {
             }
             public async Task<BTCONNECTION.RESULT> Connect(string btid) {
                 BTCONNECTION.RESULT re = BTCONNECTION.RESULT.General;
-                await semaphore.WaitAsync();
+                // The callers (_Write, WritePacket) hold the semaphore; the link made is btid's listed one.
                 try {
                     if (Adapter.IsDiscovering) Adapter.CancelDiscovery();
+                    CurrentConnection = getConnection(btid);
                     CurrentConnection.BTID = btid;
                     CurrentConnection.IsConnected = false;
                     CurrentConnection.ChangeState(BTCONNECTION.STATE.Connect);
                     re = await Task.Run(() => { return Communicating(5000); });
                 } catch {
-                } finally {
-                    semaphore.Release();
                 }
                 return re;
             }

@@ -273,9 +273,7 @@ namespace EvleNia.android
                         {
                             gatt.Disconnect();
                             gatt.Close();
-                            // This clears only the local parameter. CurrentConnection.Gatt still
-                            // refers to the closed object.
-                            gatt = null;
+                            CurrentConnection.Gatt = null;
                         }
                         catch { }
                         CurrentConnection.State = STATE.Error;
@@ -418,12 +416,17 @@ namespace EvleNia.android
                         }
 
                     }
+                    // A verification under way goes on to service discovery.
+                    UpdateVerificationState(leid, isConnected ? VERIFICATION_STATE.Connected : VERIFICATION_STATE.Disconnected);
                     // Every disconnected GATT is closed, whether or not it is the current
-                    // connection, to free its client handle.
+                    // connection, to free its client handle; a closed link is not used again.
                     if (!isConnected)
                     {
                         gatt.Close();
-                        gatt = null;
+                        lock (cnxLock)
+                            foreach (var c in Connections)
+                                if (c.Gatt == gatt)
+                                    ResetConnection(c);
                     }
                 }
                 catch (Exception)
