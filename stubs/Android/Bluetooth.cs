@@ -1047,10 +1047,11 @@ namespace Android.Bluetooth.LE
         public void FlushPendingScanResults(ScanCallback callback) { }
 
         // Adverts are legacy ones on the LE 1M PHY: a scan for extended advertising on the coded PHY alone misses them.
+        // The stack keeps the name it first learnt for an address; a later advert's name shows only in its record.
         internal static void Report(Scan scan, BluetoothLeAdvertiser.Advert advert)
         {
             if (!scan.Settings.Legacy && scan.Settings.Phy == BluetoothPhy.LeCoded) return;
-            if (advert.Record.DeviceName != null) scan.Adapter.Names[advert.Address] = advert.Record.DeviceName;
+            if (advert.Record.DeviceName != null) scan.Adapter.Names.TryAdd(advert.Address, advert.Record.DeviceName);
             var result = new ScanResult(scan.Adapter.GetRemoteDevice(advert.Address), advert.Record);
             scan.Dispatch.Post(() =>
             {

@@ -174,6 +174,8 @@ namespace EvleNia.android
                     {
                         UpdateFailCount(CurrentConnection.LEID);
                     }
+                    else
+                        return true;
                 }
                 return false;
             }

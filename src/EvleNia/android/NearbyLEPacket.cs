@@ -90,6 +90,7 @@ namespace EvleNia.android
                                 // The CID value is decoded as a string starting at offset 0;
                                 // IsCIDValueRead is set only when a non-null value comes back.
                                 CurrentConnection.CIDStringValue = characteristic.GetStringValue(0);
+                                CurrentConnection.CIDByteValue = characteristic.GetValue();
 
                                 if (CurrentConnection.CIDStringValue != null)
                                 {
@@ -561,6 +562,8 @@ namespace EvleNia.android
                             }
                         }
                     }
+                    if (device != null)
+                        connection.Device = device;
 
                     // A valid user ID is reported as OnNearby_UserID. Otherwise a non-empty short
                     // ID is reported as OnNearby_UserID_MAC_ with the short ID in UserID. If
@@ -733,6 +736,13 @@ namespace EvleNia.android
             //-------------------------------
 
             public void StartVerify(string leid)
+            {
+                // The GATT callbacks hand on to UpdateVerificationState, which waits for this lock,
+                // so the link and its state are stored before a callback looks at them.
+                lock (cnxLock) Verify(leid);
+            }
+
+            void Verify(string leid)
             {
                 // GetConnection creates the entry if it is missing, and such an entry starts out
                 // verified and marked as an app user.
