@@ -26,6 +26,8 @@ namespace landenex
         public App(CLIENT_TYPE clientType, bool isPrimary)
         {
             ClientType = clientType;
+            // Until the shared app sets the user id, the one made for this run carries the app's type.
+            ClientDB.EvleNia_UserID = ((int)clientType).ToString("X2") + ClientDB.EvleNia_UserID.Substring(2);
         }
 
         public static void INativeInit(INative native)

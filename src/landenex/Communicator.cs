@@ -16,17 +16,24 @@ namespace landenex
         public event EventHandler<SocketEventArgs> SocketEvent;
 
         TaskCompletionSource<bool> sync;
+        Task ended = Task.CompletedTask;
         bool initialized;
 
-        // Listens under the device's own user id until StopSyncMessage ends the sync.
+        // Listens under the device's own user id until StopSyncMessage ends the sync; a start that
+        // comes while the previous run is still ending waits for that run to end.
         public async Task StartSyncMessage()
         {
             var running = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            var end = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Task previous;
             lock (this)
             {
-                if (sync != null) return;
+                if (sync != null && !sync.Task.IsCompleted) return;
                 sync = running;
+                previous = ended;
+                ended = end.Task;
             }
+            await previous;
             try
             {
                 if (!initialized)
@@ -45,7 +52,7 @@ namespace landenex
                     NB.Adapter.StopListening();
                     IsNBStarted = false;
                 }
-                lock (this) sync = null;
+                end.SetResult(true);
             }
         }
 

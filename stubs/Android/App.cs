@@ -453,9 +453,11 @@ namespace Android.App
         public NotificationChannel GetNotificationChannel(string channelId) { lock (channels) return channels.TryGetValue(channelId ?? "", out var c) ? c : null; }
         public IList<NotificationChannel> NotificationChannels { get { lock (channels) return channels.Values.ToList(); } }
 
-        // From API 26 a notification whose channel does not exist is dropped (Android logs it and shows nothing).
+        // A notification without a small icon is refused; from API 26 one whose channel does not exist is dropped
+        // (Android logs it and shows nothing).
         public void Notify(int id, Notification notification)
         {
+            if (notification.Icon == 0) throw new Java.Lang.IllegalArgumentException("Invalid notification (no valid small icon): " + notification);
             if ((int)device.SdkInt >= 26 && GetNotificationChannel(notification.ChannelId) == null)
             {
                 Android.Util.Log.Error("NotificationService", "No Channel found for pkg=" + device.PackageName + ", channelId=" + notification.ChannelId + ", id=" + id);

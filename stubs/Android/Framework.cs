@@ -430,6 +430,9 @@ namespace Android.Host
             lock (fwStarted) fwStarted.Add(new StartedActivity { From = from, Intent = intent, RequestCode = requestCode });
             if (requestCode < 0) return;
             var answer = ActivityResultAnswer?.Invoke(intent, requestCode);
+            // Accepting the battery exemption puts the package on the exemption list.
+            if (answer?.ResultCode == Result.Ok && intent.Action == Android.Provider.Settings.ActionRequestIgnoreBatteryOptimizations)
+                BatteryOptimizationExempt.Add(intent.Data.SchemeSpecificPart);
             if (answer != null) Post(() => DeliverActivityResult(from, requestCode, answer.ResultCode, answer.Data));
         }
 

@@ -25,6 +25,7 @@ namespace landenex.Tests
 
                 Assert.IsType<App>(Xamarin.Forms.Application.Current);
                 Assert.Equal(CLIENT_TYPE.VEHICLE, App.ClientType);
+                Assert.Equal(CLIENT_TYPE.VEHICLE, ClientDB.ClientTypeByID(ClientDB.EvleNia_UserID));
                 Assert.Same(activity, App.WifiService);
                 Assert.Contains(MessageType.ON_RESUME, messages);
 

@@ -41,6 +41,7 @@ namespace landenex.Tests
                 Assert.Equal(3, phone.Locks.Count(l => l.Tag == "uno.landenex.obdavio.whyityit" && l.IsHeld));
                 var shown = phone.NotificationManager.ActiveNotifications[service.ForegroundId.Value];
                 Assert.Equal(landenex.Resources.Strings.SYNCING + " ...", shown.Extras.GetString(Notification.ExtraText));
+                Assert.Equal(Resource.Drawable.app_icon, shown.Icon);
                 Assert.Equal(ClientDB.EvleNia_UserID, phone.Nearby.AdvertisedName);
 
                 var startId = service.ForegroundId;
@@ -54,6 +55,31 @@ namespace landenex.Tests
                 Assert.Null(phone.RunningService<WifiService>());
                 Assert.Empty(phone.NotificationManager.ActiveNotifications);
                 WaitUntil(() => !phone.Nearby.IsAdvertising);
+            }
+            finally
+            {
+                Launcher.Program.Stop(phone, activity, _ => { });
+            }
+        }
+
+        // The running service's sync listens, and no earlier run still holds its locks.
+        bool Listening => App.Communicator.IsNBStarted && phone.RunningService<WifiService>()?.IsStarted == true
+            && phone.Locks.Count(l => l.Tag == "uno.landenex.obdavio.whyityit" && l.IsHeld) == 3;
+
+        [Fact]
+        public void StopThenStartAtOnceListensAgain()
+        {
+            var activity = Launcher.Program.Start(phone, _ => { });
+            try
+            {
+                App.WifiService.Start();
+                for (int round = 0; round < 500; round++)
+                {
+                    Assert.True(SpinWait.SpinUntil(() => Listening, 5000), "round " + round);
+                    App.WifiService.Stop();
+                    App.WifiService.Start();
+                }
+                WaitUntil(() => Listening && DependencyService.Get<INearBy>().IsAdvertised);
             }
             finally
             {
@@ -100,10 +126,15 @@ namespace landenex.Tests
                 Assert.Equal("package:" + phone.PackageName, prompt.Intent.Data.ToString());
                 Assert.Equal(ActivityRequest.KEEPALIVE, prompt.RequestCode);
                 Assert.Equal(KEEPALIVE.ADDED_TO_WHITELIST, answer);
+                phone.ActivityResultAnswer = null;
+                asked = phone.StartedActivities.Count;
+                Assert.True(App.WifiService.KeepAlive());
+                Assert.Equal(asked, phone.StartedActivities.Count);
             }
             finally
             {
                 phone.ActivityResultAnswer = null;
+                phone.BatteryOptimizationExempt.Clear();
                 phone.SdkInt = BuildVersionCodes.Tiramisu;
                 Messenger.Received -= record;
                 Launcher.Program.Stop(phone, activity, _ => { });

@@ -6,6 +6,8 @@ namespace landenex.Droid {
 	public partial class Resource {
 		public partial class Drawable {
 			
+			public const int app_icon = 2131165185;
+			
 			public const int ic_outline_mark_email_unread_24px = 2131165184;
 			
 			private Drawable() {
