@@ -155,5 +155,28 @@ namespace landenex.Tests
             stream.StopTone();
             Assert.Equal(PlayState.Stopped, track.PlayState);
         }
+
+        [Fact]
+        public void ToneDuringAVoiceSessionKeepsItsOwnTrackAndAnEndlessToneLoops()
+        {
+            var stream = Fresh<IAudioStream>();
+            stream.Initialize(16000, 0.6f);
+            Assert.True(stream.Start());
+            var voice = phone.Speaker.Tracks.Last();
+            stream.GenerateTone(1000, 250, 0.5, infinite: true);
+            var tone = phone.Speaker.Tracks.Last();
+            Assert.Equal((PlayState.Playing, PlayState.Playing), (voice.PlayState, tone.PlayState));
+            Assert.Equal((0, tone.BufferSizeInFrames, -1), (tone.LoopStart, tone.LoopEnd, tone.LoopCount));
+            int toneBytes = tone.Written.Length;
+
+            stream.AddAudioPacket(new byte[320]);
+            stream.StopTone();
+            stream.AddAudioPacket(new byte[320]);
+            Assert.Equal((640, toneBytes), (voice.Written.Length, tone.Written.Length));
+            Assert.Equal((PlayState.Playing, PlayState.Stopped), (voice.PlayState, tone.PlayState));
+
+            stream.Stop();
+            Assert.True(voice.Released && tone.Released);
+        }
     }
 }

@@ -75,10 +75,10 @@ namespace landenex.Tests
         public void LoopIsStopped()
         {
             var (fx, pool) = LoadedEffects();
-            fx.PlayUntilStop(Media.SoundType.message, 1f);
+            fx.PlayUntilStop(Media.SoundType.alarm, 1f);
             var loop = pool.Plays.Single();
             Assert.Equal((-1, false), (loop.Loop, loop.Stopped));
-            fx.StopPlaying();
+            fx.StopAlarm();
             Assert.True(loop.Stopped);
             Assert.Equal(new[] { loop.StreamId }, pool.Stops);
             ((IDisposable)fx).Dispose();

@@ -11,6 +11,7 @@ namespace EvleNia.android
     public class AudioStream : IAudioStream
     {
         private AudioTrack audioTrack;
+        private AudioTrack toneTrack;
         private AudioManager audioManager;
         private bool isStarted;
 
@@ -115,6 +116,8 @@ namespace EvleNia.android
                     audioTrack.Flush();
                     audioTrack.Stop();
                     audioTrack.Release();
+                    toneTrack?.Release();
+                    toneTrack = null;
                 }
                 catch (Exception) { }
                 finally
@@ -195,7 +198,7 @@ namespace EvleNia.android
         private bool isToneGenerating { get; set; }
         /// <summary>
         /// Builds interleaved stereo 16-bit samples for the whole duration and plays them on a
-        /// fresh AudioTrack. This replaces the streaming track field.
+        /// fresh AudioTrack of the tone's own, after stopping the previous tone's.
         /// </summary>
         public void GenerateTone(double freqHz, int durationMs, double volume, bool infinite = false)
         {
@@ -216,6 +219,7 @@ namespace EvleNia.android
 
             // The tone's own buffer holds the 16-bit samples written; the voice buffer stays as it was.
             var toneByteSize = mNumSamples * 2;
+            toneTrack?.Stop();
             //creating an AudioTrack object
             if (Build.VERSION.SdkInt > BuildVersionCodes.O)
             {
@@ -231,31 +235,30 @@ namespace EvleNia.android
                     .SetChannelMask(ChannelOut.Stereo)
                     .Build();
 
-                audioTrack = new AudioTrack(attributes, format, toneByteSize, AudioTrackMode.Stream, 0);
+                toneTrack = new AudioTrack(attributes, format, toneByteSize, AudioTrackMode.Static, 0);
             }
             else
-                audioTrack = new AudioTrack(Android.Media.Stream.VoiceCall, 44100, ChannelOut.Stereo, audioFormat, toneByteSize, AudioTrackMode.Static);
+                toneTrack = new AudioTrack(Android.Media.Stream.VoiceCall, 44100, ChannelOut.Stereo, audioFormat, toneByteSize, AudioTrackMode.Static);
             //writing the sound wave to AudioTrack
-            audioTrack.Write(mSamples, 0, mNumSamples);
+            toneTrack.Write(mSamples, 0, mNumSamples);
             // The loop end is in frames, i.e. the sample count divided by two channels, and -1
             // loops until stopped.
             if (infinite)
-                audioTrack.SetLoopPoints(0, mSamples.Length / 2, -1);
+                toneTrack.SetLoopPoints(0, mSamples.Length / 2, -1);
             isToneGenerating = true;
 
-            audioTrack.Play();
+            toneTrack.Play();
         }
 
         /// <summary>
-        /// Only stops the track. It is not released, and the audioTrack field still points to the
-        /// tone track.
+        /// Only stops the tone's track; Stop releases it.
         /// </summary>
         public void StopTone()
         {
             if (isToneGenerating)
             {
                 isToneGenerating = false;
-                audioTrack?.Stop();
+                toneTrack?.Stop();
             }
         }
     }

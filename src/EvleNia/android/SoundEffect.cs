@@ -198,6 +198,7 @@ namespace EvleNia.android
 
         public void StopAlarm()
         {
+            StopPlaying();
         }
 
         public void SetBackgroundSound(bool isOn)
