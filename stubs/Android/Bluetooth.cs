@@ -128,6 +128,8 @@ namespace Android.Bluetooth
         internal readonly List<BluetoothSocket> Sockets = new List<BluetoothSocket>();
         internal readonly List<BluetoothGattServer> Servers = new List<BluetoothGattServer>();
         internal readonly List<BluetoothLeScanner.Scan> Scans = new List<BluetoothLeScanner.Scan>();
+        // The settings of the LE scans running now, for a test to read.
+        public IReadOnlyList<LE.ScanSettings> RunningScans { get { lock (Air) return Scans.Select(s => s.Settings).ToList(); } }
         internal readonly List<BluetoothLeAdvertiser.Advert> Adverts = new List<BluetoothLeAdvertiser.Advert>();
         // Names this adapter has learnt for remote addresses; BluetoothDevice.Name reads them.
         internal readonly ConcurrentDictionary<string, string> Names = new ConcurrentDictionary<string, string>();
@@ -985,22 +987,26 @@ namespace Android.Bluetooth.LE
 
     public partial class ScanSettings : Java.Lang.Object
     {
+        public const int PhyLeAllSupported = 255;
+
         internal ScanCallbackType CallbackType = ScanCallbackType.AllMatches;
         internal bool Legacy = true;
         internal BluetoothPhy? Phy;
+
+        public ScanMode ScanMode { get; private set; } = ScanMode.LowPower;
 
         public partial class Builder : Java.Lang.Object
         {
             readonly ScanSettings settings = new ScanSettings();
 
-            public Builder SetScanMode([GeneratedEnum] ScanMode scanMode) => this;
+            public Builder SetScanMode([GeneratedEnum] ScanMode scanMode) { settings.ScanMode = scanMode; return this; }
             public Builder SetMatchMode([GeneratedEnum] BluetoothScanMatchMode matchMode) => this;
             public Builder SetNumOfMatches(int numOfMatches) => this;
             public Builder SetReportDelay(long reportDelayMillis) => this;
             public Builder SetCallbackType([GeneratedEnum] ScanCallbackType callbackType) { settings.CallbackType = callbackType; return this; }
             public Builder SetLegacy(bool legacy) { settings.Legacy = legacy; return this; }
             public Builder SetPhy([GeneratedEnum] BluetoothPhy phy) { settings.Phy = phy; return this; }
-            public ScanSettings Build() => new ScanSettings { CallbackType = settings.CallbackType, Legacy = settings.Legacy, Phy = settings.Phy };
+            public ScanSettings Build() => new ScanSettings { CallbackType = settings.CallbackType, Legacy = settings.Legacy, Phy = settings.Phy, ScanMode = settings.ScanMode };
         }
     }
 

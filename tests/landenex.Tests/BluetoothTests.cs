@@ -161,6 +161,8 @@ namespace landenex.Tests
                 Assert.Equal(new long[] { 0, 1 }, got.Select(f => f.Packet.Index));
                 Assert.Equal(Bytes(100, 3), got[0].Packet.Data);
                 Assert.Equal(Bytes(50, 5), got[1].Packet.Data);
+                // Connecting probed the peer's socket service, not its file server.
+                Assert.DoesNotContain(b.Got(b.Files), f => f.TypeOfEvent == SyncFileEventTypes.ConnectionLost);
 
                 int before = b.Got(b.Files).Length;
                 a.NearBy.SyncFileClientDisconnect(b.Address);

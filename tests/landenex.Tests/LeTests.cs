@@ -89,15 +89,19 @@ namespace landenex.Tests
             return true;
         }
 
+        static ServerEventArgs Told(string address)
+        {
+            lock (Phone.Told) return Phone.Told.FirstOrDefault(e => e.EventSource == ServerEventSource.Adapter && e.LEID == address);
+        }
+
         // The phone scans until it is told about the address.
         static ServerEventArgs ScanFor(string address)
         {
-            ServerEventArgs told = null;
             NB.StartLEScanning();
             Assert.True(NB.IsLEScanning);
-            Wait(() => { lock (Phone.Told) told = Phone.Told.FirstOrDefault(e => e.EventSource == ServerEventSource.Adapter && e.LEID == address); return told != null; });
+            Wait(() => Told(address) != null);
             NB.StopLEScanning();
-            return told;
+            return Told(address);
         }
 
         // The phone's Bluetooth runs a classic discovery and learns the names of the devices around.
@@ -185,6 +189,43 @@ namespace landenex.Tests
         }
 
         [Fact]
+        public async Task RescanReportsAKnownPeerAgain()
+        {
+            var c = Advertiser("Speaker");
+            Assert.NotNull(ScanFor(c.BluetoothAddress));
+            NB.StartLEScanning();
+            try
+            {
+                Thread.Sleep(100);
+                lock (Phone.Told) Phone.Told.Clear();
+                await NB.ReScanAsync();
+                Assert.True(Wait(() => Told(c.BluetoothAddress) != null));
+            }
+            finally
+            {
+                NB.StopLEScanning();
+            }
+        }
+
+        [Fact]
+        public void OpportunisticScanOnApi33RunsInTheAlternateMode()
+        {
+            Assert.Equal(BuildVersionCodes.Tiramisu, Build.VERSION.SdkInt);
+            NB.StopLEScanning();
+            Assert.True(Wait(() => Device.Default.BluetoothAdapter.RunningScans.Count == 0));
+            NB.StartLEOpportunisticScanning();
+            try
+            {
+                Assert.True(Wait(() => Device.Default.BluetoothAdapter.RunningScans.Count == 1));
+                Assert.Equal(ScanMode.Balanced, Device.Default.BluetoothAdapter.RunningScans[0].ScanMode);
+            }
+            finally
+            {
+                NB.StopLEScanning();
+            }
+        }
+
+        [Fact]
         public void ScannedPeerIsKeptWhenTheNextScanStarts()
         {
             var c = Advertiser("Speaker");
@@ -252,6 +293,11 @@ namespace landenex.Tests
             Assert.Equal(StreamEventTypes.DataOnReceive, a.Streams[0].TypeOfEvent);
             Assert.Equal(Device.Default.BluetoothAddress, a.Streams[0].Address);
             Assert.Equal(bytes, a.Streams[0].Packet);
+
+            NB.DisconnectLEStreamServer();
+            await NB.WriteLEStreamAsync(bytes);
+            Thread.Sleep(200);
+            Assert.Single(a.Streams);
         }
 
         [Fact]

@@ -9,8 +9,8 @@ namespace EvleNia
         // The project's service ids, all in one form: an upper-case 8-4-4-4-12 UUID string (the LE
         // scan compares LESID with an upper-cased UUID), numbered in the first group over one
         // common tail. A user's own LE service UUID is its 16-digit user id followed by the 16-digit
-        // tail (ParseUserID). RFCOMMDID is the file server's UUID: Certificate probes the peer's
-        // file server with it before dialling it for real.
+        // tail (ParseUserID). RFCOMMDID is the socket server's UUID: Certificate probes the peer's
+        // RFCOMM socket service with it before dialling the file server (BTDID).
         const string Tail = "9A473C61F0B2D8E5";
         public const string NBSID = "E71A0001-5D2C-4B8E-9A47-3C61F0B2D8E5";
         public const string NBXID = "E71A0002-5D2C-4B8E-9A47-3C61F0B2D8E5";
@@ -20,7 +20,7 @@ namespace EvleNia
         public const string BTSID = "E71A0006-5D2C-4B8E-9A47-3C61F0B2D8E5";
         public const string BTDID = "E71A0007-5D2C-4B8E-9A47-3C61F0B2D8E5";
         public const string BTCID = "E71A0008-5D2C-4B8E-9A47-3C61F0B2D8E5";
-        public const string RFCOMMDID = BTDID;
+        public const string RFCOMMDID = BTSID;
 
         // Voice: 16-bit PCM, 8000 Hz mono, 640 bytes (40 ms) per buffer and per stream packet.
         public const int AudioBitPerSample = 16;

@@ -247,9 +247,15 @@ namespace EvleNia.android
             return await NBServer.LEPacket.WriteDID(bytes);
         }
 
+        // A running LE scan starts anew, and its new callback reports the peers again.
         public async Task ReScanAsync()
         {
             await Task.Delay(0);
+            if (IsLEScanning)
+            {
+                StopLEScanning();
+                StartLEScanning();
+            }
         }
 
         public async Task<bool> WriteNBSocketAsync(string userid, string address, PT packetType, byte[] json)

@@ -27,14 +27,18 @@ namespace EvleNia.android
         public event EventHandler<StreamEventArgs> OnStreamReceived;
 
         #region LE Stream
+        // The address of the LE stream link, kept for its disconnect.
+        string LEStreamAddress;
+
         public async Task<bool> ConnectLEStreamServer(string address)
         {
+            LEStreamAddress = address;
             return await ConnectSocket(address);
         }
 
         public void DisconnectLEStreamServer()
         {
-
+            _ = DisconnectSocket(LEStreamAddress);
         }
 
         public async Task<bool> WriteLEStreamAsync(byte[] bytes)

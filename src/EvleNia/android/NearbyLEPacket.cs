@@ -171,12 +171,13 @@ namespace EvleNia.android
                 // A new scan callback is created for every scan start, and its results go to
                 // E_OnScan.
                 BleScanCallback = new E(E_OnScan);
-                int SDKVers = Xamarin.Essentials.DeviceInfo.Version.Major;
+                int SDKVers = (int)Android.OS.Build.VERSION.SdkInt;
                 try
                 {
                     // Below API 22 only scan mode and match mode are set. From API 26 extended
-                    // advertising on the coded PHY is scanned (SetLegacy(false)). In between,
-                    // legacy advertising is kept.
+                    // advertising is scanned too (SetLegacy(false)), on every PHY the device
+                    // supports, so legacy adverts on the 1M PHY still arrive. In between, legacy
+                    // advertising is kept.
                     if (SDKVers < 22)
                         BLeScannerSettings = new ScanSettings.Builder()
                             .SetScanMode(Android.Bluetooth.LE.ScanMode.LowLatency)
@@ -190,7 +191,7 @@ namespace EvleNia.android
                             .SetNumOfMatches((int)BluetoothScanMatchMode.Aggressive)
                             .SetLegacy(false)
                             .SetReportDelay(0)
-                            .SetPhy(BluetoothPhy.LeCoded)
+                            .SetPhy((BluetoothPhy)ScanSettings.PhyLeAllSupported)
                             .Build();
                     else
                         BLeScannerSettings = new ScanSettings.Builder()
