@@ -277,6 +277,23 @@ namespace landenex.Tests
         }
 
         [Fact]
+        public void LabelButtonAndNumericEntryHaveTheirOwnRenderers()
+        {
+            var labelRenderer = Assert.IsType<MyCustomLabelRenderer>(Render(new CustomLabel()));
+            // A label's text view has no background of its own; one given to it is made transparent when the renderer takes the next label.
+            labelRenderer.Control.Background = new ColorDrawable(AColor.White);
+            labelRenderer.SetElement(new CustomLabel());
+            Assert.Equal((int)AColor.Transparent, BlendModeColorFilterOf(labelRenderer.Control.Background).Color);
+
+            var button = Assert.IsType<MyCustomButtonRenderer>(Render(new CustomButton())).Control;
+            Assert.Equal(AColor.Transparent, Assert.IsType<ColorDrawable>(button.Background).Color);
+            Assert.False(button.IsAllCaps);
+
+            var entry = Assert.IsType<MyCustomNumericEntryRenderer>(Render(new CustomNumericEntry())).Control;
+            Assert.IsType<DigitsKeyListener>(entry.KeyListener);
+        }
+
+        [Fact]
         public void NumericEditorKeepsItsDigitFilter()
         {
             var numeric = ((EditorRenderer)Render(new CustomNumericEditor())).Control;

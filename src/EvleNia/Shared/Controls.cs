@@ -3,6 +3,18 @@ using Xamarin.Forms;
 namespace EvleNia
 {
     // The app's own Forms controls, with the properties their Android renderers read.
+    public class CustomLabel : Label
+    {
+    }
+
+    public class CustomButton : Button
+    {
+    }
+
+    public class CustomNumericEntry : Entry
+    {
+    }
+
     public class CustomMultiLineLabel : Label
     {
         public static readonly BindableProperty LinesProperty =

@@ -16,17 +16,16 @@ using AColor = Android.Graphics.Color;
 using Xamarin.Essentials;
 using EvleNia.android;
 
-// Label and Button keep the font renderers, and Entry the plain one: the other renderer written for each ranks below.
 [assembly: ExportRenderer(typeof(ContentPage), typeof(MyCustomContentPageRenderer))]
-[assembly: ExportRenderer(typeof(Label), typeof(MyCustomLabelRenderer), Priority = -1)]
+[assembly: ExportRenderer(typeof(EvleNia.CustomLabel), typeof(MyCustomLabelRenderer))]
 [assembly: ExportRenderer(typeof(EvleNia.CustomMultiLineLabel), typeof(MyCustomMultiLineLabelRenderer))]
-[assembly: ExportRenderer(typeof(Entry), typeof(MyCustomNumericEntryRenderer), Priority = -1)]
+[assembly: ExportRenderer(typeof(EvleNia.CustomNumericEntry), typeof(MyCustomNumericEntryRenderer))]
 [assembly: ExportRenderer(typeof(Entry), typeof(MyCustomEntryRenderer))]
 [assembly: ExportRenderer(typeof(EvleNia.CustomPicker), typeof(MyCustomPickerRenderer))]
 [assembly: ExportRenderer(typeof(Switch), typeof(MyCustomSwitchRenderer))]
 [assembly: ExportRenderer(typeof(SearchBar), typeof(MyCustomSearchbarRenderer))]
 [assembly: ExportRenderer(typeof(Slider), typeof(MyCustomSliderRenderer))]
-[assembly: ExportRenderer(typeof(Button), typeof(MyCustomButtonRenderer), Priority = -1)]
+[assembly: ExportRenderer(typeof(EvleNia.CustomButton), typeof(MyCustomButtonRenderer))]
 [assembly: ExportRenderer(typeof(Frame), typeof(MyCustomFrameRenderer))]
 [assembly: ExportRenderer(typeof(EvleNia.CustomEditor), typeof(MyCustomEditorRenderer))]
 [assembly: ExportRenderer(typeof(EvleNia.CustomNumericEditor), typeof(MyCustomNumericEditorRenderer))]
