@@ -1,5 +1,5 @@
 // Stand-in for Android.App (Activity, Application, Service, notifications, ActivityManager, UiModeManager,
-// AlertDialog, manifest attributes), Android.Runtime (GeneratedEnum, Register, ResourceIdManager) and
+// AlertDialog, manifest attributes), Android.Runtime (GeneratedEnum, ResourceIdManager) and
 // Android.Manifest.Permission. Lifecycle and system calls are driven by Android.Host.Device (Framework.cs).
 using System;
 using System.Collections.Generic;
@@ -18,16 +18,9 @@ namespace Android
     {
         public sealed partial class Permission
         {
-            public const string AccessCoarseLocation = "android.permission.ACCESS_COARSE_LOCATION";
             public const string AccessFineLocation = "android.permission.ACCESS_FINE_LOCATION";
             public const string Bluetooth = "android.permission.BLUETOOTH";
             public const string BluetoothAdmin = "android.permission.BLUETOOTH_ADMIN";
-            public const string BluetoothAdvertise = "android.permission.BLUETOOTH_ADVERTISE";
-            public const string BluetoothConnect = "android.permission.BLUETOOTH_CONNECT";
-            public const string BluetoothScan = "android.permission.BLUETOOTH_SCAN";
-            public const string RecordAudio = "android.permission.RECORD_AUDIO";
-            public const string ReadExternalStorage = "android.permission.READ_EXTERNAL_STORAGE";
-            public const string WriteExternalStorage = "android.permission.WRITE_EXTERNAL_STORAGE";
             public const string ReadPhoneState = "android.permission.READ_PHONE_STATE";
         }
     }
@@ -49,17 +42,6 @@ namespace Android.Runtime
 {
     [AttributeUsage(AttributeTargets.Parameter | AttributeTargets.ReturnValue | AttributeTargets.Field | AttributeTargets.Property)]
     public sealed partial class GeneratedEnumAttribute : Attribute { }
-
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Interface | AttributeTargets.Method | AttributeTargets.Constructor | AttributeTargets.Property | AttributeTargets.Field)]
-    public sealed partial class RegisterAttribute : Attribute
-    {
-        public RegisterAttribute(string name) { Name = name; }
-        public RegisterAttribute(string name, string signature, string connector) { Name = name; Signature = signature; Connector = connector; }
-        public string Name { get; }
-        public string Signature { get; set; }
-        public string Connector { get; set; }
-        public bool DoNotGenerateAcw { get; set; }
-    }
 
     public static partial class ResourceIdManager
     {
@@ -145,17 +127,12 @@ namespace Android.App
         public LaunchMode LaunchMode { get; set; }
         public bool ResizeableActivity { get; set; }
         public ScreenOrientation ScreenOrientation { get; set; }
-        public ConfigChanges ConfigurationChanges { get; set; }
-        public bool Exported { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed partial class ServiceAttribute : Attribute
     {
         public string Label { get; set; }
-        public string Name { get; set; }
-        public bool Exported { get; set; }
-        public bool Enabled { get; set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -165,15 +142,11 @@ namespace Android.App
         public string[] Actions { get; }
         public string[] Categories { get; set; }
         public bool AutoVerify { get; set; }
-        public string DataScheme { get; set; }
-        public string DataMimeType { get; set; }
-        public int Priority { get; set; }
     }
 
     public partial class ContextThemeWrapper : ContextWrapper
     {
         public ContextThemeWrapper() { }
-        public ContextThemeWrapper(Context @base, int themeResId) : base(@base) { ThemeResId = themeResId; }
 
         // The theme resource applied last (SetTheme), 0 for none.
         public int ThemeResId { get; private set; }
@@ -187,8 +160,6 @@ namespace Android.App
 
         // The application context of the device the code runs on.
         public static Context Context => Device.Current.Application;
-
-        public virtual void OnCreate() { }
     }
 
     public partial class Activity : ContextThemeWrapper
@@ -199,7 +170,6 @@ namespace Android.App
 
         public virtual Window Window => window ??= new Window(this);
         public virtual Intent Intent { get; set; }
-        public Application Application => HostDevice.Application;
         public override Context ApplicationContext => HostDevice.Application;
         public virtual ComponentName ComponentName => new ComponentName(this, GetType());
 
@@ -207,7 +177,6 @@ namespace Android.App
         public ActivityState LifecycleState { get; internal set; }
         public bool IsFinishing { get; internal set; }
         public bool IsDestroyed => LifecycleState == ActivityState.Destroyed;
-        public bool HasWindowFocus => Window.HasFocus;
 
         protected virtual void OnCreate(Bundle savedInstanceState) { }
         protected virtual void OnStart() { }
@@ -231,13 +200,10 @@ namespace Android.App
         internal void PerformDestroy() => OnDestroy();
         internal void PerformActivityResult(int requestCode, Result resultCode, Intent data) => OnActivityResult(requestCode, resultCode, data);
 
-        public void SetContentView(View view) => Window.SetContentView(view);
-
         public override void StartActivity(Intent intent) => HostDevice.StartActivity(this, intent);
         public virtual void StartActivityForResult(Intent intent, int requestCode) => HostDevice.StartActivityForResult(this, intent, requestCode);
         public void RequestPermissions(string[] permissions, int requestCode) => HostDevice.RequestPermissions(this, permissions, requestCode);
         public virtual void Finish() => HostDevice.Finish(this);
-        public void RunOnUiThread(Action action) => HostDevice.RunOnUiThread(action);
 
         // The back key is tracked on down and becomes OnBackPressed on an untouched up, as Activity.onKeyDown/onKeyUp do.
         public virtual bool OnKeyDown([GeneratedEnum] Keycode keyCode, KeyEvent e)
@@ -303,8 +269,6 @@ namespace Android.App
     {
         public Service() { }
 
-        public Application Application => HostDevice.Application;
-
         // The notification id while the service runs in the foreground, else null.
         public int? ForegroundId { get; private set; }
 
@@ -332,10 +296,6 @@ namespace Android.App
             if (ForegroundId is int id && (flags & StopForegroundFlags.Remove) != 0) HostDevice.NotificationManager.Cancel(id);
             ForegroundId = null;
         }
-
-        public void StopForeground(bool removeNotification) => StopForeground(removeNotification ? StopForegroundFlags.Remove : StopForegroundFlags.Detach);
-
-        public void StopSelf() => HostDevice.StopService(GetType());
     }
 
     public partial class NotificationChannel : Java.Lang.Object
@@ -377,8 +337,6 @@ namespace Android.App
             public Builder SetTicker(string tickerText) { n.TickerText = tickerText; return this; }
             public Builder SetSmallIcon(int icon) { n.Icon = icon; return this; }
             public Builder SetContentIntent(PendingIntent intent) { n.ContentIntent = intent; return this; }
-            public Builder SetNumber(int number) { n.Number = number; return this; }
-            public Builder SetChannelId(string channelId) { n.ChannelId = channelId; return this; }
             public Builder SetOngoing(bool ongoing) { Flag(NotificationFlags.OngoingEvent, ongoing); return this; }
             public Builder SetAutoCancel(bool autoCancel) { Flag(NotificationFlags.AutoCancel, autoCancel); return this; }
 
@@ -398,16 +356,14 @@ namespace Android.App
 
     public sealed partial class PendingIntent : Java.Lang.Object
     {
-        PendingIntent(Context context, int requestCode, Intent intent, PendingIntentFlags flags)
+        PendingIntent(int requestCode, Intent intent, PendingIntentFlags flags)
         {
-            Context = context; RequestCode = requestCode; Intent = intent; Flags = flags;
+            RequestCode = requestCode; Intent = intent; Flags = flags;
         }
 
-        public Context Context { get; }
         public int RequestCode { get; }
         public Intent Intent { get; private set; }
         public PendingIntentFlags Flags { get; }
-        public string CreatorPackage => Context?.PackageName;
 
         // One PendingIntent per request code and target; UpdateCurrent puts the new extras into it.
         public static PendingIntent GetActivity(Context context, int requestCode, Intent intent, [GeneratedEnum] PendingIntentFlags flags)
@@ -423,13 +379,11 @@ namespace Android.App
                     return existing;
                 }
                 if ((flags & PendingIntentFlags.NoCreate) != 0) return null;
-                var p = new PendingIntent(context, requestCode, new Intent(intent), flags);
+                var p = new PendingIntent(requestCode, new Intent(intent), flags);
                 device.PendingIntents[key] = p;
                 return p;
             }
         }
-
-        public void Send() => Context.HostDevice.StartActivity(Context, new Intent(Intent).AddFlags(ActivityFlags.NewTask));
     }
 
     public partial class NotificationManager : Java.Lang.Object
@@ -467,7 +421,6 @@ namespace Android.App
         }
 
         public void Cancel(int id) { lock (active) active.Remove(id); }
-        public void CancelAll() { lock (active) active.Clear(); }
 
         // What the status bar shows now, by notification id.
         public IReadOnlyDictionary<int, Notification> ActiveNotifications { get { lock (active) return new Dictionary<int, Notification>(active); } }
@@ -515,23 +468,14 @@ namespace Android.App
 
     public partial class Dialog : Java.Lang.Object
     {
-        public Dialog(Context context) { Context = context; }
+        public Dialog(Context context) { }
 
-        public Context Context { get; }
         public bool IsShowing { get; private set; }
 
         public void Show()
         {
             if (IsShowing) return;
             IsShowing = true;
-            Context.HostDevice.AddDialog(this);
-        }
-
-        public void Dismiss()
-        {
-            if (!IsShowing) return;
-            IsShowing = false;
-            Context.HostDevice.RemoveDialog(this);
         }
     }
 
@@ -552,7 +496,6 @@ namespace Android.App
             public Builder SetTitle(string title) { this.title = title; return this; }
             public Builder SetMessage(string message) { this.message = message; return this; }
             public AlertDialog Create() => new AlertDialog(context) { Title = title, Message = message };
-            public AlertDialog Show() { var d = Create(); d.Show(); return d; }
         }
     }
 }

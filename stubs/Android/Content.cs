@@ -14,26 +14,17 @@ namespace Android.Content
 {
     public abstract partial class Context : Java.Lang.Object
     {
-        public const string AccessibilityService = "accessibility";
         public const string ActivityService = "activity";
-        public const string AlarmService = "alarm";
         public const string AudioService = "audio";
         public const string BluetoothService = "bluetooth";
-        public const string ClipboardService = "clipboard";
         public const string ConnectivityService = "connectivity";
         public const string InputMethodService = "input_method";
-        public const string KeyguardService = "keyguard";
-        public const string LayoutInflaterService = "layout_inflater";
         public const string LocationService = "location";
         public const string NotificationService = "notification";
         public const string PowerService = "power";
         public const string SensorService = "sensor";
-        public const string TelephonyService = "phone";
         public const string UiModeService = "uimode";
-        public const string VibratorService = "vibrator";
-        public const string WifiP2pService = "wifip2p";
         public const string WifiService = "wifi";
-        public const string WindowService = "window";
 
         // The simulated device this context lives on: the one current when it was made.
         public Device HostDevice { get; internal set; } = Device.Current;
@@ -48,7 +39,6 @@ namespace Android.Content
 
         public virtual void StartActivity(Intent intent) => HostDevice.StartActivity(this, intent);
         public virtual ComponentName StartService(Intent service) => HostDevice.StartService(this, service);
-        public virtual ComponentName StartForegroundService(Intent service) => HostDevice.StartService(this, service);
         public virtual bool StopService(Intent service) => HostDevice.StopService(service);
         public virtual void SendBroadcast(Intent intent) => HostDevice.SendBroadcast(intent);
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => HostDevice.RegisterReceiver(this, receiver, filter);
@@ -59,11 +49,6 @@ namespace Android.Content
     public partial class ContextWrapper : Context
     {
         public ContextWrapper() { }
-        public ContextWrapper(Context @base) { BaseContext = @base; if (@base != null) HostDevice = @base.HostDevice; }
-
-        public Context BaseContext { get; private set; }
-
-        protected virtual void AttachBaseContext(Context @base) { BaseContext = @base; if (@base != null) HostDevice = @base.HostDevice; }
     }
 
     [Flags]
@@ -86,11 +71,7 @@ namespace Android.Content
         public const string ActionMain = "android.intent.action.MAIN";
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionGetContent = "android.intent.action.GET_CONTENT";
-        public const string ActionOpenDocument = "android.intent.action.OPEN_DOCUMENT";
         public const string ActionChooser = "android.intent.action.CHOOSER";
-        public const string ActionSend = "android.intent.action.SEND";
-        public const string ActionMediaScannerScanFile = "android.intent.action.MEDIA_SCANNER_SCAN_FILE";
-        public const string CategoryDefault = "android.intent.category.DEFAULT";
         public const string CategoryLauncher = "android.intent.category.LAUNCHER";
         public const string CategoryLeanbackLauncher = "android.intent.category.LEANBACK_LAUNCHER";
         public const string CategoryOpenable = "android.intent.category.OPENABLE";
@@ -99,7 +80,6 @@ namespace Android.Content
         public const string ExtraMimeTypes = "android.intent.extra.MIME_TYPES";
         public const string ExtraIntent = "android.intent.extra.INTENT";
         public const string ExtraTitle = "android.intent.extra.TITLE";
-        public const string ExtraStream = "android.intent.extra.STREAM";
 
         readonly List<string> categories = new List<string>();
         Bundle extras;
@@ -127,31 +107,20 @@ namespace Android.Content
         public Intent SetAction(string action) { Action = action; return this; }
         public Intent SetData(Android.Net.Uri data) { Data = data; Type = null; return this; }
         public Intent SetType(string type) { Type = type; Data = null; return this; }
-        public Intent SetDataAndType(Android.Net.Uri data, string type) { Data = data; Type = type; return this; }
-        public Intent SetFlags(ActivityFlags flags) { Flags = flags; return this; }
         public Intent AddFlags(ActivityFlags flags) { Flags |= flags; return this; }
         public Intent AddCategory(string category) { if (!categories.Contains(category)) categories.Add(category); return this; }
         public bool HasCategory(string category) => categories.Contains(category);
         public Intent SetComponent(ComponentName component) { Component = component; return this; }
-        public Intent SetClass(Context packageContext, Type type) { Component = new ComponentName(packageContext, type); return this; }
-        public Intent SetPackage(string packageName) { Package = packageName; return this; }
-        public string Package { get; set; }
 
         Bundle X => extras ??= new Bundle();
         public Intent PutExtra(string name, string value) { X.Put(name, value); return this; }
         public Intent PutExtra(string name, string[] value) { X.Put(name, value); return this; }
         public Intent PutExtra(string name, bool value) { X.Put(name, value); return this; }
         public Intent PutExtra(string name, int value) { X.Put(name, value); return this; }
-        public Intent PutExtra(string name, long value) { X.Put(name, value); return this; }
         public Intent PutExtra(string name, IParcelable value) { X.Put(name, value); return this; }
-        public Intent PutExtra(string name, IParcelable[] value) { X.Put(name, value); return this; }
-        public Intent PutExtras(Bundle bundle) { X.PutAll(bundle); return this; }
 
-        public bool HasExtra(string name) => extras != null && extras.ContainsKey(name);
-        public string GetStringExtra(string name) => extras?.GetString(name);
         public string[] GetStringArrayExtra(string name) => extras?.Get(name) as string[];
         public int GetIntExtra(string name, int defaultValue) => extras?.Get(name) is int i ? i : defaultValue;
-        public long GetLongExtra(string name, long defaultValue) => extras?.Get(name) is long l ? l : defaultValue;
         public bool GetBooleanExtra(string name, bool defaultValue) => extras?.Get(name) is bool b ? b : defaultValue;
         public IParcelable GetParcelableExtra(string name) => extras?.Get(name) as IParcelable;
         public IParcelable[] GetParcelableArrayExtra(string name) => extras?.Get(name) as IParcelable[];
@@ -175,12 +144,8 @@ namespace Android.Content
         readonly List<string> categories = new List<string>();
 
         public IntentFilter() { }
-        public IntentFilter(string action) { AddAction(action); }
 
         public void AddAction(string action) { if (!actions.Contains(action)) actions.Add(action); }
-        public void AddCategory(string category) { if (!categories.Contains(category)) categories.Add(category); }
-        public bool HasAction(string action) => actions.Contains(action);
-        public int CountActions() => actions.Count;
 
         // Android's rule for broadcasts: the action must be listed and every category of the intent too.
         public bool Matches(Intent intent) =>
@@ -230,14 +195,11 @@ namespace Android.Content
         public string[] MimeTypes { get; }
         public int ItemCount => items.Count;
         public Item GetItemAt(int index) => items[index];
-        public void AddItem(Item item) => items.Add(item);
 
         public partial class Item : Java.Lang.Object
         {
             public Item(Android.Net.Uri uri) { Uri = uri; }
-            public Item(string text) { Text = text; }
             public Android.Net.Uri Uri { get; }
-            public string Text { get; }
         }
     }
 
@@ -246,14 +208,8 @@ namespace Android.Content
         readonly Dictionary<string, object> values = new Dictionary<string, object>();
 
         public void Put(string key, string value) => values[key] = value;
-        public void Put(string key, int value) => values[key] = value;
-        public void Put(string key, long value) => values[key] = value;
-        public void Put(string key, bool value) => values[key] = value;
         public object Get(string key) => values.TryGetValue(key, out var v) ? v : null;
         public string GetAsString(string key) => Get(key)?.ToString();
-        public bool ContainsKey(string key) => values.ContainsKey(key);
-        public ICollection<string> KeySet() => values.Keys.ToArray();
-        public int Size() => values.Count;
     }
 
     // A content provider of the device, reached by its authority through ContentResolver.
@@ -263,14 +219,11 @@ namespace Android.Content
         public abstract string GetType(Android.Net.Uri uri);
         public abstract Android.Net.Uri Insert(Android.Net.Uri uri, ContentValues values);
         public abstract int Delete(Android.Net.Uri uri, string selection, string[] selectionArgs);
-        public virtual int Update(Android.Net.Uri uri, ContentValues values, string selection, string[] selectionArgs) => 0;
     }
 
     public partial class ContentResolver : Java.Lang.Object
     {
         public const string SchemeContent = "content";
-        public const string SchemeFile = "file";
-        public const string SchemeAndroidResource = "android.resource";
 
         readonly Device device;
 
@@ -291,23 +244,6 @@ namespace Android.Content
 
         public int Delete(Android.Net.Uri url, string where, string[] selectionArgs) =>
             (Provider(url) ?? throw new Java.Lang.IllegalArgumentException("Unknown URL " + url)).Delete(url, where, selectionArgs);
-
-        public int Update(Android.Net.Uri uri, ContentValues values, string where, string[] selectionArgs) =>
-            (Provider(uri) ?? throw new Java.Lang.IllegalArgumentException("Unknown URL " + uri)).Update(uri, values, where, selectionArgs);
-
-        // file: Uris open the file; content: Uris open the file behind the provider's _data column.
-        public Stream OpenInputStream(Android.Net.Uri uri) => new FileStream(FilePath(uri), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-        public Stream OpenOutputStream(Android.Net.Uri uri) => new FileStream(FilePath(uri), FileMode.Create, FileAccess.Write, FileShare.Read);
-
-        string FilePath(Android.Net.Uri uri)
-        {
-            if (uri?.Scheme == SchemeFile) return uri.Path;
-            using (var c = Query(uri, new[] { "_data" }, null, null, null))
-            {
-                if (c != null && c.MoveToFirst()) return c.GetString(0);
-            }
-            throw new Java.IO.FileNotFoundException("No content provider: " + uri);
-        }
     }
 }
 
@@ -352,35 +288,16 @@ namespace Android.Content.PM
         Permissions = 4096,
     }
 
-    [Flags]
-    public enum ConfigChanges
-    {
-        Orientation = 0x80,
-        ScreenSize = 0x400,
-        UiMode = 0x200,
-    }
-
     public partial class PackageInfo : Java.Lang.Object
     {
         public string PackageName { get; set; }
         public string VersionName { get; set; }
-        public int VersionCode { get; set; }
-        public long LongVersionCode => VersionCode;
     }
 
     public partial class PackageManager : Java.Lang.Object
     {
         public const string FeatureBluetooth = "android.hardware.bluetooth";
         public const string FeatureBluetoothLe = "android.hardware.bluetooth_le";
-        public const string FeatureLeanback = "android.software.leanback";
-        public const string FeatureLeanbackOnly = "android.software.leanback_only";
-        public const string FeatureTelevision = "android.hardware.type.television";
-        public const string FeatureWatch = "android.hardware.type.watch";
-        public const string FeatureWifi = "android.hardware.wifi";
-        public const string FeatureLocationGps = "android.hardware.location.gps";
-        public const string FeatureSensorProximity = "android.hardware.sensor.proximity";
-        public const string FeatureMicrophone = "android.hardware.microphone";
-        public const string FeatureCamera = "android.hardware.camera";
 
         readonly Device device;
 
@@ -391,12 +308,11 @@ namespace Android.Content.PM
         public PackageInfo GetPackageInfo(string packageName, PackageInfoFlags flags)
         {
             if (packageName != device.PackageName) throw new NameNotFoundException(packageName);
-            return new PackageInfo { PackageName = packageName, VersionName = device.VersionName, VersionCode = device.VersionCode };
+            return new PackageInfo { PackageName = packageName, VersionName = device.VersionName };
         }
 
         public partial class NameNotFoundException : Java.Lang.Exception
         {
-            public NameNotFoundException() { }
             public NameNotFoundException(string name) : base(name) { }
         }
     }
@@ -435,7 +351,6 @@ namespace Android.Content.Res
         public int ScreenWidthDp { get; set; }
         public int ScreenHeightDp { get; set; }
         public int DensityDpi { get; set; }
-        public float FontScale { get; set; } = 1f;
         public Java.Util.Locale Locale { get; set; }
     }
 
@@ -509,8 +424,6 @@ namespace Android.Content.Res
         public Java.IO.FileDescriptor FileDescriptor { get; }
         public long StartOffset => 0;
         public long Length { get; }
-        public long DeclaredLength => Length;
-        public void Close() { }
     }
 
     // The app's assets: files under the device's AssetsRoot folder.
@@ -529,11 +442,5 @@ namespace Android.Content.Res
 
         public Stream Open(string fileName) => new FileStream(PathOf(fileName), FileMode.Open, FileAccess.Read, FileShare.Read);
         public AssetFileDescriptor OpenFd(string fileName) => new AssetFileDescriptor(PathOf(fileName));
-
-        public string[] List(string path)
-        {
-            var dir = Path.Combine(device.AssetsRoot, path ?? "");
-            return Directory.Exists(dir) ? Directory.GetFileSystemEntries(dir).Select(Path.GetFileName).ToArray() : new string[0];
-        }
     }
 }

@@ -65,7 +65,6 @@ namespace Xamarin.Forms
     public sealed partial class ExportRendererAttribute : HandlerAttribute
     {
         public ExportRendererAttribute(Type handler, Type target) : base(handler, target) { }
-        public ExportRendererAttribute(Type handler, Type target, Type[] supportedVisuals) : base(handler, target, supportedVisuals) { }
     }
 }
 
@@ -476,7 +475,7 @@ namespace Xamarin.Forms.Platform.Android
     {
         public PickerRenderer(Context context) : base(context) { }
 
-        protected override global::Android.Widget.EditText CreateNativeControl() => new global::Android.Widget.EditText(Context) { Focusable = false };
+        protected override global::Android.Widget.EditText CreateNativeControl() => new global::Android.Widget.EditText(Context);
 
         string SelectedText => Element.SelectedIndex >= 0 && Element.SelectedIndex < Element.Items.Count ? Element.Items[Element.SelectedIndex] : null;
 

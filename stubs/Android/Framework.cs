@@ -107,7 +107,6 @@ namespace Android.Host
         string fwPackageName;
         public string PackageName { get => fwPackageName ?? "app"; set => fwPackageName = value; }
         public string VersionName { get; set; }
-        public int VersionCode { get; set; } = 1;
         public BuildVersionCodes SdkInt { get; set; } = BuildVersionCodes.Tiramisu;
         string fwRelease;
         // Build.VERSION.Release: set, or the release that shipped the API level.
@@ -117,8 +116,6 @@ namespace Android.Host
             set => fwRelease = value;
         }
         public string Manufacturer { get; set; } = "Android.Host";
-        string fwModel;
-        public string Model { get => fwModel ?? Name; set => fwModel = value; }
         public string SerialNumber { get; set; } = RandomHex(16);
 
         static string ReleaseOf(int api)
@@ -171,7 +168,6 @@ namespace Android.Host
         public bool HasFeature(string name) { lock (Features) return name != null && Features.Contains(name); }
         public Android.Util.DisplayMetrics DisplayMetrics { get; } = new Android.Util.DisplayMetrics { WidthPixels = 1280, HeightPixels = 720, Density = 2f, ScaledDensity = 2f, Xdpi = 320f, Ydpi = 320f };
         public UiMode UiModeType { get; set; } = UiMode.TypeNormal;
-        public bool ScreenOn { get; set; } = true;
         Java.Util.Locale fwLocale;
         public Java.Util.Locale Locale
         {
@@ -181,14 +177,12 @@ namespace Android.Host
         public HashSet<string> BatteryOptimizationExempt { get; } = new HashSet<string>();
         public ConcurrentDictionary<string, bool> LocationProviders { get; } = new ConcurrentDictionary<string, bool>(
             new Dictionary<string, bool> { [Android.Locations.LocationManager.GpsProvider] = true, [Android.Locations.LocationManager.NetworkProvider] = true, [Android.Locations.LocationManager.PassiveProvider] = true });
-        public bool WifiEnabled { get; set; } = true;
         public WifiConnection WifiConnection { get; set; }
 
         // Settings.System / Secure / Global of the device, with the values a fresh device has.
-        ConcurrentDictionary<string, string> fwSystemSettings, fwSecureSettings, fwGlobalSettings;
+        ConcurrentDictionary<string, string> fwSystemSettings, fwSecureSettings;
         public ConcurrentDictionary<string, string> SystemSettings { get { lock (fwHostLock) return fwSystemSettings ??= new ConcurrentDictionary<string, string>(new Dictionary<string, string> { ["screen_brightness"] = "102", ["screen_brightness_mode"] = "0" }); } }
         public ConcurrentDictionary<string, string> SecureSettings { get { lock (fwHostLock) return fwSecureSettings ??= new ConcurrentDictionary<string, string>(new Dictionary<string, string> { ["android_id"] = RandomHex(16) }); } }
-        public ConcurrentDictionary<string, string> GlobalSettings { get { lock (fwHostLock) return fwGlobalSettings ??= new ConcurrentDictionary<string, string>(new Dictionary<string, string> { ["device_name"] = Model }); } }
 
         // ---- storage: a folder per device under the temp directory ----
         string fwStorageRoot;
@@ -212,16 +206,7 @@ namespace Android.Host
         }
         public string ExternalStorageRoot => Path.Combine(StorageRoot, "sdcard");
 
-        // ---- logcat, dialogs, pending intents ----
-        readonly List<string> fwLogLines = new List<string>();
-        public IReadOnlyList<string> LogLines { get { lock (fwLogLines) return fwLogLines.ToArray(); } }
-        internal void AddLogLine(string line) { lock (fwLogLines) fwLogLines.Add(line); }
-
-        readonly List<Dialog> fwDialogs = new List<Dialog>();
-        public IReadOnlyList<Dialog> ShownDialogs { get { lock (fwDialogs) return fwDialogs.ToArray(); } }
-        internal void AddDialog(Dialog d) { lock (fwDialogs) fwDialogs.Add(d); }
-        internal void RemoveDialog(Dialog d) { lock (fwDialogs) fwDialogs.Remove(d); }
-
+        // ---- pending intents ----
         internal Dictionary<string, PendingIntent> PendingIntents { get; } = new Dictionary<string, PendingIntent>();
 
         // ---- locks handed out by PowerManager and WifiManager ----
@@ -232,8 +217,6 @@ namespace Android.Host
         // ---- the app's message queue: posted work runs later, one item at a time, on this device ----
         readonly object fwPostLock = new object();
         Task fwPosted = Task.CompletedTask;
-        readonly List<Exception> fwCrashes = new List<Exception>();
-        public IReadOnlyList<Exception> UncaughtExceptions { get { lock (fwCrashes) return fwCrashes.ToArray(); } }
 
         // The app's main thread: lifecycle calls, input and posted work hold it one at a time (a thread may re-enter).
         readonly object fwMainLock = new object();
@@ -241,19 +224,13 @@ namespace Android.Host
         public void RunOnMainThread(Action action) { lock (fwMainLock) Run(action); }
         public T RunOnMainThread<T>(Func<T> func) { lock (fwMainLock) return Run(func); }
 
-        // Activity.RunOnUiThread: now when on the main thread, else posted.
-        public void RunOnUiThread(Action action)
-        {
-            if (System.Threading.Monitor.IsEntered(fwMainLock)) Run(action); else Post(action);
-        }
-
         public void Post(Action action)
         {
             lock (fwPostLock)
                 fwPosted = fwPosted.ContinueWith(_ =>
                 {
                     try { RunOnMainThread(action); }
-                    catch (Exception e) { lock (fwCrashes) fwCrashes.Add(e); Console.Error.WriteLine(e); }
+                    catch (Exception e) { Console.Error.WriteLine(e); }
                 }, TaskScheduler.Default);
         }
 
@@ -389,16 +366,6 @@ namespace Android.Host
             DispatchKeyEvent(new KeyEvent(t, SystemClock.UptimeMillis(), KeyEventActions.Up, code, 0), a);
         }
 
-        // Held long enough to repeat with the long-press flag, then released.
-        public void LongPressKey(Keycode code, Activity target = null)
-        {
-            var a = Target(target);
-            long t = SystemClock.UptimeMillis();
-            DispatchKeyEvent(new KeyEvent(t, t, KeyEventActions.Down, code, 0), a);
-            DispatchKeyEvent(KeyEvent.ChangeFlags(new KeyEvent(t, t + 500, KeyEventActions.Down, code, 1), KeyEventFlags.LongPress), a);
-            DispatchKeyEvent(new KeyEvent(t, t + 600, KeyEventActions.Up, code, 0), a);
-        }
-
         public bool DispatchTouchEvent(MotionEvent e, Activity target = null) { var a = Target(target); return RunOnMainThread(() => a.DispatchTouchEvent(e)); }
 
         // A tap: down then up at the point.
@@ -486,7 +453,6 @@ namespace Android.Host
         // ---- started services ----
         readonly Dictionary<Type, Service> fwServices = new Dictionary<Type, Service>();
         int fwLastStartId;
-        public IReadOnlyList<Service> RunningServices { get { lock (fwServices) return fwServices.Values.ToArray(); } }
         public T RunningService<T>() where T : Service { lock (fwServices) return fwServices.TryGetValue(typeof(T), out var s) ? (T)s : null; }
 
         static Type ServiceType(Intent intent)

@@ -47,10 +47,7 @@ namespace Android.Gms.Common.Apis
     // A failed Play Services task faults with this.
     public partial class ApiException : Exception
     {
-        public ApiException(Statuses status) : base(status.StatusCode + ": ") { Status = status; }
-
-        public Statuses Status { get; }
-        public int StatusCode => Status.StatusCode;
+        public ApiException(Statuses status) : base(status.StatusCode + ": ") { }
     }
 }
 
@@ -279,11 +276,6 @@ namespace Android.Host
         public string DiscoveryServiceId { get; private set; }
         public bool IsAdvertising => AdvertisedServiceId != null;
         public bool IsDiscovering => DiscoveryServiceId != null;
-
-        public IReadOnlyList<string> ConnectedEndpoints
-        {
-            get { lock (air) return links.Where(l => l.Value.Connected).Select(l => l.Key).ToList(); }
-        }
 
         public Task StartAdvertisingAsync(string name, string serviceId, ConnectionLifecycleCallback connectionLifecycleCallback, AdvertisingOptions options)
         {

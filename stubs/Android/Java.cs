@@ -38,25 +38,21 @@ namespace Java.Lang
 
     public partial class RuntimeException : Exception
     {
-        public RuntimeException() { }
         public RuntimeException(string message) : base(message) { }
     }
 
     public partial class IllegalStateException : RuntimeException
     {
-        public IllegalStateException() { }
         public IllegalStateException(string message) : base(message) { }
     }
 
     public partial class IllegalArgumentException : RuntimeException
     {
-        public IllegalArgumentException() { }
         public IllegalArgumentException(string message) : base(message) { }
     }
 
     public partial class SecurityException : RuntimeException
     {
-        public SecurityException() { }
         public SecurityException(string message) : base(message) { }
     }
 
@@ -74,8 +70,6 @@ namespace Java.Lang
             thread = new System.Threading.Thread(() => run?.Invoke()) { IsBackground = true };
             thread.Start();
         }
-
-        public void Join() => thread?.Join();
     }
 
     // java.lang.System, as Xamarin.Android names it.
@@ -87,13 +81,6 @@ namespace Java.Lang
     public static partial class Math
     {
         public static int Min(int a, int b) => System.Math.Min(a, b);
-        public static long Min(long a, long b) => System.Math.Min(a, b);
-        public static float Min(float a, float b) => System.Math.Min(a, b);
-        public static double Min(double a, double b) => System.Math.Min(a, b);
-        public static int Max(int a, int b) => System.Math.Max(a, b);
-        public static long Max(long a, long b) => System.Math.Max(a, b);
-        public static float Max(float a, float b) => System.Math.Max(a, b);
-        public static double Max(double a, double b) => System.Math.Max(a, b);
     }
 }
 
@@ -112,8 +99,6 @@ namespace Java.Util
                 throw new ArgumentException("Invalid UUID string: " + name);
             return new UUID(g);
         }
-
-        public static UUID RandomUUID() => new UUID(Guid.NewGuid());
 
         public bool Equals(UUID other) => other is not null && other.value == value;
         public override bool Equals(object obj) => Equals(obj as UUID);
@@ -155,13 +140,11 @@ namespace Java.IO
 {
     public partial class IOException : Java.Lang.Exception
     {
-        public IOException() { }
         public IOException(string message) : base(message) { }
     }
 
     public partial class FileNotFoundException : IOException
     {
-        public FileNotFoundException() { }
         public FileNotFoundException(string message) : base(message) { }
     }
 
@@ -186,33 +169,17 @@ namespace Java.IO
 
         public string Path { get; }
         public string AbsolutePath => System.IO.Path.GetFullPath(Path);
-        public string CanonicalPath => System.IO.Path.GetFullPath(Path);
-        public string Name => System.IO.Path.GetFileName(Path);
         public string Parent => System.IO.Path.GetDirectoryName(Path) is string d && d.Length > 0 ? d : null;
         public File ParentFile => Parent == null ? null : new File(Parent);
         public bool IsDirectory => System.IO.Directory.Exists(Path);
         public bool IsFile => System.IO.File.Exists(Path);
 
         public bool Exists() => IsFile || IsDirectory;
-        public long Length() => IsFile ? new System.IO.FileInfo(Path).Length : 0;
 
         public bool Mkdirs()
         {
             if (Exists()) return false;
             try { System.IO.Directory.CreateDirectory(Path); return true; } catch { return false; }
-        }
-
-        public bool Mkdir()
-        {
-            if (Exists() || Parent == null || !System.IO.Directory.Exists(Parent)) return false;
-            try { System.IO.Directory.CreateDirectory(Path); return true; } catch { return false; }
-        }
-
-        public bool CreateNewFile()
-        {
-            if (Exists()) return false;
-            using (System.IO.File.Create(Path)) { }
-            return true;
         }
 
         // Like java.io.File.delete: a file, or an empty directory.
@@ -225,12 +192,6 @@ namespace Java.IO
             }
             catch { }
             return false;
-        }
-
-        public File[] ListFiles()
-        {
-            if (!IsDirectory) return null;
-            return Array.ConvertAll(System.IO.Directory.GetFileSystemEntries(Path), p => new File(p));
         }
 
         public override string ToString() => Path;

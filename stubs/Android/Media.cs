@@ -1,7 +1,7 @@
 // Stand-in for Android.Media (AudioRecord, AudioTrack, AudioManager, SoundPool, AudioAttributes, AudioFormat,
 // ExifInterface) and Android.Media.Audiofx (AcousticEchoCanceler). Each device has a microphone that AudioRecord reads
-// (what a test fed it, else silence, paced in real time) and a speaker that keeps every AudioTrack, SoundPool and
-// effect made on it, with what each was asked to play. Errors are thrown as the Java exceptions Android throws.
+// (what a test fed it, else silence, paced in real time) and a speaker that keeps every AudioTrack and SoundPool made
+// on it, with what each was asked to play. Errors are thrown as the Java exceptions Android throws.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -50,12 +50,11 @@ namespace Android.Host
         }
     }
 
-    // What the device was asked to play: every AudioTrack, SoundPool and audio effect made on it, in order.
+    // What the device was asked to play: every AudioTrack and SoundPool made on it, in order.
     public partial class Speaker
     {
         readonly List<Android.Media.AudioTrack> tracks = new List<Android.Media.AudioTrack>();
         readonly List<Android.Media.SoundPool> soundPools = new List<Android.Media.SoundPool>();
-        readonly List<Android.Media.Audiofx.AudioEffect> effects = new List<Android.Media.Audiofx.AudioEffect>();
         readonly ManualResetEventSlim loadsReleased = new ManualResetEventSlim(true);
 
         // The output's rate, taken by a track whose format names none.
@@ -71,13 +70,11 @@ namespace Android.Host
 
         public IReadOnlyList<Android.Media.AudioTrack> Tracks { get { lock (tracks) return tracks.ToArray(); } }
         public IReadOnlyList<Android.Media.SoundPool> SoundPools { get { lock (soundPools) return soundPools.ToArray(); } }
-        public IReadOnlyList<Android.Media.Audiofx.AudioEffect> Effects { get { lock (effects) return effects.ToArray(); } }
 
         int nextSession;
         internal int NewSessionId() => Interlocked.Increment(ref nextSession);
         internal void Add(Android.Media.AudioTrack t) { lock (tracks) tracks.Add(t); }
         internal void Add(Android.Media.SoundPool p) { lock (soundPools) soundPools.Add(p); }
-        internal void Add(Android.Media.Audiofx.AudioEffect e) { lock (effects) effects.Add(e); }
         internal void WaitForLoadRelease() => loadsReleased.Wait();
     }
 }
@@ -218,7 +215,6 @@ namespace Android.Media
 
     public partial class AudioRecord : Java.Lang.Object
     {
-        public const int Success = 0;
         public const int Error = -1;
         public const int ErrorBadValue = -2;
         public const int ErrorInvalidOperation = -3;
@@ -306,8 +302,6 @@ namespace Android.Media
             }
         }
 
-        public int Read(byte[] audioData, int offsetInBytes, int sizeInBytes) => Read(audioData, offsetInBytes, sizeInBytes, ReadBlocking);
-
         // A blocking read returns once the audio it hands back has been "captured", i.e. after its real-time duration.
         public int Read(byte[] audioData, int offsetInBytes, int sizeInBytes, int readMode)
         {
@@ -339,10 +333,8 @@ namespace Android.Media
     public partial class AudioTrack : Java.Lang.Object
     {
         public const int Success = 0;
-        public const int Error = -1;
         public const int ErrorBadValue = -2;
         public const int ErrorInvalidOperation = -3;
-        public const int ErrorDeadObject = -6;
 
         readonly MemoryStream written = new MemoryStream();
         readonly int frameSize;
@@ -427,12 +419,6 @@ namespace Android.Media
         {
             if (State != State.Initialized) throw new Java.Lang.IllegalStateException("play() called on uninitialized AudioTrack.");
             PlayState = PlayState.Playing;
-        }
-
-        public void Pause()
-        {
-            if (State != State.Initialized) throw new Java.Lang.IllegalStateException("pause() called on uninitialized AudioTrack.");
-            PlayState = PlayState.Paused;
         }
 
         public void Stop()
@@ -525,12 +511,6 @@ namespace Android.Media
 
         public int GetStreamMaxVolume(Stream streamType) => maxVolume.TryGetValue(streamType, out var v) ? v : throw new Java.Lang.IllegalArgumentException("Bad stream type " + streamType);
 
-        public int GetStreamVolume(Stream streamType)
-        {
-            GetStreamMaxVolume(streamType);
-            lock (volume) return volume[streamType];
-        }
-
         public void SetStreamVolume(Stream streamType, int index, VolumeNotificationFlags flags)
         {
             var max = GetStreamMaxVolume(streamType);
@@ -580,7 +560,6 @@ namespace Android.Media
             public int Priority { get; internal set; }
             public int Loop { get; internal set; }
             public float Rate { get; internal set; }
-            public bool Paused { get; internal set; }
             public bool Stopped { get; internal set; }
         }
 
@@ -619,14 +598,6 @@ namespace Android.Media
 
         // Waits until every load asked for so far has completed and its callback has run.
         public bool WaitForLoads(int millisecondsTimeout) => loading.Wait(millisecondsTimeout);
-
-        public void SetOnLoadCompleteListener(IOnLoadCompleteListener listener) => this.listener = listener;
-
-        public int Load(string path, int priority)
-        {
-            if (!File.Exists(path)) return 0;
-            return Enqueue(path, () => File.ReadAllBytes(path));
-        }
 
         // Raw resources are read through the context's resources, as Android does; a missing id throws from there.
         public int Load(Android.Content.Context context, int resId, int priority)
@@ -714,16 +685,6 @@ namespace Android.Media
             }
         }
 
-        public void Pause(int streamID)
-        {
-            lock (gate) { var p = Live(streamID); if (p != null) p.Paused = true; }
-        }
-
-        public void Resume(int streamID)
-        {
-            lock (gate) { var p = Live(streamID); if (p != null) p.Paused = false; }
-        }
-
         public void SetVolume(int streamID, float leftVolume, float rightVolume)
         {
             lock (gate)
@@ -787,43 +748,16 @@ namespace Android.Media.Audiofx
 {
     public partial class AudioEffect : Java.Lang.Object
     {
-        public const int Success = 0;
-        public const int ErrorInvalidOperation = -5;
-
-        internal AudioEffect(int audioSession)
-        {
-            AudioSession = audioSession;
-            Device.Current.Speaker.Add(this);
-        }
-
-        // The session the effect was created on (a stand-in record; Android keeps it internally).
-        public int AudioSession { get; }
-        public bool Enabled { get; private set; }
-        public bool Released { get; private set; }
-
-        public int SetEnabled(bool enabled)
-        {
-            if (Released) return ErrorInvalidOperation;
-            Enabled = enabled;
-            return Success;
-        }
-
-        public void Release()
-        {
-            Released = true;
-            Enabled = false;
-        }
+        internal AudioEffect() { }
     }
 
     public partial class AcousticEchoCanceler : AudioEffect
     {
-        AcousticEchoCanceler(int audioSession) : base(audioSession)
-        {
-        }
+        AcousticEchoCanceler() { }
 
         public static bool IsAvailable => Device.Current.Speaker.HasEchoCanceler;
 
-        // Made disabled, as Android makes it; null where the device has none.
-        public static AcousticEchoCanceler Create(int audioSession) => IsAvailable ? new AcousticEchoCanceler(audioSession) : null;
+        // Null where the device has none.
+        public static AcousticEchoCanceler Create(int audioSession) => IsAvailable ? new AcousticEchoCanceler() : null;
     }
 }

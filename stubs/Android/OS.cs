@@ -31,8 +31,6 @@ namespace Android.OS
         public const string Unknown = "unknown";
 
         public static string Manufacturer => Device.Current.Manufacturer;
-        public static string Model => Device.Current.Model;
-        public static string Brand => Device.Current.Manufacturer;
 
         // Apps see "unknown" from Android 8 on; GetSerial needs READ_PHONE_STATE and is closed to apps from Android 10.
         public static string Serial => (int)Device.Current.SdkInt >= 26 ? Unknown : Device.Current.SerialNumber;
@@ -49,7 +47,6 @@ namespace Android.OS
         {
             public static BuildVersionCodes SdkInt => Device.Current.SdkInt;
             public static string Release => Device.Current.VersionRelease;
-            public static string Sdk => ((int)Device.Current.SdkInt).ToString();
         }
     }
 
@@ -64,29 +61,11 @@ namespace Android.OS
 
         public void PutAll(Bundle b) { lock (b.map) foreach (var kv in b.map) Put(kv.Key, kv.Value); }
         public void PutString(string key, string value) => Put(key, value);
-        public void PutInt(string key, int value) => Put(key, value);
-        public void PutLong(string key, long value) => Put(key, value);
-        public void PutBoolean(string key, bool value) => Put(key, value);
-        public void PutStringArray(string key, string[] value) => Put(key, value);
-        public void PutParcelable(string key, IParcelable value) => Put(key, value);
 
         public object Get(string key) { lock (map) return key != null && map.TryGetValue(key, out var v) ? v : null; }
         public string GetString(string key) => Get(key) as string;
-        public string GetString(string key, string defaultValue) => Get(key) as string ?? defaultValue;
-        public int GetInt(string key) => GetInt(key, 0);
-        public int GetInt(string key, int defaultValue) => Get(key) is int i ? i : defaultValue;
-        public long GetLong(string key) => Get(key) is long l ? l : 0L;
-        public bool GetBoolean(string key) => GetBoolean(key, false);
-        public bool GetBoolean(string key, bool defaultValue) => Get(key) is bool b ? b : defaultValue;
-        public string[] GetStringArray(string key) => Get(key) as string[];
-        public IParcelable GetParcelable(string key) => Get(key) as IParcelable;
 
-        public bool ContainsKey(string key) { lock (map) return key != null && map.ContainsKey(key); }
         public ICollection<string> KeySet() { lock (map) return map.Keys.ToArray(); }
-        public void Remove(string key) { lock (map) map.Remove(key); }
-        public void Clear() { lock (map) map.Clear(); }
-        public int Size() { lock (map) return map.Count; }
-        public bool IsEmpty => Size() == 0;
     }
 
     public sealed partial class ParcelUuid : Java.Lang.Object, IParcelable
@@ -128,8 +107,6 @@ namespace Android.OS
 
         public PowerManager(Device device) { this.device = device; }
 
-        public bool IsInteractive => device.ScreenOn;
-
         public WakeLock NewWakeLock([GeneratedEnum] WakeLockFlags levelAndFlags, string tag)
         {
             var l = new WakeLock(levelAndFlags, tag);
@@ -139,12 +116,11 @@ namespace Android.OS
 
         public bool IsIgnoringBatteryOptimizations(string packageName) => device.BatteryOptimizationExempt.Contains(packageName);
 
-        // Held while acquired; reference counted unless told otherwise, and releasing an unheld lock throws, as Android does.
+        // Held while acquired; reference counted, and releasing an unheld lock throws, as Android does.
         public sealed partial class WakeLock : Java.Lang.Object, IHeldLock
         {
             readonly object gate = new object();
             int count;
-            bool referenceCounted = true;
 
             internal WakeLock(WakeLockFlags flags, string tag) { Flags = flags; Tag = tag; }
 
@@ -152,16 +128,14 @@ namespace Android.OS
             public string Tag { get; }
             public bool IsHeld { get { lock (gate) return count > 0; } }
 
-            public void SetReferenceCounted(bool value) { lock (gate) referenceCounted = value; }
-            public void Acquire() { lock (gate) count = referenceCounted ? count + 1 : 1; }
-            public void Acquire(long timeout) => Acquire();
+            public void Acquire() { lock (gate) count++; }
 
             public void Release()
             {
                 lock (gate)
                 {
                     if (count == 0) throw new Java.Lang.RuntimeException("WakeLock under-locked " + Tag);
-                    count = referenceCounted ? count - 1 : 0;
+                    count--;
                 }
             }
         }
@@ -180,7 +154,6 @@ namespace Android.OS
         public const string DirectoryPictures = "Pictures";
         public const string DirectoryPodcasts = "Podcasts";
         public const string DirectoryRingtones = "Ringtones";
-        public const string MediaMounted = "mounted";
 
         internal static readonly string[] StandardDirectories =
         {
@@ -189,10 +162,7 @@ namespace Android.OS
         };
 
         public static Java.IO.File ExternalStorageDirectory => new Java.IO.File(Device.Current.ExternalStorageRoot);
-        public static Java.IO.File DataDirectory => new Java.IO.File(System.IO.Path.Combine(Device.Current.StorageRoot, "data"));
         public static Java.IO.File DownloadCacheDirectory => new Java.IO.File(System.IO.Path.Combine(Device.Current.StorageRoot, "cache"));
-        public static Java.IO.File RootDirectory => new Java.IO.File(System.IO.Path.Combine(Device.Current.StorageRoot, "system"));
-        public static string ExternalStorageState => MediaMounted;
 
         public static Java.IO.File GetExternalStoragePublicDirectory(string type) =>
             new Java.IO.File(System.IO.Path.Combine(Device.Current.ExternalStorageRoot, type ?? ""));
@@ -219,23 +189,19 @@ namespace Android.Util
 
     public partial class AndroidRuntimeException : Java.Lang.RuntimeException
     {
-        public AndroidRuntimeException() { }
         public AndroidRuntimeException(string message) : base(message) { }
     }
 
     public sealed partial class Log : Java.Lang.Object
     {
-        // Logcat of the device; each line also goes to the debug output.
+        // Logcat of the device: each line goes to the debug output.
         static int Write(char level, string tag, string msg)
         {
             string line = level + "/" + tag + ": " + msg;
-            Device.Current.AddLogLine(line);
             System.Diagnostics.Debug.WriteLine(line);
             return line.Length;
         }
 
-        public static int Debug(string tag, string msg) => Write('D', tag, msg);
-        public static int Info(string tag, string msg) => Write('I', tag, msg);
         public static int Warn(string tag, string msg) => Write('W', tag, msg);
         public static int Error(string tag, string msg) => Write('E', tag, msg);
     }
@@ -271,11 +237,7 @@ namespace Android.Util
 
 namespace Android.Accounts
 {
-    public partial class OperationCanceledException : Android.Util.AndroidException
-    {
-        public OperationCanceledException() { }
-        public OperationCanceledException(string message) : base(message) { }
-    }
+    public partial class OperationCanceledException : Android.Util.AndroidException { }
 }
 
 namespace Android.Database
@@ -367,13 +329,8 @@ namespace Android.Provider
     public sealed partial class Settings : Java.Lang.Object
     {
         public const string ActionApplicationDetailsSettings = "android.settings.APPLICATION_DETAILS_SETTINGS";
-        public const string ActionIgnoreBatteryOptimizationSettings = "android.settings.IGNORE_BATTERY_OPTIMIZATION_SETTINGS";
         public const string ActionRequestIgnoreBatteryOptimizations = "android.settings.REQUEST_IGNORE_BATTERY_OPTIMIZATIONS";
         public const string ActionLocationSourceSettings = "android.settings.LOCATION_SOURCE_SETTINGS";
-        public const string ActionBluetoothSettings = "android.settings.BLUETOOTH_SETTINGS";
-        public const string ActionWifiSettings = "android.settings.WIFI_SETTINGS";
-        public const string ActionSettings = "android.settings.SETTINGS";
-        public const string ActionManageWriteSettings = "android.settings.action.MANAGE_WRITE_SETTINGS";
 
         public partial class SettingNotFoundException : Android.Util.AndroidException
         {
@@ -387,41 +344,20 @@ namespace Android.Provider
             return i;
         }
 
-        static int IntOf(IDictionary<string, string> table, string name, int def) =>
-            table.TryGetValue(name, out var v) && int.TryParse(v, out var i) ? i : def;
-
         static string StringOf(IDictionary<string, string> table, string name) => table.TryGetValue(name, out var v) ? v : null;
 
         public sealed partial class System : Java.Lang.Object
         {
             public const string ScreenBrightness = "screen_brightness";
-            public const string ScreenBrightnessMode = "screen_brightness_mode";
-            public const string ScreenOffTimeout = "screen_off_timeout";
             public const string Time1224 = "time_12_24";
 
             public static int GetInt(ContentResolver cr, string name) => IntOf(cr.HostDevice.SystemSettings, name);
-            public static int GetInt(ContentResolver cr, string name, int def) => IntOf(cr.HostDevice.SystemSettings, name, def);
             public static string GetString(ContentResolver resolver, string name) => StringOf(resolver.HostDevice.SystemSettings, name);
         }
 
         public sealed partial class Secure : Java.Lang.Object
         {
-            public const string AndroidId = "android_id";
-            public const string LocationMode = "location_mode";
-
-            public static int GetInt(ContentResolver cr, string name) => IntOf(cr.HostDevice.SecureSettings, name);
-            public static int GetInt(ContentResolver cr, string name, int def) => IntOf(cr.HostDevice.SecureSettings, name, def);
             public static string GetString(ContentResolver resolver, string name) => StringOf(resolver.HostDevice.SecureSettings, name);
-        }
-
-        public sealed partial class Global : Java.Lang.Object
-        {
-            public const string AirplaneModeOn = "airplane_mode_on";
-            public const string DeviceName = "device_name";
-
-            public static int GetInt(ContentResolver cr, string name) => IntOf(cr.HostDevice.GlobalSettings, name);
-            public static int GetInt(ContentResolver cr, string name, int def) => IntOf(cr.HostDevice.GlobalSettings, name, def);
-            public static string GetString(ContentResolver resolver, string name) => StringOf(resolver.HostDevice.GlobalSettings, name);
         }
     }
 
@@ -438,7 +374,6 @@ namespace Android.Provider
             public const string MimeType = "mime_type";
             public const string Size = "_size";
             public const string Title = "title";
-            public const string DateAdded = "date_added";
         }
 
         public sealed partial class Images : Java.Lang.Object
@@ -452,12 +387,8 @@ namespace Android.Provider
             public partial class Thumbnails : Java.Lang.Object
             {
                 public const string _Id = "_id";
-                public const string Data = "_data";
-                public const string ImageId = "image_id";
-                public const string Kind = "kind";
 
                 public static Android.Net.Uri ExternalContentUri => ContentUri("external", "images/thumbnails");
-                public static Android.Net.Uri InternalContentUri => ContentUri("internal", "images/thumbnails");
 
                 // Decodes the image with the given id and scales it: 512x384 at most for Mini, 96x96 cropped for Micro.
                 public static Android.Graphics.Bitmap GetThumbnail(ContentResolver cr, long origId, [GeneratedEnum] ThumbnailKind kind, Android.Graphics.BitmapFactory.Options options)
@@ -493,11 +424,8 @@ namespace Android.Provider
             public partial class Thumbnails : Java.Lang.Object
             {
                 public const string _Id = "_id";
-                public const string Data = "_data";
-                public const string VideoId = "video_id";
 
                 public static Android.Net.Uri ExternalContentUri => ContentUri("external", "video/thumbnails");
-                public static Android.Net.Uri InternalContentUri => ContentUri("internal", "video/thumbnails");
             }
         }
 
@@ -750,7 +678,6 @@ namespace Android.Hardware
         public SensorManager(Device device) { this.device = device; }
 
         public Sensor GetDefaultSensor([GeneratedEnum] SensorType type) => device.Sensors.FirstOrDefault(s => s.Type == type);
-        public IList<Sensor> GetSensorList([GeneratedEnum] SensorType type) => device.Sensors.Where(s => s.Type == type).ToList();
 
         public bool RegisterListener(ISensorEventListener listener, Sensor sensor, [GeneratedEnum] SensorDelay samplingPeriodUs)
         {
@@ -760,7 +687,6 @@ namespace Android.Hardware
         }
 
         public void UnregisterListener(ISensorEventListener listener) => device.RemoveSensorListener(listener, null);
-        public void UnregisterListener(ISensorEventListener listener, Sensor sensor) => device.RemoveSensorListener(listener, sensor);
     }
 }
 
@@ -771,7 +697,6 @@ namespace Android.Locations
         public const string GpsProvider = "gps";
         public const string NetworkProvider = "network";
         public const string PassiveProvider = "passive";
-        public const string FusedProvider = "fused";
 
         readonly Device device;
 
@@ -781,9 +706,6 @@ namespace Android.Locations
         public bool IsProviderEnabled(string provider) =>
             provider == null ? throw new Java.Lang.IllegalArgumentException("provider doesn't exist: null") :
             device.LocationProviders.TryGetValue(provider, out var on) && on;
-
-        public IList<string> AllProviders => device.LocationProviders.Keys.ToList();
-        public bool IsLocationEnabled => device.LocationProviders.Values.Any(v => v);
     }
 }
 
@@ -838,9 +760,6 @@ namespace Android.Net
             return new Uri(b.TrimEnd('/') + "/" + Encode(pathSegment, null) + suffix);
         }
 
-        public static Uri FromParts(string scheme, string ssp, string fragment) =>
-            new Uri(scheme + ":" + Encode(ssp, null) + (fragment != null ? "#" + Encode(fragment, null) : ""));
-
         // Like Uri.encode: letters, digits and "_-!.~'()*" stay, and the allowed characters given; the rest is %XX of UTF-8.
         public static string Encode(string s, string allow)
         {
@@ -860,21 +779,15 @@ namespace Android.Net
         public string Scheme { get; }
         public string EncodedAuthority { get; }
         public string Authority => Decode(EncodedAuthority);
-        public string Host => Authority?.Split('@').Last().Split(':')[0];
         public string EncodedPath { get; }
         public string Path => Decode(EncodedPath);
         public string EncodedQuery { get; }
-        public string Query => Decode(EncodedQuery);
         public string EncodedFragment { get; }
-        public string Fragment => Decode(EncodedFragment);
         public string SchemeSpecificPart { get; }
         public bool IsHierarchical { get; }
-        public bool IsAbsolute => Scheme != null;
 
         public IList<string> PathSegments =>
             (EncodedPath ?? "").Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries).Select(Decode).ToList();
-
-        public string LastPathSegment => PathSegments.LastOrDefault();
 
         public override string ToString() => text;
         public override bool Equals(object obj) => obj is Uri u && u.text == text;
@@ -897,10 +810,7 @@ namespace Android.Net
         }
 
         public ConnectivityType Type { get; }
-        public string TypeName => Type == ConnectivityType.Wifi ? "WIFI" : Type.ToString().ToUpperInvariant();
         public bool IsConnected { get; }
-        public bool IsConnectedOrConnecting => IsConnected;
-        public bool IsAvailable => true;
         public string ExtraInfo { get; }
     }
 
@@ -952,7 +862,6 @@ namespace Android.Net.Wifi
         public int IpAddress { get; }
         public int NetworkId { get; }
         public int Rssi { get; }
-        public string MacAddress => "02:00:00:00:00:00";
     }
 
     public partial class DhcpInfo : Java.Lang.Object
@@ -961,9 +870,7 @@ namespace Android.Net.Wifi
         public int Gateway { get; set; }
         public int Netmask { get; set; }
         public int Dns1 { get; set; }
-        public int Dns2 { get; set; }
         public int ServerAddress { get; set; }
-        public int LeaseDuration { get; set; }
     }
 
     public partial class WifiManager : Java.Lang.Object
@@ -972,7 +879,6 @@ namespace Android.Net.Wifi
 
         public WifiManager(Device device) { this.device = device; }
 
-        public bool IsWifiEnabled => device.WifiEnabled;
         public WifiInfo ConnectionInfo => new WifiInfo(device.WifiConnection);
 
         // Addresses as ints with the first byte lowest, as Android packs them.
@@ -986,7 +892,6 @@ namespace Android.Net.Wifi
         }
 
         public WifiLock CreateWifiLock([GeneratedEnum] WifiMode lockType, string tag) { var l = new WifiLock(lockType, tag); device.TrackLock(l); return l; }
-        public WifiLock CreateWifiLock(string tag) => CreateWifiLock(WifiMode.Full, tag);
         public MulticastLock CreateMulticastLock(string tag) { var l = new MulticastLock(tag); device.TrackLock(l); return l; }
 
         // Held while acquired; counted unless SetReferenceCounted(false); an extra Release throws "under-locked".

@@ -52,8 +52,6 @@ namespace Xamarin.Essentials
 
     public partial class ActivityStateChangedEventArgs : EventArgs
     {
-        public ActivityStateChangedEventArgs(Activity activity, ActivityState state) { Activity = activity; State = state; }
-        public Activity Activity { get; }
         public ActivityState State { get; }
     }
 
@@ -102,8 +100,6 @@ namespace Rg.Plugins.Popup
 {
     public static partial class Popup
     {
-        public static bool IsInitialized => Android.Host.Device.Current.PopupContext != null;
-
         public static void Init(Context context)
         {
             Android.Host.Device.Current.PopupContext = context ?? throw new ArgumentNullException(nameof(context));

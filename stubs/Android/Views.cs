@@ -171,12 +171,6 @@ namespace Android.Views
 
     public partial class KeyEvent : Java.Lang.Object
     {
-        public KeyEvent(KeyEventActions action, [GeneratedEnum] Keycode code)
-        {
-            Action = action; KeyCode = code;
-            DownTime = EventTime = Android.OS.SystemClock.UptimeMillis();
-        }
-
         public KeyEvent(long downTime, long eventTime, KeyEventActions action, [GeneratedEnum] Keycode code, int repeat)
         {
             DownTime = downTime; EventTime = eventTime; Action = action; KeyCode = code; RepeatCount = repeat;
@@ -194,10 +188,6 @@ namespace Android.Views
         public bool IsCanceled => (Flags & KeyEventFlags.Canceled) != 0;
 
         public void StartTracking() => Flags |= KeyEventFlags.Tracking;
-
-        // The held repeat that Android flags as a long press.
-        public static KeyEvent ChangeFlags(KeyEvent e, KeyEventFlags flags) =>
-            new KeyEvent(e.DownTime, e.EventTime, e.Action, e.KeyCode, e.RepeatCount) { Flags = flags };
 
         // The dispatcher's verdict on an up event: it was tracked, and a long press (when done) cancels the click.
         internal void SetTracking(bool tracking, bool canceled)
@@ -240,7 +230,6 @@ namespace Android.Views
         public MetaKeyStates MetaState { get; private set; }
 
         public void OffsetLocation(float deltaX, float deltaY) { X += deltaX; Y += deltaY; }
-        public void Recycle() { }
     }
 
     public partial class View : Java.Lang.Object
@@ -253,13 +242,11 @@ namespace Android.Views
         public Context Context { get; }
         public Resources Resources => Context.Resources;
         public int Id { get; set; }
-        public object Tag { get; set; }
         public ViewGroup Parent { get; internal set; }
         public View RootView { get { var v = this; while (v.Parent != null) v = v.Parent; return v; } }
 
         public ViewStates Visibility { get; set; }
         public bool Enabled { get; set; } = true;
-        public float Alpha { get; set; } = 1f;
         public float ScaleX { get; set; } = 1f;
         public float ScaleY { get; set; } = 1f;
         public StatusBarVisibility SystemUiVisibility { get; set; }
@@ -349,37 +336,7 @@ namespace Android.Views
         protected virtual void OnDraw(Canvas canvas) { }
         protected virtual void DispatchDraw(Canvas canvas) { }
 
-        public bool Focusable { get; set; }
-        public bool IsFocused { get; private set; }
-        public virtual bool HasFocus => IsFocused;
-
         public event EventHandler<FocusChangeEventArgs> FocusChange;
-
-        public bool RequestFocus()
-        {
-            if (!Focusable || Visibility != ViewStates.Visible) return false;
-            if (IsFocused) return true;
-            FindFocus(RootView)?.ClearFocus();
-            IsFocused = true;
-            OnFocusChanged(true);
-            return true;
-        }
-
-        public void ClearFocus()
-        {
-            if (!IsFocused) return;
-            IsFocused = false;
-            OnFocusChanged(false);
-        }
-
-        static View FindFocus(View v)
-        {
-            if (v.IsFocused) return v;
-            if (v is ViewGroup g) foreach (var c in g.Children) { var f = FindFocus(c); if (f != null) return f; }
-            return null;
-        }
-
-        protected virtual void OnFocusChanged(bool gainFocus) => FocusChange?.Invoke(this, new FocusChangeEventArgs(true, gainFocus));
 
         public View FindViewById(int id)
         {
@@ -388,7 +345,6 @@ namespace Android.Views
             return null;
         }
 
-        public virtual bool DispatchKeyEvent(KeyEvent e) => IsFocused ? false : FindFocus(this)?.DispatchKeyEvent(e) ?? false;
         public virtual bool DispatchTouchEvent(MotionEvent e) => Enabled && Visibility == ViewStates.Visible && OnTouchEvent(e);
         public virtual bool OnTouchEvent(MotionEvent e) => false;
 
@@ -404,8 +360,6 @@ namespace Android.Views
 
         public partial class FocusChangeEventArgs : EventArgs
         {
-            public FocusChangeEventArgs(bool handled, bool hasFocus) { Handled = handled; HasFocus = hasFocus; }
-            public bool Handled { get; set; }
             public bool HasFocus { get; }
         }
     }
@@ -417,8 +371,6 @@ namespace Android.Views
         public ViewGroup(Context context) : base(context) { }
 
         internal IReadOnlyList<View> Children => children;
-        public int ChildCount => children.Count;
-        public View GetChildAt(int index) => index >= 0 && index < children.Count ? children[index] : null;
 
         public virtual void AddView(View child) => AddView(child, -1);
 
@@ -433,12 +385,6 @@ namespace Android.Views
         public virtual void RemoveView(View view)
         {
             if (children.Remove(view)) view.Parent = null;
-        }
-
-        public virtual void RemoveAllViews()
-        {
-            foreach (var c in children) c.Parent = null;
-            children.Clear();
         }
 
         // Each child is measured against the group's size and placed at its top-left, inside the padding.
@@ -489,8 +435,6 @@ namespace Android.Views
             }
         }
 
-        public override bool HasFocus => IsFocused || children.Any(c => c.HasFocus);
-
         // The topmost child under the point gets the event, in its own coordinates.
         public override bool DispatchTouchEvent(MotionEvent e)
         {
@@ -523,17 +467,12 @@ namespace Android.Views
     {
         readonly List<IOnGlobalLayoutListener> globalLayout = new List<IOnGlobalLayoutListener>();
 
-        public bool IsAlive => true;
-
         // A listener added twice is called twice, as Android's list allows.
         public void AddOnGlobalLayoutListener(IOnGlobalLayoutListener victim)
         {
             if (victim == null) throw new Java.Lang.IllegalArgumentException("listener");
             lock (globalLayout) globalLayout.Add(victim);
         }
-
-        public void RemoveOnGlobalLayoutListener(IOnGlobalLayoutListener victim) { lock (globalLayout) globalLayout.Remove(victim); }
-        public void RemoveGlobalOnLayoutListener(IOnGlobalLayoutListener victim) => RemoveOnGlobalLayoutListener(victim);
 
         public void DispatchOnGlobalLayout()
         {
@@ -556,8 +495,6 @@ namespace Android.Views
     public partial class WindowManagerLayoutParams : Java.Lang.Object
     {
         public const float BrightnessOverrideNone = -1f;
-        public const float BrightnessOverrideOff = 0f;
-        public const float BrightnessOverrideFull = 1f;
 
         public WindowManagerFlags Flags { get; set; }
         public float ScreenBrightness { get; set; } = BrightnessOverrideNone;
@@ -608,25 +545,14 @@ namespace Android.Views
             return true;
         }
 
-        public bool HasFeature([GeneratedEnum] WindowFeatures feature) => features.Contains(feature);
-
         public void SetFlags([GeneratedEnum] WindowManagerFlags flags, [GeneratedEnum] WindowManagerFlags mask) =>
             attributes.Flags = (attributes.Flags & ~mask) | (flags & mask);
 
         public void AddFlags([GeneratedEnum] WindowManagerFlags flags) => SetFlags(flags, flags);
-        public void ClearFlags([GeneratedEnum] WindowManagerFlags flags) => SetFlags(0, flags);
 
         public void SetStatusBarColor(Color color) => StatusBarColor = color;
         public void SetNavigationBarColor(Color color) => NavigationBarColor = color;
         public void SetDecorFitsSystemWindows(bool decorFitsSystemWindows) => DecorFitsSystemWindows = decorFitsSystemWindows;
-
-        public void SetContentView(View view)
-        {
-            var d = (ViewGroup)DecorView;
-            d.RemoveAllViews();
-            if (view != null) d.AddView(view);
-            HasContent = true;
-        }
 
         // Measures and lays out the decor view at the given size, then tells the global-layout listeners.
         public void PerformLayout(int width, int height)
@@ -636,7 +562,8 @@ namespace Android.Views
             DecorView.ViewTreeObserver.DispatchOnGlobalLayout();
         }
 
-        public bool SuperDispatchKeyEvent(KeyEvent e) => DecorView.DispatchKeyEvent(e);
+        // No view takes focus here, so none consumes a key.
+        public bool SuperDispatchKeyEvent(KeyEvent e) => false;
         public bool SuperDispatchTouchEvent(MotionEvent e) => DecorView.DispatchTouchEvent(e);
     }
 }

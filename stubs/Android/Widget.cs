@@ -150,7 +150,6 @@ namespace Android.Widget
             // The underline background and plain-text typing of Android's edit field.
             Background = new GradientDrawable();
             InputType = InputTypes.ClassText;
-            Focusable = true;
         }
 
         public void SetSelection(int index)
@@ -167,7 +166,6 @@ namespace Android.Widget
             Background = new GradientDrawable();
             // Material buttons show their text in capitals.
             SetAllCaps(true);
-            Focusable = true;
         }
     }
 
@@ -189,8 +187,6 @@ namespace Android.Widget
                 CheckedChange?.Invoke(this, new CheckedChangeEventArgs(value));
             }
         }
-
-        public void Toggle() => Checked = !Checked;
 
         public partial class CheckedChangeEventArgs : EventArgs
         {
