@@ -80,6 +80,15 @@ namespace landenex.Tests
             Assert.StartsWith(phone.StorageRoot, path);
             Assert.Equal(40, BitmapFactory.DecodeFile(path).Width);
 
+            // A source that is no image fails and keeps the old picture; a rename onto a taken name keeps both.
+            Assert.False(await io.SavePictureToDisk(ImageSource.FromStream(() => new MemoryStream(new byte[] { 1, 2, 3 })), "avatar"));
+            Assert.Equal(40, BitmapFactory.DecodeFile(path).Width);
+            Assert.True(await io.SavePictureToDisk(ImageSource.FromStream(() => new MemoryStream(Jpeg(30, 20))), "taken"));
+            var taken = Made(io.GetPictureFromDisk("taken"));
+            io.RenamePictureFile("avatar", "taken");
+            Assert.Equal(40, BitmapFactory.DecodeFile(path).Width);
+            Assert.Equal(30, BitmapFactory.DecodeFile(taken).Width);
+
             io.RenamePictureFile("avatar", "avatar2");
             Assert.Null(io.GetPictureFromDisk("avatar"));
             Assert.NotNull(Made(io.GetPictureFromDisk("avatar2")));

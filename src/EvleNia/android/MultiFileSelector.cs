@@ -120,6 +120,7 @@ namespace EvleNia.android
                         fileInfo.FullName = cursor.GetString(idx);
                         fileInfo.FileID = cursor.GetInt(cursor.GetColumnIndex(MainActivity.sFILESELECTED02));
                     }
+                    cursor.Close();
                 }
 
                 if (idx == -1)
@@ -188,6 +189,7 @@ namespace EvleNia.android
                             // nothing matches.
                             if (content.Count == 0)
                             {
+                                content.Close();
                                 content = context.ContentResolver.Query(
                                     contentExternalUri,
                                     columns,
@@ -200,6 +202,7 @@ namespace EvleNia.android
                             content.MoveToFirst();
                             fileInfo.FileID = content.GetInt(content.GetColumnIndex(MainActivity.sFILESELECTED02));
                             fileInfo.FullName = content.GetString(colidx);
+                            content.Close();
                         }
                     }
                 }
@@ -606,8 +609,11 @@ namespace EvleNia.android
             var contentResolver = global::Android.App.Application.Context.ContentResolver;
             var thumbnailUri = MediaStore.Images.Thumbnails.ExternalContentUri;
             var column = MediaStore.Images.Thumbnails._Id;
-            var cursor = contentResolver.Query(thumbnailUri, null, column + MainActivity.sFILERESPONSE03, new string[] { image_id.ToString() }, null);
-            // The cursor from Query may be null, and this loop does not check it.
+            var cursor = contentResolver.Query(thumbnailUri, null, MediaStore.Images.Thumbnails.ImageId + MainActivity.sFILERESPONSE03, new string[] { image_id.ToString() }, null);
+            if (cursor == null)
+            {
+                return;
+            }
             cursor.MoveToFirst();
             while (!cursor.IsAfterLast)
             {
@@ -622,6 +628,7 @@ namespace EvleNia.android
                 }
                 cursor.MoveToNext();
             }
+            cursor.Close();
         }
 
 
@@ -630,7 +637,11 @@ namespace EvleNia.android
             var contentResolver = global::Android.App.Application.Context.ContentResolver;
             var thumbnailUri = MediaStore.Video.Thumbnails.ExternalContentUri;
             var column = MediaStore.Video.Thumbnails._Id;
-            var cursor = contentResolver.Query(thumbnailUri, null, column + MainActivity.sFILERESPONSE03, new string[] { image_id.ToString() }, null);
+            var cursor = contentResolver.Query(thumbnailUri, null, MediaStore.Video.Thumbnails.VideoId + MainActivity.sFILERESPONSE03, new string[] { image_id.ToString() }, null);
+            if (cursor == null)
+            {
+                return;
+            }
             cursor.MoveToFirst();
             while (!cursor.IsAfterLast)
             {
@@ -644,6 +655,7 @@ namespace EvleNia.android
                 }
                 cursor.MoveToNext();
             }
+            cursor.Close();
         }
 
         Android.Net.Uri getImageId(string path)
@@ -659,11 +671,13 @@ namespace EvleNia.android
             {
                 //Android.Net.Uri.WithAppendedPath を用いて、Uriを作成する
                 int id = cursor.GetInt(cursor.GetColumnIndex(MainActivity.sFILESELECTED02));
+                cursor.Close();
                 return Android.Net.Uri.WithAppendedPath(
                     MediaStore.Images.Media.ExternalContentUri,
                     id.ToString());
             }
-            else if (!string.IsNullOrEmpty(path))
+            cursor?.Close();
+            if (!string.IsNullOrEmpty(path))
             {
                 var values = new ContentValues();
 
@@ -678,9 +692,8 @@ namespace EvleNia.android
             int imgId = -1;
 
             var cr = Platform.AppContext.ContentResolver;
-            // This looks the path up in the images table, not the video table, and returns -1 when
-            // nothing matches.
-            var cursor = cr.Query(MediaStore.Images.Media.ExternalContentUri,
+            // Returns -1 when nothing in the video table matches.
+            var cursor = cr.Query(MediaStore.Video.Media.ExternalContentUri,
                 new string[] { MainActivity.sFILESELECTED02 },
                 MainActivity.sFILESELECTED12,
                 new string[] { path }, null);
@@ -689,6 +702,7 @@ namespace EvleNia.android
             {
                 imgId = cursor.GetInt(cursor.GetColumnIndex(MainActivity.sFILESELECTED02));
             }
+            cursor?.Close();
             return imgId;
         }
 

@@ -61,6 +61,13 @@ namespace landenex.Droid
 
                 var filePath = System.IO.Path.Combine(pictures, imageName);
 
+                // The picture is loaded before the old file is touched, so a source that fails to
+                // load leaves the previous picture in place.
+                var bitmap = await new StreamImagesourceHandler().LoadImageAsync(source, _Context);
+                if (bitmap == null)
+                {
+                    return false;
+                }
 
                 // The old file is removed first. OpenOrCreate would otherwise overwrite in place
                 // and leave trailing bytes from a longer previous image.
@@ -70,7 +77,6 @@ namespace landenex.Droid
                 }
                 using (FileStream fs = new FileStream(filePath, FileMode.OpenOrCreate))
                 {
-                    var bitmap = await new StreamImagesourceHandler().LoadImageAsync(source, _Context);
                     await bitmap.CompressAsync(Bitmap.CompressFormat.Jpeg, 60, fs);
                 }
                 return true;
@@ -133,11 +139,13 @@ namespace landenex.Droid
                         dst += Constants.DEFAULT_PICTURE_NAME_EXTENSION;
                     }
                     var dstFilePath = Path.Combine(picturePath, dst);
-                    // An existing destination is kept and the source is still deleted, so a rename
-                    // onto a taken name drops the source file's content.
+                    // An existing destination is kept, and so is the source: a rename onto a taken
+                    // name changes nothing.
                     if (!File.Exists(dstFilePath))
+                    {
                         File.Copy(filePath, dstFilePath);
-                    File.Delete(filePath);
+                        File.Delete(filePath);
+                    }
                 }
                 catch (Exception)
                 {
