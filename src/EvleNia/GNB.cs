@@ -468,6 +468,8 @@ namespace EvleNia
 					filter.AddAction(BluetoothAdapter.ActionScanModeChanged);
 					filter.AddAction(BluetoothDevice.ActionUuid);
 					filter.AddAction(BluetoothAdapter.ActionStateChanged);
+					filter.AddAction(BluetoothAdapter.ActionDiscoveryStarted);
+					filter.AddAction(BluetoothAdapter.ActionDiscoveryFinished);
 
 					activity.RegisterReceiver(this, filter);
 				}
@@ -520,6 +522,7 @@ namespace EvleNia
 						{
 							return;
 						}
+						ScanDevices.Add(new ClientInfo { Name = name, Address = device.Address });
 
 						switch (device.Type)
 						{
@@ -721,7 +724,7 @@ namespace EvleNia
 					{
 						int statusBT = intent.GetIntExtra(BluetoothAdapter.ExtraState, -1);
 						int previousStatusBT = intent.GetIntExtra(BluetoothAdapter.ExtraPreviousState, -1);
-						bool success = statusBT == (int)ScanMode.ConnectableDiscoverable;
+						bool success = statusBT == (int)Android.Bluetooth.State.On;
 
 						Redirect(this, new ServerEventArgs()
 						{
@@ -732,6 +735,7 @@ namespace EvleNia
 					}
 					else if (action == BluetoothAdapter.ActionDiscoveryStarted)
 					{
+						ClearScanDevices();
 						Redirect(this, new ServerEventArgs()
 						{
 							EventSource = ServerEventSource.Bluetooth,

@@ -226,6 +226,24 @@ namespace landenex.Tests
         }
 
         [Fact]
+        public void TwoStartsQueuedBehindTheMainThreadRunOneScanThatStops()
+        {
+            var starts = new Thread[2];
+            Device.Default.RunOnMainThread(() =>
+            {
+                for (int i = 0; i < starts.Length; i++) (starts[i] = new Thread(NB.StartLEScanning)).Start();
+                Thread.Sleep(300);
+            });
+            foreach (var start in starts) start.Join();
+            var running = Device.Default.BluetoothAdapter.RunningScans.Count;
+
+            NB.StopLEScanning();
+
+            Assert.Equal(1, running);
+            Assert.True(Wait(() => Device.Default.BluetoothAdapter.RunningScans.Count == 0));
+        }
+
+        [Fact]
         public void ScannedPeerIsKeptWhenTheNextScanStarts()
         {
             var c = Advertiser("Speaker");

@@ -335,7 +335,7 @@ namespace EvleNia.android
                                 // The state changes before the read is issued, so a callback that
                                 // completes the read is always seen in the wait state.
                                 this.CurrentConnection.State = NearbyLEPacket.STATE.WaitForCIDValueRead;
-                                this.CurrentConnection.CharacteristicCID.GetValue();
+                                this.CurrentConnection.Gatt.ReadCharacteristic(this.CurrentConnection.CharacteristicCID);
                                 break;
                             case NearbyLEPacket.STATE.WaitForCIDValueRead:
                                 if (this.CurrentConnection.IsCIDValueRead)

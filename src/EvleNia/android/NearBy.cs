@@ -1009,7 +1009,7 @@ namespace EvleNia.android
 
                     Thread.Sleep(sleep);
                 }
-                return false;
+                return IsConnected;
             }
 
             public async Task<bool> ConnectAsync(string userid, string nbid)

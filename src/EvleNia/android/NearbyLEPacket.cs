@@ -33,12 +33,11 @@ namespace EvleNia.android
                 if (ValidatedOnMtu(address))
                     if (status == GattStatus.Success)
                     {
-                        // The stored MTU is capped at 185, while UpdateConnection below records
-                        // the raw value in the list entry; GetNotVerify skips entries whose MTU is
-                        // at least 185.
+                        // The stored MTU is capped at 185, in the list entry too; GetNotVerify
+                        // skips entries whose MTU is at least 185.
                         CurrentConnection.MTU = mtu > 185 ? 185 : mtu;
                         CurrentConnection.IsMTUReply = true;
-                        UpdateConnection(address, mtu);
+                        UpdateConnection(address, CurrentConnection.MTU);
                         
                             if (IsShow)
                         {
@@ -234,7 +233,7 @@ namespace EvleNia.android
                     if (_BluetoothLeScanner == null)
                         _BluetoothLeScanner = _BluetoothAdapter.BluetoothLeScanner;
 
-                    if (_BluetoothLeScanner != null)
+                    if (_BluetoothLeScanner != null && !IsScanning)
                     {
                         // IsScanning is set before StartScan so a second queued start does
                         // nothing; the catch clears it again if the start throws.
@@ -261,7 +260,7 @@ namespace EvleNia.android
                     if (_BluetoothLeScanner == null)
                         _BluetoothLeScanner = _BluetoothAdapter.BluetoothLeScanner;
 
-                    if (_BluetoothLeScanner != null)
+                    if (_BluetoothLeScanner != null && !IsScanning)
                     {
                         IsScanning = true; //BluetoothLeScanner is null if BT adapter is disabled
                         RemoveBluetoothConnection();
