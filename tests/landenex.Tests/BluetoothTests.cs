@@ -183,7 +183,54 @@ namespace landenex.Tests
                 Assert.True(Done(a.NearBy.SyncFileClientWriteAsync(Frame(1, 7, 1, data), 1000)));
                 Assert.True(WaitFor(() => b.Got(b.Files).Any(f => f.TypeOfEvent == SyncFileEventTypes.Receive)));
                 Assert.Equal(data, b.Got(b.Files).First(f => f.TypeOfEvent == SyncFileEventTypes.Receive).Packet.Data);
+
+                // A frame whose header arrives in two parts.
+                var frame = Frame(1, 8, 1, Bytes(20, 1));
+                Assert.True(Done(a.NearBy.SyncFileClientWriteAsync(frame.Take(5).ToArray(), 1000)));
+                Thread.Sleep(200);
+                Assert.True(Done(a.NearBy.SyncFileClientWriteAsync(frame.Skip(5).ToArray(), 1000)));
+                Assert.True(WaitFor(() => b.Got(b.Files).Count(f => f.TypeOfEvent == SyncFileEventTypes.Receive) == 2));
+                Assert.Equal(Bytes(20, 1), b.Got(b.Files).Last(f => f.TypeOfEvent == SyncFileEventTypes.Receive).Packet.Data);
             });
+        }
+
+        [Fact]
+        public void FileLinksCloseWhereAskedAndWhereNotListened()
+        {
+            WithPeer((a, b) =>
+            {
+                var device = new Device("C");
+                var c = new Side(device, device.Run(() => new NearBy()), "third");
+                try
+                {
+                    // C does not listen for the phone: it closes the link, so writes to it fail.
+                    Assert.True(Done(a.NearBy.ConnectBTFileAsync(c.Address)));
+                    Assert.True(WaitFor(() => !Done(a.NearBy.SyncFileClientWriteAsync(Frame(1, 0, 1, Bytes(8, 0)), 1000))));
+
+                    // Disconnecting C leaves the link to B, the current one, up.
+                    b.Device.Run(() => b.NearBy.SyncFileServerListeningStart(a.Address, new Xing.SYNC_FILE_PARAMETER()));
+                    Assert.True(Done(a.NearBy.ConnectBTFileAsync(b.Address)));
+                    a.NearBy.SyncFileClientDisconnect(c.Address);
+                    Assert.True(a.NearBy.IsSyncFileServerConnected);
+                    Assert.True(Done(a.NearBy.SyncFileClientWriteAsync(Frame(1, 0, 1, Bytes(8, 2)), 1000)));
+                    Assert.True(WaitFor(() => b.Got(b.Files).Any(f => f.TypeOfEvent == SyncFileEventTypes.Receive)));
+                    Assert.DoesNotContain(b.Got(b.Files), f => f.TypeOfEvent == SyncFileEventTypes.ConnectionLost);
+                }
+                finally
+                {
+                    c.Stop();
+                }
+            });
+        }
+
+        // A Nearby peer seen without a user id yet is kept by the daily clean-up until its validation has failed 3 times.
+        [Fact]
+        public void NearbyPeerWithoutUserIdOutlivesTheCleanUp()
+        {
+            var server = new NearBy.Server(null, null, null, null);
+            server.UpdateConnection("", "endpoint", true);
+            server.RetrieveLastActiveToday().Wait();
+            Assert.Equal(new[] { "endpoint" }, server.GetUnknownConnection());
         }
 
         [Fact]

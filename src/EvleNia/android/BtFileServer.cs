@@ -98,8 +98,9 @@ namespace EvleNia.android
                 }
                 catch (Exception ex)
                 {
-                    // Messages are lowercased before matching, and both pool strings map to
-                    // BrokenPipe.
+                    // The socket that failed to connect is dropped. Messages are lowercased before
+                    // matching, and both pool strings map to BrokenPipe.
+                    RemoveOutgoingSocket(address);
                     if (ex.Message.ToLower().IndexOf(Strings.StringPool.GetString160()) >= 0) 
                         result = BTCONNECTION.RESULT.BrokenPipe;
                     else if (ex.Message.ToLower().IndexOf(Strings.StringPool.GetString161()) >= 0)

@@ -261,8 +261,8 @@ namespace EvleNia.android
 
             /// <summary>
             /// Runs on its own thread because Accept blocks. Accept errors are logged and the loop
-            /// retries while KeepAlive holds. If opening the listener fails, the thread ends
-            /// without raising any event.
+            /// retries while KeepAlive holds. If opening the listener fails, STATUS false is raised
+            /// and Start may be called again.
             /// </summary>
             private void ServerThreadLoop()
             {
@@ -295,9 +295,16 @@ namespace EvleNia.android
                 }
                 catch (Exception)
                 {
+                    if (KeepAlive)
+                    {
+                        IsStarted = false;
+                        OnServerEventRedirect?.Invoke(this, new ServerEventArgs() { EventSource = ServerEventSource.BT, EventType = ServerEventTypes.STREAMSERVER_STATUS, Value = false });
+                    }
                 }
                 finally
-                {          
+                {
+                    // A Stop that came before the listener was opened could not close it.
+                    if (!KeepAlive) A(ServerSocket);
                 }
             }
 

@@ -293,13 +293,15 @@ namespace EvleNia.android
                             BluetoothSocket clientSocket = ServerSocket.Accept();
 
                             // Sockets from any other address, or any socket arriving while not
-                            // listening, are neither handled nor kept.
+                            // listening, are closed.
                             if (clientSocket != null && IsListening && ListenToAddress == clientSocket.RemoteDevice.Address)
                             {
                                 Thread th = new Thread(new ParameterizedThreadStart(ClientThread));
                                 th.Name = $"BFSS{clientSocket.RemoteDevice.Address}";
                                 th.Start(clientSocket);
                             }
+                            else
+                                NearBy.Close2(clientSocket);
                         }
                         catch { }
                     }
@@ -307,10 +309,17 @@ namespace EvleNia.android
                 }
                 catch (System.Exception ex)
                 {
-
+                    // Opening the listener failed: reported as in Start, and Start may be called again.
+                    if (KeepAlive)
+                    {
+                        IsStarted = false;
+                        OnServerEventRedirect?.Invoke(this, new ServerEventArgs() { EventSource = ServerEventSource.BtExternal, EventType = ServerEventTypes.BackgroundStarted, Value = false });
+                    }
                 }
                 finally
                 {
+                    // A Stop that came before the listener was opened could not close it.
+                    if (!KeepAlive) NearBy.Close2(ServerSocket);
                 }
             }
             private void ClientThread(object connection)
@@ -425,11 +434,14 @@ namespace EvleNia.android
                         // and DataLength as Int32 (4), read in the device's byte order by
                         // BitConverter.
                         bytesRead = await socket.InputStream.ReadAsync(headerBuffer, 0, 17,  cts.Token);
+                        // A single read may return fewer bytes than asked, so further reads
+                        // complete the header.
+                        for (int n = bytesRead; n > 0 && bytesRead < 17; bytesRead += n)
+                            n = await socket.InputStream.ReadAsync(headerBuffer, bytesRead, 17 - bytesRead, cts.Token);
                     }
                     if (bytesRead > 0)
                     {
-                        // A single read may return fewer bytes than asked; any short header is
-                        // rejected rather than completed by further reads.
+                        // A header cut short by the end of the stream is rejected.
                         if (bytesRead != 17)
                         {
                             throw new System.IO.InvalidDataException("Wrong header");
@@ -530,8 +542,7 @@ namespace EvleNia.android
             {
                 try
                 {
-                    if (CurrentSocket != null)
-                        RemoveOutgoingSocket(CurrentSocket.RemoteDevice.Address);
+                    RemoveOutgoingSocket(address);
 
                 }
                 catch (System.Exception ex)

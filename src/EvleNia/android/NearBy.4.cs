@@ -138,10 +138,12 @@ namespace EvleNia.android {
                     IsStarted = false;
                     KeepAlive = false;
                     try {
-                        foreach(var socket in Sockets) {
-                            NearBy.Close(socket);
+                        lock (Sockets) {
+                            foreach(var socket in Sockets) {
+                                NearBy.Close(socket);
+                            }
+                            Sockets.Clear();
                         }
-                        Sockets.Clear();
                         NearBy.Close(ServerSocket);
                     } catch (System.Exception) {
                     }
@@ -154,7 +156,7 @@ namespace EvleNia.android {
                         try {
                             BluetoothSocket client = ServerSocket.Accept();
                             if (client != null) {
-                                Sockets.Add(client);
+                                lock (Sockets) Sockets.Add(client);
                                 System.Threading.Thread thread = new System.Threading.Thread(ClientJob) { Name = CLIENT_THREAD_NAME + client.RemoteDevice.Address };
                                 thread.Start(client);
                             }
@@ -162,7 +164,14 @@ namespace EvleNia.android {
                         }
                     }
                 } catch (System.Exception) {
+                    // Opening the listener failed: reported as in Start, and Start may be called again.
+                    if (KeepAlive) {
+                        IsStarted = false;
+                        OnServerEventRedirect?.Invoke(this, new ServerEventArgs { EventSource = ServerEventSource.Bluetooth, EventType = ServerEventTypes.BTServerTimeout, Value = false });
+                    }
                 } finally {
+                    // A Stop that came before the listener was opened could not close it.
+                    if (!KeepAlive) NearBy.Close(ServerSocket);
                 }
             }
             async void ClientJob(object m) {
@@ -185,10 +194,13 @@ namespace EvleNia.android {
                                             s = Encoding.UTF8.GetString(bt, 16, bt.Length - 16);
                                             if (!ClientDB.IsValidUserID(s) && Xing.IsValidNameLength(s)) s = Xing.UserIDFromBase64(s);
                                         } catch {
-                                            bt = Convert.FromBase64String(name.Substring(i + 9) + PAM);
-                                            String t = Encoding.UTF8.GetString(bt, 0, bt.Length);
-                                            int j = t.IndexOf(BRX);
-                                            if (j >= 0) s = t.Substring(j);
+                                            try {
+                                                bt = Convert.FromBase64String(name.Substring(i + 9) + PAM);
+                                                String t = Encoding.UTF8.GetString(bt, 0, bt.Length);
+                                                int j = t.IndexOf(BRX);
+                                                if (j >= 0) s = t.Substring(j);
+                                            } catch {
+                                            }
                                         }
                                     } else {
                                         if (Xing.IsValidNameLength(name) && !ClientDB.IsValidUserID(name)) s = Xing.UserIDFromBase64(name);
@@ -220,7 +232,8 @@ namespace EvleNia.android {
                                                 int c = 0, d = 0;
                                                 while (packet.Position < packet.Length) {
                                                     c = Math.Min(packet.Length - packet.Position, chunk.Length);
-                                                    d = await Client.InputStream.ReadAsync(chunk, 0, c, new CancellationTokenSource(500).Token).ConfigureAwait(false);
+                                                    using (var chunkCts = new CancellationTokenSource(500))
+                                                        d = await Client.InputStream.ReadAsync(chunk, 0, c, chunkCts.Token).ConfigureAwait(false);
                                                     if (d <= 0) throw new EndOfStreamException();
                                                     content.Write(chunk, 0, d);
                                                     packet.Position += d;

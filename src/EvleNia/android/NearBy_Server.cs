@@ -63,7 +63,7 @@ namespace EvleNia.android
                         }
                         else
                         {
-                            rc = await apiConnecton.RequestConnectionAsync(CurrentConnection.UserID, CurrentConnection.NBID);
+                            rc = await apiConnecton.RequestConnectionAsync(CurrentConnection.UserID, CurrentConnection.NBID).WaitAsync(cts.Token);
                             if (rc)
                             {
                                 CurrentConnection.IsConnected = true;
@@ -88,7 +88,7 @@ namespace EvleNia.android
                 {
                     try
                     {
-                        return await apiConnecton.SendPayloadAsync(CurrentConnection.NBID, bytes);
+                        return await apiConnecton.SendPayloadAsync(CurrentConnection.NBID, bytes).WaitAsync(cts.Token);
                     }
                     catch (TaskCanceledException) { }
                     catch (Exception) { }
@@ -108,7 +108,7 @@ namespace EvleNia.android
             {
                 lock (oConnection)
                 {
-                    var fail = Connections.Where(o => !ClientDB.IsValidUserID(o.UserID) && o.FailValidationCount < 3)
+                    var fail = Connections.Where(o => !ClientDB.IsValidUserID(o.UserID) && o.FailValidationCount >= 3)
                                             .Select(o => o.NBID).ToList();
                     foreach (var nbid in fail)
                     {
