@@ -56,6 +56,17 @@ namespace Java.Lang
         public SecurityException(string message) : base(message) { }
     }
 
+    public partial class Error : Throwable
+    {
+        public Error(string message) : base(message) { }
+    }
+
+    // Thrown where the app calls a method the device's API level does not have.
+    public partial class NoSuchMethodError : Error
+    {
+        public NoSuchMethodError(string message) : base(message) { }
+    }
+
     public partial class Thread : Object
     {
         readonly Action run;

@@ -42,6 +42,18 @@ namespace Android.Host
 
         public int Pending { get { lock (pending) return pending.Count; } }
 
+        // While set, the audio server is gone: each read returns ErrorDeadObject (counted in DeadReads), though the
+        // record still says it is recording.
+        public bool Dead { get; set; }
+        int deadReads;
+        public int DeadReads => Volatile.Read(ref deadReads);
+
+        internal int DeadRead()
+        {
+            Interlocked.Increment(ref deadReads);
+            return Android.Media.AudioRecord.ErrorDeadObject;
+        }
+
         internal void Read(byte[] buffer, int offset, int count, byte silence)
         {
             lock (pending)
@@ -219,8 +231,6 @@ namespace Android.Media
         public const int ErrorBadValue = -2;
         public const int ErrorInvalidOperation = -3;
         public const int ErrorDeadObject = -6;
-        public const int ReadBlocking = 0;
-        public const int ReadNonBlocking = 1;
 
         // The device's capture period: the smallest buffer it takes is this many milliseconds of audio.
         const int MinBufferMillis = 40;
@@ -302,26 +312,21 @@ namespace Android.Media
             }
         }
 
-        // A blocking read returns once the audio it hands back has been "captured", i.e. after its real-time duration.
-        public int Read(byte[] audioData, int offsetInBytes, int sizeInBytes, int readMode)
+        // The read blocks: it returns once the audio it hands back has been "captured", i.e. after its real-time duration.
+        public int Read(byte[] audioData, int offsetInBytes, int sizeInBytes)
         {
             if (State != State.Initialized) return ErrorInvalidOperation;
-            if (audioData == null || offsetInBytes < 0 || sizeInBytes < 0 || offsetInBytes + sizeInBytes > audioData.Length
-                || (readMode != ReadBlocking && readMode != ReadNonBlocking))
+            if (audioData == null || offsetInBytes < 0 || sizeInBytes < 0 || offsetInBytes + sizeInBytes > audioData.Length)
                 return ErrorBadValue;
+            if (device.Microphone.Dead) return device.Microphone.DeadRead();
             var frames = sizeInBytes / frameSize;
             lock (gate)
             {
                 if (RecordingState != RecordState.Recording) return ErrorInvalidOperation;
-                if (readMode == ReadBlocking)
-                {
-                    var due = TimeSpan.FromSeconds((framesDelivered + frames) / (double)SampleRate);
-                    for (var left = due - clock.Elapsed; RecordingState == RecordState.Recording && left > TimeSpan.Zero; left = due - clock.Elapsed)
-                        Monitor.Wait(gate, (int)Math.Ceiling(left.TotalMilliseconds));
-                    if (RecordingState != RecordState.Recording) return 0;
-                }
-                else
-                    frames = (int)Math.Max(0, Math.Min(frames, (long)(clock.Elapsed.TotalSeconds * SampleRate) - framesDelivered));
+                var due = TimeSpan.FromSeconds((framesDelivered + frames) / (double)SampleRate);
+                for (var left = due - clock.Elapsed; RecordingState == RecordState.Recording && left > TimeSpan.Zero; left = due - clock.Elapsed)
+                    Monitor.Wait(gate, (int)Math.Ceiling(left.TotalMilliseconds));
+                if (RecordingState != RecordState.Recording) return 0;
                 framesDelivered += frames;
             }
             var n = frames * frameSize;
@@ -475,7 +480,13 @@ namespace Android.Media
             public Builder SetAudioAttributes(AudioAttributes attributes) { this.attributes = attributes ?? throw new Java.Lang.IllegalArgumentException("Illegal null AudioAttributes argument"); return this; }
             public Builder SetAudioFormat(AudioFormat format) { this.format = format ?? throw new Java.Lang.IllegalArgumentException("Illegal null AudioFormat argument"); return this; }
             public Builder SetTransferMode(AudioTrackMode mode) { this.mode = mode; return this; }
-            public Builder SetPerformanceMode(AudioTrackPerformanceMode performanceMode) { this.performanceMode = performanceMode; return this; }
+            // Added in API 26.
+            public Builder SetPerformanceMode(AudioTrackPerformanceMode performanceMode)
+            {
+                if ((int)Device.Current.SdkInt < 26) throw new Java.Lang.NoSuchMethodError("setPerformanceMode");
+                this.performanceMode = performanceMode;
+                return this;
+            }
 
             public AudioTrack Build()
             {

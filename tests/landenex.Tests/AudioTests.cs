@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using Android.Content;
 using Android.Media;
+using Android.OS;
 using EvleNia;
 using landenex.Droid;
 using Xamarin.Forms;
@@ -73,6 +74,37 @@ namespace landenex.Tests
         }
 
         [Fact]
+        public void CaptureWorksOnApi22AndADeadRecordStopsTheReads()
+        {
+            var sdk = phone.SdkInt;
+            var recorder = Fresh<IAudioRecorder>();
+            var got = new List<byte>();
+            recorder.OnBroadcast += (s, buffer) => { lock (got) got.AddRange(buffer); };
+            var fed = Enumerable.Range(0, Xing.AudioStreamSampleSize).Select(i => (byte)(i % 250 + 1)).ToArray();
+            try
+            {
+                phone.SdkInt = BuildVersionCodes.LollipopMr1;
+                Assert.True(recorder.Start());
+                phone.Microphone.Feed(fed);
+                Assert.True(SpinWait.SpinUntil(() => Holds(got, fed), 3000));
+
+                // The audio server dies while the record still says it records: the reads stop.
+                phone.Microphone.Dead = true;
+                Assert.True(SpinWait.SpinUntil(() => phone.Microphone.DeadReads > 0, 3000));
+                Thread.Sleep(100);
+                int reads = phone.Microphone.DeadReads;
+                Thread.Sleep(200);
+                Assert.Equal(reads, phone.Microphone.DeadReads);
+            }
+            finally
+            {
+                phone.Microphone.Dead = false;
+                phone.SdkInt = sdk;
+                recorder.Stop();
+            }
+        }
+
+        [Fact]
         public void UnsupportedFormatIsRefusedAndTheRecorderStillStarts()
         {
             var recorder = Fresh<IAudioRecorder>();
@@ -125,6 +157,30 @@ namespace landenex.Tests
         }
 
         [Fact]
+        public void PlaybackStartsOnApi24To26()
+        {
+            var sdk = phone.SdkInt;
+            try
+            {
+                foreach (var api in new[] { BuildVersionCodes.N, BuildVersionCodes.NMr1, BuildVersionCodes.O })
+                {
+                    phone.SdkInt = api;
+                    var stream = Fresh<IAudioStream>();
+                    stream.Initialize(8000, 1f);
+                    Assert.True(stream.Start());
+                    var track = phone.Speaker.Tracks.Last();
+                    var mode = api == BuildVersionCodes.O ? AudioTrackPerformanceMode.LowLatency : AudioTrackPerformanceMode.None;
+                    Assert.Equal((PlayState.Playing, mode), (track.PlayState, track.PerformanceMode));
+                    stream.Stop();
+                }
+            }
+            finally
+            {
+                phone.SdkInt = sdk;
+            }
+        }
+
+        [Fact]
         public void StartBeforeInitializeOpensASilentTrackAtTheDeviceRate()
         {
             var stream = Fresh<IAudioStream>();
@@ -154,6 +210,11 @@ namespace landenex.Tests
 
             stream.StopTone();
             Assert.Equal(PlayState.Stopped, track.PlayState);
+
+            // The next tone releases this tone's track.
+            stream.GenerateTone(500, 100, 0.5);
+            Assert.True(track.Released);
+            stream.StopTone();
         }
 
         [Fact]

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using Android.Media;
+using Android.OS;
 using EvleNia;
 using landenex.Droid;
 using Xamarin.Forms;
@@ -62,6 +63,9 @@ namespace landenex.Tests
                 string Played(SoundPool.StreamPlay p) => System.Text.Encoding.ASCII.GetString(pool.Samples.Single(s => s.Id == p.SampleId).Data);
                 Assert.Equal(new[] { "alarm", "ring" }, pool.Plays.Select(Played));
                 Assert.Equal(new[] { 0.5f, 1f }, pool.Plays.Select(p => p.LeftVolume));
+                // A named sound's Uri is its asset in the app.
+                var uri = ((EvleNia.android.SoundEffect)fx).Uri("ring");
+                Assert.Equal(("file", "/android_asset/" + Media.GetSoundFile(Media.SoundType.ring)), (uri.Scheme, uri.Path));
                 ((IDisposable)fx).Dispose();
             }
             finally
@@ -81,6 +85,17 @@ namespace landenex.Tests
             fx.StopAlarm();
             Assert.True(loop.Stopped);
             Assert.Equal(new[] { loop.StreamId }, pool.Stops);
+            ((IDisposable)fx).Dispose();
+
+            // Before Lollipop the pool has three streams: a second loop still leaves none playing after StopAlarm.
+            var sdk = phone.SdkInt;
+            phone.SdkInt = BuildVersionCodes.Kitkat;
+            try { (fx, pool) = LoadedEffects(); } finally { phone.SdkInt = sdk; }
+            fx.PlayUntilStop(Media.SoundType.alarm, 1f);
+            fx.PlayUntilStop("ring", 1f);
+            fx.StopAlarm();
+            Assert.Equal((3, 2), (pool.MaxStreams, pool.Plays.Count));
+            Assert.All(pool.Plays, p => Assert.True(p.Stopped));
             ((IDisposable)fx).Dispose();
         }
 

@@ -18,8 +18,8 @@ namespace EvleNia.android
         private bool IsMute { get; set; }
         
         /// <summary>
-        /// Raised with the same reused buffer on every read, so handlers must copy the data before
-        /// the next read overwrites it.
+        /// Raised with the same reused buffer on every full read, so handlers must copy the data
+        /// before the next read overwrites it.
         /// </summary>
         public event EventHandler<byte[]> OnBroadcast;
 
@@ -68,25 +68,27 @@ namespace EvleNia.android
         {
             try
             {
+                ChannelIn mask;
                 switch (channelCount)
                 {
                     case 1:
-                        channels = ChannelIn.Mono;
+                        mask = ChannelIn.Mono;
                         break;
                     case 2:
-                        channels = ChannelIn.Stereo;
+                        mask = ChannelIn.Stereo;
                         break;
                     default:
-                        channels = ChannelIn.Mono;
+                        mask = ChannelIn.Mono;
                         break;
                 }
 
                 // GetMinBufferSize returns a negative error code for unsupported parameters, so
                 // only a positive result counts as support.
-                bufferSize = AudioRecord.GetMinBufferSize(sampleRate, channels, audioFormat);
+                bufferSize = AudioRecord.GetMinBufferSize(sampleRate, mask, audioFormat);
 
                 if (bufferSize > 0)
                 {
+                    channels = mask;
                     _ChannelCount = channelCount;
                     _SampleRate = sampleRate;
                     _BufferSize = bufferSize;
@@ -125,6 +127,7 @@ namespace EvleNia.android
             if (audioSource.State == State.Initialized)
                 return true;
 
+            audioSource.Release();
             return false;
         }
 
@@ -148,7 +151,8 @@ namespace EvleNia.android
                         isStarted = true;
                     }
                 }
-                catch (Exception) { }
+                // A record that was built but did not start is released here, since Stop skips it.
+                catch (Exception) { audioSource?.Release(); }
             }
             return isStarted;
         }
@@ -204,7 +208,7 @@ namespace EvleNia.android
                     // A single failure is tolerated. A second consecutive one ends the loop.
                     if (failCount > 1) break;
 
-                    readLength = audioSource.Read(pBuffer, 0, recordSize, 0);
+                    readLength = audioSource.Read(pBuffer, 0, recordSize);
 
                     if (readLength > 0)
                     {
@@ -212,9 +216,8 @@ namespace EvleNia.android
 
                         if (!IsMute && IsRecording)
                         {
-                            // A short read still passes the whole buffer, so the tail may hold
-                            // bytes from an earlier read.
-                            OnBroadcast?.Invoke(this, pBuffer);
+                            // A short read passes only the bytes it read.
+                            OnBroadcast?.Invoke(this, readLength == recordSize ? pBuffer : pBuffer.AsSpan(0, readLength).ToArray());
 
                         }
                     }
@@ -223,12 +226,13 @@ namespace EvleNia.android
                         switch (readLength)
                         {
                             case AudioRecord.ErrorInvalidOperation:
-                                // These error codes retry right away without counting as failures.
-                                continue;
+                                // Every error code counts as a failure, so a record that keeps
+                                // failing (e.g. a dead object) ends the loop.
+                                break;
                             case AudioRecord.ErrorBadValue:
-                                continue;
+                                break;
                             case AudioRecord.ErrorDeadObject:
-                                continue;
+                                break;
                             case AudioRecord.Error:
                                 break;
                             default:
@@ -305,7 +309,7 @@ namespace EvleNia.android
             return null;
         }
 
-        static float MAX_8_BITS_SIGNED = 255f;
+        static float MAX_8_BITS_SIGNED = 127f;
         static float MAX_8_BITS_UNSIGNED = 255f;
         static float MAX_16_BITS_SIGNED = 32767f;
         static float MAX_16_BITS_UNSIGNED = 65535f;
@@ -345,7 +349,7 @@ namespace EvleNia.android
                 {
                     int value = 0;
                     if (signed)
-                        value = buffer[i];
+                        value = (sbyte)buffer[i];
                     else
                         value = (short)buffer[i];
                     max = Math.Max(max, value);

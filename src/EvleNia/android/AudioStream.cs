@@ -44,13 +44,14 @@ namespace EvleNia.android
             {
                 try
                 {
-                    var attributes = new AudioAttributes.Builder()
+                    // The builders exist from Lollipop; below it the legacy constructor, which needs neither, runs.
+                    var attributes = Build.VERSION.SdkInt < BuildVersionCodes.Lollipop ? null : new AudioAttributes.Builder()
                         .SetLegacyStreamType(Android.Media.Stream.VoiceCall)
                         .SetContentType(AudioContentType.Speech)
                         .SetUsage(AudioUsageKind.VoiceCommunication)
                         .Build();
 
-                    var format = new AudioFormat.Builder()
+                    var format = Build.VERSION.SdkInt < BuildVersionCodes.Lollipop ? null : new AudioFormat.Builder()
                         .SetEncoding(audioFormat)
                         .SetSampleRate(_SampleRate)
                         .SetChannelMask(ChannelOut.Mono)
@@ -58,20 +59,21 @@ namespace EvleNia.android
 
                     // Three construction paths by API level. Above O the attributes/format
                     // constructor is used, at M and below the legacy stream-type constructor, and
-                    // in between the builder with low-latency mode.
+                    // in between the builder, with low-latency mode at O (the setter exists from O).
                     if (Build.VERSION.SdkInt > BuildVersionCodes.O)
                         audioTrack = new AudioTrack(attributes, format, _BufferByteSize, AudioTrackMode.Stream, 0);
                     else if (Build.VERSION.SdkInt <= BuildVersionCodes.M)
                         audioTrack = new AudioTrack(Android.Media.Stream.VoiceCall, _SampleRate, ChannelOut.Mono, audioFormat, _BufferByteSize, AudioTrackMode.Stream);
                     else
                     {
-                        audioTrack = new AudioTrack.Builder()
+                        var builder = new AudioTrack.Builder()
                             .SetBufferSizeInBytes(_BufferByteSize)
                             .SetAudioAttributes(attributes)
                             .SetAudioFormat(format)
-                            .SetTransferMode(AudioTrackMode.Stream)
-                            .SetPerformanceMode(AudioTrackPerformanceMode.LowLatency)
-                            .Build();
+                            .SetTransferMode(AudioTrackMode.Stream);
+                        if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
+                            builder.SetPerformanceMode(AudioTrackPerformanceMode.LowLatency);
+                        audioTrack = builder.Build();
                     }
 
                     // The echo canceler is attached to the playback session id. The returned
@@ -98,7 +100,8 @@ namespace EvleNia.android
                     isStarted = true;
                 }
 
-                catch (Exception) { }
+                // A track built before the failure is released, since Stop skips it.
+                catch (Exception) { audioTrack?.Release(); }
             }
             // Any exception during setup is swallowed, so a false return is the only sign of
             // failure.
@@ -198,7 +201,7 @@ namespace EvleNia.android
         private bool isToneGenerating { get; set; }
         /// <summary>
         /// Builds interleaved stereo 16-bit samples for the whole duration and plays them on a
-        /// fresh AudioTrack of the tone's own, after stopping the previous tone's.
+        /// fresh AudioTrack of the tone's own, after releasing the previous tone's.
         /// </summary>
         public void GenerateTone(double freqHz, int durationMs, double volume, bool infinite = false)
         {
@@ -219,7 +222,7 @@ namespace EvleNia.android
 
             // The tone's own buffer holds the 16-bit samples written; the voice buffer stays as it was.
             var toneByteSize = mNumSamples * 2;
-            toneTrack?.Stop();
+            toneTrack?.Release();
             //creating an AudioTrack object
             if (Build.VERSION.SdkInt > BuildVersionCodes.O)
             {
@@ -251,7 +254,7 @@ namespace EvleNia.android
         }
 
         /// <summary>
-        /// Only stops the tone's track; Stop releases it.
+        /// Only stops the tone's track; the next tone or Stop releases it.
         /// </summary>
         public void StopTone()
         {

@@ -4,7 +4,6 @@ using Android.Media;
 using Android.OS;
 using Android.Content;
 using Android.Content.Res;
-using Android.Provider;
 using Xamarin.Essentials;
 
 [assembly: Xamarin.Forms.Dependency(typeof(EvleNia.android.SoundEffect))]
@@ -17,8 +16,8 @@ namespace EvleNia.android
     {
         #region property member
         /// <summary>
-        /// Set only by the load callback once the sample whose id equals the number of SoundType
-        /// names has loaded; nothing shown reads it before playback.
+        /// Set only by the load callback once the sample whose id equals the number of sounds
+        /// (the SoundType names but none) has loaded; nothing shown reads it before playback.
         /// </summary>
         bool isSoundPoolLoaded { get; set; }
         bool isDispose { get; set; }
@@ -27,6 +26,8 @@ namespace EvleNia.android
         private int CurrentMediaID { get; set; } = -1;
         // The last stream id Play gave each sound type, for SetVolume.
         private int[] streamIds = new int[Enum.GetNames(typeof(Media.SoundType)).Length];
+        // The sample id Load gave each sound type; 0 (nothing) where its asset did not open.
+        private int[] sampleIds = new int[Enum.GetNames(typeof(Media.SoundType)).Length];
         #endregion property member
 
         #region Constructor
@@ -97,10 +98,9 @@ namespace EvleNia.android
 
         private void soundPool_LoadComplete(object sender, SoundPool.LoadCompleteEventArgs e)
         {
-            // The count includes "none", which is never loaded. With four names the pool loads
-            // three samples (ids 1 to 3), so this id only matches if the pool numbers samples from
-            // 1 and every load succeeds.
-            var count = Enum.GetNames(typeof(Media.SoundType)).Length;
+            // "none" is never loaded. With four names the pool loads three samples (ids 1 to 3),
+            // so this id only matches if the pool numbers samples from 1 and every load succeeds.
+            var count = Enum.GetNames(typeof(Media.SoundType)).Length - 1;
             if (e.SampleId == count)
                 isSoundPoolLoaded = true;
         }
@@ -108,20 +108,20 @@ namespace EvleNia.android
         void LoadSounds()
         {
 
-            // Sample ids come from load order, and playSound finds a sound by (int)es: "none" is
-            // the first enum value (0) and is skipped, so every other file loads as sample (int)es.
+            // Each type keeps the sample id its load returns, and playSound plays that; "none" has
+            // no sound and is skipped.
             foreach (var s in Enum.GetValues(typeof(Media.SoundType)))
             {
                 if ((Media.SoundType)s == Media.SoundType.none)
                     continue;
 
-                // A missing or unreadable asset is skipped silently, which shifts every later
-                // sample id by one.
+                // A missing or unreadable asset is skipped silently; its type keeps sample id 0 and
+                // plays nothing.
                 try
                 {
                     var soundFile = Media.GetSoundFile((Media.SoundType)s);
                     var afd = _Context.Assets.OpenFd(soundFile);
-                    soundPool.Load(afd.FileDescriptor, afd.StartOffset, afd.Length, 1);
+                    sampleIds[(int)s] = soundPool.Load(afd.FileDescriptor, afd.StartOffset, afd.Length, 1);
                 }
                 catch (Exception)
                 {
@@ -145,7 +145,7 @@ namespace EvleNia.android
             try
             {
                 if (es != Media.SoundType.none)
-                    strmId = streamIds[(int)es] = soundPool.Play((int)es, vol, vol, 1, loop, 1);
+                    strmId = streamIds[(int)es] = soundPool.Play(sampleIds[(int)es], vol, vol, 1, loop, 1);
             }
             catch
             { }
@@ -165,14 +165,16 @@ namespace EvleNia.android
 
         public void PlayUntilStop(Media.SoundType stype, float volume)
         {
-            // Only the last looping stream id is kept. A second call overwrites it, and the
-            // earlier loop can no longer be stopped through StopPlaying.
+            // Only the last looping stream id is kept, so the earlier loop is stopped first, as
+            // the one-stream pool does by itself.
+            StopPlaying();
             CurrentMediaID = playSound(stype, volume, -1);
         }
 
         public void PlayUntilStop(string sname, float volume)
         {
             var st = Media.GetSoundType(sname);
+            StopPlaying();
             CurrentMediaID = playSound(st, volume, -1);
         }
 
@@ -220,9 +222,8 @@ namespace EvleNia.android
         public Android.Net.Uri Uri(string sound)
         {
             var st = Media.GetSoundType(sound);
-            // The returned Uri is the external audio content Uri with the enum's integer value
-            // appended, not a sound-pool id.
-            return Android.Net.Uri.WithAppendedPath(MediaStore.Audio.Media.ExternalContentUri, ((int)st).ToString());
+            // The Uri of the sound's asset in the app, not a sound-pool id.
+            return Android.Net.Uri.Parse("file:///android_asset/" + Media.GetSoundFile(st));
         }
         #endregion PlaySound
     }
