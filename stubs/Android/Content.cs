@@ -43,7 +43,9 @@ namespace Android.Content
         public virtual void SendBroadcast(Intent intent) => HostDevice.SendBroadcast(intent);
         public virtual Intent RegisterReceiver(BroadcastReceiver receiver, IntentFilter filter) => HostDevice.RegisterReceiver(this, receiver, filter);
         public virtual void UnregisterReceiver(BroadcastReceiver receiver) => HostDevice.UnregisterReceiver(receiver);
-        public virtual Permission CheckSelfPermission(string permission) => HostDevice.CheckPermission(permission);
+        // From API 23; below it the method is missing.
+        public virtual Permission CheckSelfPermission(string permission) =>
+            (int)HostDevice.SdkInt < 23 ? throw new Java.Lang.NoSuchMethodError("checkSelfPermission") : HostDevice.CheckPermission(permission);
     }
 
     public partial class ContextWrapper : Context

@@ -56,13 +56,8 @@ namespace Java.Lang
         public SecurityException(string message) : base(message) { }
     }
 
-    public partial class Error : Throwable
-    {
-        public Error(string message) : base(message) { }
-    }
-
-    // Thrown where the app calls a method the device's API level does not have.
-    public partial class NoSuchMethodError : Error
+    // Thrown when a method the app calls does not exist at the device's API level.
+    public partial class NoSuchMethodError : Throwable
     {
         public NoSuchMethodError(string message) : base(message) { }
     }

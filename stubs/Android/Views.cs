@@ -1,5 +1,5 @@
 // Stand-in for Android.Views (View/ViewGroup with measure, layout, draw, focus and touch; Window with its
-// attributes, flags, features, bar colours and decor view; ViewTreeObserver; KeyEvent, MotionEvent and their enums)
+// attributes, flags, features, bar colours, insets controller and decor view; ViewTreeObserver; KeyEvent, MotionEvent and their enums)
 // and Android.Views.InputMethods.InputMethodManager (full-screen mode kept per device).
 using System;
 using System.Collections.Generic;
@@ -52,6 +52,30 @@ namespace Android.Views
         Immersive = 0x800,
         ImmersiveSticky = 0x1000,
         LightStatusBar = 0x2000,
+    }
+
+    public enum WindowInsetsControllerBehavior
+    {
+        ShowBarsBySwipe = 1,
+        ShowTransientBarsBySwipe = 2,
+    }
+
+    public partial class WindowInsets : Java.Lang.Object
+    {
+        public static partial class Type
+        {
+            // Status bars, navigation bars and caption bar.
+            public static int SystemBars() => 1 | 2 | 4;
+        }
+    }
+
+    // From API 30, the window's control of its system bars: HiddenTypes holds the WindowInsets.Type bits hidden now.
+    public partial class WindowInsetsController : Java.Lang.Object
+    {
+        public int HiddenTypes { get; private set; }
+        public int SystemBarsBehavior { get; set; } = (int)WindowInsetsControllerBehavior.ShowBarsBySwipe;
+        public void Hide(int types) => HiddenTypes |= types;
+        public void Show(int types) => HiddenTypes &= ~types;
     }
 
     [Flags]
@@ -537,6 +561,7 @@ namespace Android.Views
         public Color StatusBarColor { get; private set; }
         public Color NavigationBarColor { get; private set; }
         public bool DecorFitsSystemWindows { get; private set; } = true;
+        public WindowInsetsController InsetsController { get; } = new WindowInsetsController();
 
         public bool RequestFeature([GeneratedEnum] WindowFeatures featureId)
         {

@@ -92,6 +92,15 @@ namespace landenex.Tests
             var sdk = phone.SdkInt;
             try
             {
+                // From Android 11 the window's insets controller hides the bars; a swipe shows them only briefly.
+                var insets = activity.Window.InsetsController;
+                int bars = WindowInsets.Type.SystemBars();
+                Assert.Equal(bars, insets.HiddenTypes & bars);
+                Assert.Equal((int)WindowInsetsControllerBehavior.ShowTransientBarsBySwipe, insets.SystemBarsBehavior);
+                insets.Show(bars);
+                phone.PressKey(Keycode.Back);
+                Assert.Equal(bars, insets.HiddenTypes & bars);
+
                 phone.SdkInt = BuildVersionCodes.Q;
                 activity.Window.DecorView.SystemUiVisibility = 0;
                 phone.PressKey(Keycode.Back);

@@ -47,6 +47,9 @@ namespace landenex.Tests
                 var startId = service.ForegroundId;
                 wifi.Start();
                 Assert.Equal(startId, service.ForegroundId);
+                // Android may start the running service again; the running sync keeps its locks and notification.
+                activity.StartService(new Android.Content.Intent(activity, typeof(WifiService)));
+                Assert.Equal(startId, service.ForegroundId);
 
                 wifi.Stop();
                 wifi.Stop();
@@ -153,6 +156,11 @@ namespace landenex.Tests
                 phone.AnswerPermissionRequests(p => true);
                 phone.Idle();
                 Assert.True(App.WifiService.RequestFineLocation());
+                // Below API 23 the manifest grants it at install, and there is no runtime check to make.
+                phone.GrantedPermissions.Clear();
+                phone.SdkInt = BuildVersionCodes.LollipopMr1;
+                Assert.True(App.WifiService.RequestFineLocation());
+                phone.SdkInt = BuildVersionCodes.Tiramisu;
 
                 App.WifiService.ShowApplicationSettings();
                 var shown = phone.StartedActivities.Last();
@@ -162,6 +170,7 @@ namespace landenex.Tests
             finally
             {
                 phone.GrantedPermissions.Clear();
+                phone.SdkInt = BuildVersionCodes.Tiramisu;
                 Launcher.Program.Stop(phone, activity, _ => { });
             }
         }

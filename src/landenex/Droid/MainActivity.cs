@@ -177,6 +177,7 @@ namespace landenex.Droid
                 }
                 catch (Exception ex)
                 {
+                    Messenger.SendMessage(MessageType.OnMultiFileRESPONSE, String.Empty, String.Empty, null);
                 }
                 finally
                 {
@@ -352,10 +353,13 @@ namespace landenex.Droid
             try
             {
                 // From Android 11 the SystemUiVisibility flags are deprecated. Instead the window
-                // stops fitting system windows so that content draws under the bars.
+                // stops fitting system windows so that content draws under the bars, and its
+                // insets controller hides the bars, which a swipe shows only briefly.
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.R)
                 {
                     this.Window.SetDecorFitsSystemWindows(false);
+                    this.Window.InsetsController.Hide(WindowInsets.Type.SystemBars());
+                    this.Window.InsetsController.SystemBarsBehavior = (int)WindowInsetsControllerBehavior.ShowTransientBarsBySwipe;
                 }
                 else
                 {
@@ -494,7 +498,7 @@ namespace landenex.Droid
         {
             try
             {
-                if ((int)Build.VERSION.SdkInt > 21)
+                if ((int)Build.VERSION.SdkInt >= 23)
                 {
                     if (CheckSelfPermission(Manifest.Permission.BluetoothAdmin) != Permission.Granted) { RequestPermissions(new String[] { Manifest.Permission.BluetoothAdmin }, 0); return; }
                 }
@@ -510,7 +514,7 @@ namespace landenex.Droid
         {
             try
             {
-                if ((int)Build.VERSION.SdkInt > 21)
+                if ((int)Build.VERSION.SdkInt >= 23)
                 {
                     if (CheckSelfPermission(Manifest.Permission.AccessFineLocation) != Permission.Granted)
                     {

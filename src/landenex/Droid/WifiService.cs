@@ -27,11 +27,14 @@ namespace landenex.Droid
         private CancellationTokenSource _cts;
         public bool IsStarted { get; set; }
 
-        // Each start makes a new cancellation source and sync thread; Sticky asks the system to
-        // restart the service after it is killed.
+        // Each start while no sync runs makes a new cancellation source and sync thread; Sticky
+        // asks the system to restart the service after it is killed.
         public override StartCommandResult OnStartCommand(Android.Content.Intent intent, StartCommandFlags flags, int startId)
         {
             StartID = startId;
+
+            // A start while a sync runs leaves that run, its locks and its notification alone.
+            if (IsStarted) return StartCommandResult.Sticky;
 
             // The foreground notification is shown before the sync begins and removed in the
             // finally block once the sync ends.
