@@ -178,6 +178,8 @@ namespace Android.Host
         public ConcurrentDictionary<string, bool> LocationProviders { get; } = new ConcurrentDictionary<string, bool>(
             new Dictionary<string, bool> { [Android.Locations.LocationManager.GpsProvider] = true, [Android.Locations.LocationManager.NetworkProvider] = true, [Android.Locations.LocationManager.PassiveProvider] = true });
         public WifiConnection WifiConnection { get; set; }
+        // The access point name of the mobile data the device is on, or null; joined Wi-Fi is the active network.
+        public string MobileApn { get; set; }
 
         // Settings.System / Secure / Global of the device, with the values a fresh device has.
         ConcurrentDictionary<string, string> fwSystemSettings, fwSecureSettings;

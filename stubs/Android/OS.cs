@@ -822,10 +822,11 @@ namespace Android.Net
 
         public ConnectivityManager(Device device) { this.device = device; }
 
-        // The device's network: Wi-Fi when it is joined to one, else none.
-        public Network ActiveNetwork => device.WifiConnection != null ? new Network(100) : null;
+        // The device's network: Wi-Fi when it is joined to one, else mobile data (ExtraInfo is its APN), else none.
+        public Network ActiveNetwork => device.WifiConnection != null ? new Network(100) : device.MobileApn != null ? new Network(101) : null;
 
-        public NetworkInfo ActiveNetworkInfo => device.WifiConnection is WifiConnection w ? new NetworkInfo(ConnectivityType.Wifi, true, "\"" + w.Ssid + "\"") : null;
+        public NetworkInfo ActiveNetworkInfo => device.WifiConnection is WifiConnection w ? new NetworkInfo(ConnectivityType.Wifi, true, "\"" + w.Ssid + "\"")
+            : device.MobileApn is string apn ? new NetworkInfo(ConnectivityType.Mobile, true, apn) : null;
 
         public NetworkInfo GetNetworkInfo([GeneratedEnum] ConnectivityType networkType)
         {

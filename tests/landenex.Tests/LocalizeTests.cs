@@ -140,6 +140,11 @@ namespace landenex.Tests
             Assert.Equal("0A:1B:2C:3D:4E:5F", localize.ConnectedMacAddress);
             Assert.Equal(string.Join(StringPool.GetString42(), "192", "168", "4", "1"), localize.ConnectedGateway);
             Assert.Contains("HomeNet", localize.ConnectedSSID);
+
+            // On mobile data the active network's ExtraInfo is the access point, not an SSID.
+            phone.WifiConnection = null;
+            Set(() => phone.MobileApn, v => phone.MobileApn = v, "carrier.apn");
+            Assert.DoesNotContain("carrier.apn", localize.ConnectedSSID);
         }
 
         [Fact]
@@ -188,17 +193,20 @@ namespace landenex.Tests
         public void FontRenderersSetTheAssetTypefaceWithoutCaps()
         {
             var label = new Label { Text = "abc" };
-            var labelRenderer = Render(label);
-            Assert.True(labelRenderer is MyFontAwesomeLabelRenderer || labelRenderer is MyFontRaltarexLabelRenderer);
-            var text = ((LabelRenderer)labelRenderer).Control;
+            var text = Assert.IsType<MyFontRaltarexLabelRenderer>(Render(label)).Control;
             Assert.NotNull(text.Typeface.AssetPath);
             Assert.False(text.IsAllCaps);
 
-            var buttonRenderer = Render(new Xamarin.Forms.Button { Text = "ok" });
-            Assert.True(buttonRenderer is MyFontAwesomeButtonRenderer || buttonRenderer is MyFontRaltarexButtonRenderer);
-            var button = ((ButtonRenderer)buttonRenderer).Control;
+            var button = Assert.IsType<MyFontRaltarexButtonRenderer>(Render(new Xamarin.Forms.Button { Text = "ok" })).Control;
             Assert.NotNull(button.Typeface.AssetPath);
             Assert.False(button.IsAllCaps);
+
+            // The FontAwesome renderers draw their own elements, in the other font.
+            var icon = Assert.IsType<MyFontAwesomeLabelRenderer>(Render(new FontAwesomeLabel { Text = "x" })).Control;
+            Assert.NotEqual(text.Typeface.AssetPath, icon.Typeface.AssetPath);
+            var iconButton = Assert.IsType<MyFontAwesomeButtonRenderer>(Render(new FontAwesomeButton { Text = "x" })).Control;
+            Assert.NotEqual(button.Typeface.AssetPath, iconButton.Typeface.AssetPath);
+            Assert.False(iconButton.IsAllCaps);
 
             label.Text = "abcd";
             Assert.Equal("abcd", text.Text);
@@ -214,9 +222,12 @@ namespace landenex.Tests
 
             float sp = phone.DisplayMetrics.ScaledDensity;
             var picker = new CustomPicker { CustomFontSize = 18 };
-            var pickerText = ((PickerRenderer)Render(picker)).Control;
+            var pickerRenderer = (PickerRenderer)Render(picker);
+            var pickerText = pickerRenderer.Control;
             Assert.Equal(18 * sp, pickerText.TextSize);
             picker.CustomFontSize = 24;
+            Assert.Equal(24 * sp, pickerText.TextSize);
+            pickerRenderer.SetElement(null);
             Assert.Equal(24 * sp, pickerText.TextSize);
 
             var editor = ((EditorRenderer)Render(new CustomEditor { CustomFontSize = 16 })).Control;
@@ -241,6 +252,10 @@ namespace landenex.Tests
             Assert.True(web.Settings.BlockNetworkLoads);
             Assert.False(web.Settings.AllowFileAccess);
             Assert.Equal(Android.Webkit.CacheModes.NoCache, web.Settings.CacheMode);
+            // A document goes through the viewer, which is loaded from the network.
+            var viewer = ((WebViewRenderer)Render(new CustomWebView { Uri = bf.dr.D() })).Control;
+            Assert.NotNull(viewer.Url);
+            Assert.False(viewer.Settings.BlockNetworkLoads);
 
             var list = new Android.Widget.ListView(activity);
             CellFactory.GetCell(new ViewCell { View = new Label() }, null, list, activity, null);
@@ -259,6 +274,9 @@ namespace landenex.Tests
             Assert.True(toggle.IsToggled);
             Assert.Equal((int)Theme.EvleNia.SandDuneDarker.ToAndroid(), BlendModeColorFilterOf(control.ThumbDrawable).Color);
             Assert.Equal((int?)Theme.EvleNia.SandDuneDarker.AddLuminosity(-0.25).ToAndroid(), control.TrackDrawable.TintColor);
+
+            // A renderer disposed before it has a control ends quietly.
+            new MyCustomSwitchRenderer(activity).Dispose();
         }
 
         static Android.Graphics.BlendModeColorFilter BlendModeColorFilterOf(Drawable drawable) =>

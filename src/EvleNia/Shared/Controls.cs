@@ -15,6 +15,15 @@ namespace EvleNia
     {
     }
 
+    // Label and Button in the FontAwesome font; plain ones take the Raltarex font renderers.
+    public class FontAwesomeLabel : Label
+    {
+    }
+
+    public class FontAwesomeButton : Button
+    {
+    }
+
     public class CustomMultiLineLabel : Label
     {
         public static readonly BindableProperty LinesProperty =

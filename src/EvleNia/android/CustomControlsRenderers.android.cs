@@ -180,9 +180,9 @@ namespace EvleNia.android
         protected override void OnElementChanged(ElementChangedEventArgs<Picker> e)
         {
             base.OnElementChanged(e);
-            // This also runs when the element is detached, and it casts unconditionally, so the
-            // element has to be a CustomPicker.
-            if (e.OldElement != null || e.NewElement != null)
+            // Skipped when the element is detached; otherwise the element has to be a
+            // CustomPicker.
+            if (e.NewElement != null)
             {
                 // TextSize is in scaled pixels (sp).
                 Control.TextSize = (Element as CustomPicker).CustomFontSize;
@@ -216,8 +216,9 @@ namespace EvleNia.android
 
         protected override void Dispose(bool disposing)
         {
-            // Control can be null here if disposal happens before a native control is created.
-            Control.CheckedChange -= UpdateDrawableTint;
+            // Control is null if disposal happens before a native control is created.
+            if (Control != null)
+                Control.CheckedChange -= UpdateDrawableTint;
             base.Dispose(disposing);
         }
 
@@ -261,8 +262,9 @@ namespace EvleNia.android
 
                     }
 
-                    // If OnElementChanged runs again for the same control, the handler gets
-                    // subscribed twice.
+                    // Removed first, so a later element change for the same control does not
+                    // subscribe it twice.
+                    Control.CheckedChange -= UpdateDrawableTint;
                     Control.CheckedChange += UpdateDrawableTint;
 
                 }
@@ -432,9 +434,17 @@ namespace EvleNia.android
                 }
 
 
-                // Subscribed on every element change and never unsubscribed.
+                // Removed first, so repeated element changes subscribe it once.
+                Control.FocusChange -= FocusChangeHandler;
                 Control.FocusChange += FocusChangeHandler;
             }
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (Control != null)
+                Control.FocusChange -= FocusChangeHandler;
+            base.Dispose(disposing);
         }
 
         protected override void OnElementPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
@@ -644,10 +654,10 @@ namespace EvleNia.android
                 }
                 else if (view.Uri.Contains(Dr.D()))
                 {
-                    Control.Settings.BlockNetworkLoads = true;
+                    // The viewer is remote, so network loads stay allowed.
+                    Control.Settings.BlockNetworkLoads = false;
                     Control.Settings.DisplayZoomControls = true;
-                    // The page address is URL-encoded and wrapped inside a viewer address, yet
-                    // network loads are blocked in this branch.
+                    // The page address is URL-encoded and wrapped inside a viewer address.
                     string uri = string.Format(Dr.d(), string.Format(Dr.E(), WebUtility.UrlEncode(view.Uri)));
                     Control.LoadUrl(uri);
                 }

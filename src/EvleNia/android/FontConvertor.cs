@@ -36,7 +36,8 @@ namespace EvleNia.android
                 var drawable = new FontDrawable(_Context, fontIcon, size, color, trueType == TrueType.FontAwesome ? Strings.StringPool.GetString19() : Strings.StringPool.GetString16());
                 // size sets both sides, so the result is square, e.g. size 32 gives a 32x32 PNG.
                 // PNG is lossless, so the quality 100 has no effect.
-                BitmapFromDrawble(drawable, size, size).Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, stream);
+                using (var bitmap = BitmapFromDrawble(drawable, size, size))
+                    bitmap.Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, stream);
                 return stream.ToArray();
             }
         }
@@ -44,10 +45,12 @@ namespace EvleNia.android
         {
             // Argb8888 keeps alpha, so the area around the glyph stays transparent.
             var bitmap = Bitmap.CreateBitmap(width, height, Bitmap.Config.Argb8888);
-            var canvas = new Canvas(bitmap);
-            // Bounds must be set before Draw. Here they make the glyph fill the whole bitmap.
-            drawable.SetBounds(0, 0, width, height);
-            drawable.Draw(canvas);
+            using (var canvas = new Canvas(bitmap))
+            {
+                // Bounds must be set before Draw. Here they make the glyph fill the whole bitmap.
+                drawable.SetBounds(0, 0, width, height);
+                drawable.Draw(canvas);
+            }
             return bitmap;
         }
 

@@ -327,6 +327,9 @@ namespace EvleNia.android
                     {
                         var network = connManager.ActiveNetwork;
                         var infoG = connManager.ActiveNetworkInfo;
+                        // Only a Wi-Fi network's ExtraInfo is its SSID; mobile data's is the
+                        // access point name.
+                        if (infoG.Type != ConnectivityType.Wifi) return SSID;
 
                         // Applies the same GetString45 replacement as the older path, plus
                         // GetString44.

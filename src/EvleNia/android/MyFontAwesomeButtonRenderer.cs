@@ -8,7 +8,7 @@ using Android.Widget;
 using Strings;
 using button = Xamarin.Forms.Button;
 
-[assembly: ExportRenderer(typeof(button), typeof(MyFontAwesomeButtonRenderer))]
+[assembly: ExportRenderer(typeof(EvleNia.FontAwesomeButton), typeof(MyFontAwesomeButtonRenderer))]
 namespace EvleNia.android
 {
     /// <summary>

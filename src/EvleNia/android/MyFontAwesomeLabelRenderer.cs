@@ -8,7 +8,7 @@ using label = Xamarin.Forms.Label;
 using button = Xamarin.Forms.Button;
 using Android.Widget;
 using Strings;
-[assembly: ExportRenderer(typeof(label), typeof(MyFontAwesomeLabelRenderer))]
+[assembly: ExportRenderer(typeof(EvleNia.FontAwesomeLabel), typeof(MyFontAwesomeLabelRenderer))]
 namespace EvleNia.android
 {
     /// <summary>
