@@ -176,7 +176,8 @@ namespace landenex.Tests
         {
             WithPeer((a, b) =>
             {
-                b.Device.Run(() => b.NearBy.SyncFileServerListeningStart(a.Address, new Xing.SYNC_FILE_PARAMETER()));
+                var parameter = new Xing.SYNC_FILE_PARAMETER();
+                b.Device.Run(() => b.NearBy.SyncFileServerListeningStart(a.Address, parameter));
                 Assert.True(Done(a.NearBy.SyncFileClientConnect(b.Address)));
 
                 var data = Bytes(4100, 0);
@@ -191,6 +192,14 @@ namespace landenex.Tests
                 Assert.True(Done(a.NearBy.SyncFileClientWriteAsync(frame.Skip(5).ToArray(), 1000)));
                 Assert.True(WaitFor(() => b.Got(b.Files).Count(f => f.TypeOfEvent == SyncFileEventTypes.Receive) == 2));
                 Assert.Equal(Bytes(20, 1), b.Got(b.Files).Last(f => f.TypeOfEvent == SyncFileEventTypes.Receive).Packet.Data);
+
+                // A header whose rest comes after the read timeout: the sender is reported lost.
+                parameter.PACKET_TIMEOUT = 100;
+                Assert.True(Done(a.NearBy.SyncFileClientWriteAsync(Frame(1, 9, 1, Bytes(8, 2)), 1000)));
+                Assert.True(WaitFor(() => b.Got(b.Files).Count(f => f.TypeOfEvent == SyncFileEventTypes.Receive) == 3));
+                Thread.Sleep(500);
+                Assert.True(Done(a.NearBy.SyncFileClientWriteAsync(frame.Take(5).ToArray(), 1000)));
+                Assert.True(WaitFor(() => b.Got(b.Files).Any(f => f.TypeOfEvent == SyncFileEventTypes.ConnectionLost && f.Address == a.Address)));
             });
         }
 

@@ -349,9 +349,9 @@ namespace EvleNia.android
                                     using(CancellationTokenRegistration ctr = cts.Token.Register(() => { NearBy.Close2(client); }))
                                     {
                                         // A null packet means end of stream, a bad header, a None
-                                        // type, an oversized length or a read that timed out; any of
-                                        // these ends the loop and the socket is then removed. A lost
-                                        // socket throws instead.
+                                        // type or an oversized length; any of these ends the loop and
+                                        // the socket is then removed. A lost socket or a read that
+                                        // timed out throws instead.
                                         SyncFilePacket packet = await ReadNextAsync(client, SYNCFILE_NB.PACKET_TIMEOUT).ConfigureAwait(false);
                                         try
                                         {
@@ -502,9 +502,9 @@ namespace EvleNia.android
                     }
 
                 }
-                catch (System.IO.IOException)
+                catch (System.Exception ex) when (ex is System.IO.IOException || ex is OperationCanceledException)
                 {
-                    // The socket is gone: ClientThread raises ConnectionLost.
+                    // The socket is gone or a read timed out: ClientThread raises ConnectionLost.
                     throw;
                 }
                 catch (System.Exception ex)
