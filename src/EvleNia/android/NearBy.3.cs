@@ -502,9 +502,14 @@ namespace EvleNia.android
                     }
 
                 }
-                catch (System.Exception ex) when (ex is System.IO.IOException || ex is OperationCanceledException)
+                catch (System.IO.IOException)
                 {
-                    // The socket is gone or a read timed out: ClientThread raises ConnectionLost.
+                    // The socket is gone: ClientThread raises ConnectionLost.
+                    throw;
+                }
+                catch (OperationCanceledException)
+                {
+                    // A read timed out: ClientThread raises ConnectionLost as well.
                     throw;
                 }
                 catch (System.Exception ex)
