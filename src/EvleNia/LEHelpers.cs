@@ -3,7 +3,7 @@ using Xamarin.Forms.Xml;
 
 namespace EvleNia
 {
-    // Helpers the LE packet and scan code (NearbyLEPacket, NearByP2P, NearBy.7) call.
+    // Helpers the LE packet and scan code (NearbyLEPacket, NearByP2P, NearBy.ScanResults) call.
     public static class BaseConverter
     {
         public static string Empty => string.Empty;

@@ -18,7 +18,7 @@ namespace EvleNia.android {
     public partial class NearBy : INearBy {
         // Hidden strings of the classic servers (thread and service names, device-name markers):
         // placeholders, each its own name; Empty is the empty string. IS_BROKEN_PIPE is the text a
-        // lowercased broken-pipe message holds, "broken", as BtSocketServer.Write (NearBy.5) matches it.
+        // lowercased broken-pipe message holds, "broken", as BtSocketServer.Write matches it.
         const string SERVER_THREAD_NAME = nameof(SERVER_THREAD_NAME), CLIENT_THREAD_NAME = nameof(CLIENT_THREAD_NAME), SERVER_ID = nameof(SERVER_ID);
         const string XBR = nameof(XBR), BRX = nameof(BRX), PAM = nameof(PAM), IS_BROKEN_PIPE = "broken";
         const string Empty = "";
