@@ -98,7 +98,7 @@ namespace EvleNia.android
                         {
                             foreach (var item in IncommingSockets)
                             {
-                                A(item);
+                                NearBy.Close(item);
                             }
                             IncommingSockets.Clear();
                         }
@@ -107,7 +107,7 @@ namespace EvleNia.android
                             var temp = IncommingSockets.FirstOrDefault(m => m.RemoteDevice.Address == address);
                             if (temp != null)
                             {
-                                A(temp);
+                                NearBy.Close(temp);
                                 IncommingSockets.Remove(temp);
                             }
                         }
@@ -165,7 +165,7 @@ namespace EvleNia.android
                         {
                             foreach (var item in OutgoingSockets)
                             {
-                                A(item);
+                                NearBy.Close(item);
                             }
                             OutgoingSockets.Clear();
                         }
@@ -174,7 +174,7 @@ namespace EvleNia.android
                             var temp = OutgoingSockets.FirstOrDefault(m => m.RemoteDevice.Address == address);
                             if (temp != null)
                             {
-                                A(temp);
+                                NearBy.Close(temp);
                                 OutgoingSockets.Remove(temp);
                             }
                         }
@@ -229,7 +229,7 @@ namespace EvleNia.android
                     {
                         RemoveIncommingSocket();
                         RemoveOutgoingSocket();
-                        A(ServerSocket);
+                        NearBy.Close(ServerSocket);
                     }
                     catch (Exception ex)
                     {
@@ -304,7 +304,7 @@ namespace EvleNia.android
                 finally
                 {
                     // A Stop that came before the listener was opened could not close it.
-                    if (!KeepAlive) A(ServerSocket);
+                    if (!KeepAlive) NearBy.Close(ServerSocket);
                 }
             }
 
@@ -338,9 +338,9 @@ namespace EvleNia.android
                         while (KeepAlive && Client.IsConnected)
                         {
                             // A new 60 s source is made on every iteration. If one iteration runs
-                            // that long, the registered callback hands Client to A.
+                            // that long, the registered callback closes Client.
                             using (var cancellationSource = new CancellationTokenSource(60000))
-                            using (cancellationSource.Token.Register(() => A(Client)))
+                            using (cancellationSource.Token.Register(() => NearBy.Close(Client)))
                             {
                                 // A fresh buffer is used for each read because the array itself is
                                 // passed to subscribers. Reusing it would overwrite data a
@@ -467,10 +467,6 @@ namespace EvleNia.android
                     }
                 }
             }
-
-            // A and the close helpers of NearBy.cs are one.
-            static void A(BluetoothSocket socket) => OnBTSocketClosedCallback(socket);
-            static void A(BluetoothServerSocket socket) => OnBTListenerClosedCallback(socket);
 
             // The outgoing socket already made to the address, if any; ConnectBTStreamAsync reuses it
             // while it is connected.

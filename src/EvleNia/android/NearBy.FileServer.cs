@@ -64,9 +64,6 @@ namespace EvleNia.android
             class AdvertiserCallback : AdvertiseCallbackHandler { }
             class BluetoothLEDevice : ConnectedDevice { }
         }
-        // Close2 is OnBTSocketClosedCallback / OnBTListenerClosedCallback (NearBy.cs).
-        static void Close2(BluetoothSocket socket) => OnBTSocketClosedCallback(socket);
-        static void Close2(BluetoothServerSocket socket) => OnBTListenerClosedCallback(socket);
         public partial class BtFileServer : Java.Lang.Object
         {
             BluetoothAdapter Adapter;
@@ -124,7 +121,7 @@ namespace EvleNia.android
                         {
                             foreach (BluetoothSocket socket in IncommingSockets)
                             {
-                                NearBy.Close2(socket);
+                                NearBy.Close(socket);
                             }
                             IncommingSockets.Clear();
                         }
@@ -133,7 +130,7 @@ namespace EvleNia.android
                             BluetoothSocket found = IncommingSockets.FirstOrDefault(m => m.RemoteDevice.Address == address);
                             if (found != null)
                             {
-                                NearBy.Close2(found);
+                                NearBy.Close(found);
                                 IncommingSockets.Remove(found);
                             }
 
@@ -183,7 +180,7 @@ namespace EvleNia.android
                         {
                             foreach (BluetoothSocket socket in OutgoingSockets)
                             {
-                                NearBy.Close2(socket);
+                                NearBy.Close(socket);
                             }
                             OutgoingSockets.Clear();
                         }
@@ -192,7 +189,7 @@ namespace EvleNia.android
                             BluetoothSocket found = OutgoingSockets.FirstOrDefault(m => m.RemoteDevice.Address == address);
                             if (found != null)
                             {
-                                NearBy.Close2(found);
+                                NearBy.Close(found);
                                 OutgoingSockets.Remove(found);
                             }
 
@@ -249,7 +246,7 @@ namespace EvleNia.android
                         KeepAlive = false;
                         RemoveOutgoingSocket();
                         RemoveIncommingSocket();
-                        NearBy.Close2(ServerSocket);
+                        NearBy.Close(ServerSocket);
                     }
 
                 }
@@ -301,7 +298,7 @@ namespace EvleNia.android
                                 th.Start(clientSocket);
                             }
                             else
-                                NearBy.Close2(clientSocket);
+                                NearBy.Close(clientSocket);
                         }
                         catch { }
                     }
@@ -319,7 +316,7 @@ namespace EvleNia.android
                 finally
                 {
                     // A Stop that came before the listener was opened could not close it.
-                    if (!KeepAlive) NearBy.Close2(ServerSocket);
+                    if (!KeepAlive) NearBy.Close(ServerSocket);
                 }
             }
             private void ClientThread(object connection)
@@ -346,7 +343,7 @@ namespace EvleNia.android
                                 // hold this thread.
                                 using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromMinutes(1)))
                                 {
-                                    using(CancellationTokenRegistration ctr = cts.Token.Register(() => { NearBy.Close2(client); }))
+                                    using(CancellationTokenRegistration ctr = cts.Token.Register(() => { NearBy.Close(client); }))
                                     {
                                         // A null packet means end of stream, a bad header, a None
                                         // type or an oversized length; any of these ends the loop and
@@ -621,7 +618,7 @@ namespace EvleNia.android
                     if (socket?.IsConnected ?? false)
                     {
                         RemoveOutgoingSocket(address);
-                        NearBy.Close2(socket);
+                        NearBy.Close(socket);
                         // This local UUID hides the BTDID field but is built from the same value.
                         UUID BTDID = UUID.FromString(Xing.BTDID);
                         using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
@@ -660,7 +657,7 @@ namespace EvleNia.android
 			}
             private void Close()
             {
-                NearBy.Close2(CurrentSocket);
+                NearBy.Close(CurrentSocket);
             }
         }
 

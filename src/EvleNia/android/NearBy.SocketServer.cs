@@ -23,10 +23,6 @@ namespace EvleNia.android {
         const string XBR = nameof(XBR), BRX = nameof(BRX), PAM = nameof(PAM), IS_BROKEN_PIPE = "broken";
         const string Empty = "";
 
-        // Close is the socket and listener close helper of NearBy.cs.
-        static void Close(BluetoothSocket socket) => OnBTSocketClosedCallback(socket);
-        static void Close(BluetoothServerSocket socket) => OnBTListenerClosedCallback(socket);
-
         static void ShowMessage(string message) => System.Diagnostics.Debug.WriteLine("NEARBY: " + message);
 
         public partial class BtStreamServer : Java.Lang.Object, System.IDisposable {

@@ -389,7 +389,7 @@ namespace EvleNia.android
             { }
         }
 
-        private static void OnBTSocketClosedCallback(BluetoothSocket socket)
+        private static void Close(BluetoothSocket socket)
         {
             try
             {
@@ -419,7 +419,7 @@ namespace EvleNia.android
             }
         }
 
-        private static void OnBTListenerClosedCallback(BluetoothServerSocket socket)
+        private static void Close(BluetoothServerSocket socket)
         {
             try
             {
