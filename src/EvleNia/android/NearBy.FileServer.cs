@@ -23,7 +23,7 @@ namespace EvleNia.android
                 {
                     if (BluetoothLEDevices.Count > 0)
                     {
-                        foreach (ConnectedDevice device in BluetoothLEDevices)
+                        foreach (BluetoothLEDevice device in BluetoothLEDevices)
                         {
                             try
                             {
@@ -38,7 +38,7 @@ namespace EvleNia.android
                 }
             }
 
-            class AdvertiseCallbackHandler : AdvertiseCallback
+            class AdvertiserCallback : AdvertiseCallback
             {
                 public override void OnStartFailure(AdvertiseFailure errorCode)
                 {
@@ -52,7 +52,7 @@ namespace EvleNia.android
                     base.OnStartSuccess(settingsInEffect);
                 }
             }
-            class ConnectedDevice
+            class BluetoothLEDevice
             {
                 public BluetoothDevice Device;
                 /// <summary>
@@ -60,9 +60,6 @@ namespace EvleNia.android
                 /// </summary>
                 public DateTime LastActive = DateTime.Now;
             }
-            // NearBy_Server names these two AdvertiserCallback and BluetoothLEDevice.
-            class AdvertiserCallback : AdvertiseCallbackHandler { }
-            class BluetoothLEDevice : ConnectedDevice { }
         }
         public partial class BtFileServer : Java.Lang.Object
         {
