@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Linq;
 using Android.Bluetooth;
 using static Xamarin.Forms.Xml.ClientDB;
-using ConnectionState = EvleNia.android.NearBy.Server.Step;
 
 namespace EvleNia.android
 {
@@ -13,7 +12,7 @@ namespace EvleNia.android
 
         public partial class Server : Java.Lang.Object, IDisposable
         {
-            internal class Connection
+            private class Connection
             {
                 public bool IsConnected { get; set; } = false;
                 public bool IsMTUReply { get; set; } = false;
@@ -33,8 +32,7 @@ namespace EvleNia.android
                 /// Starts at 23 until a different value is set.
                 /// </summary>
                 public int MTU = 23;
-                public DateTime LastScan { get; set; } = DateTime.Now;
-                public DateTime LastActive { get => LastScan; set => LastScan = value; }
+                public DateTime LastActive { get; set; } = DateTime.Now;
                 public int FailValidationCount = 0;
             }
 
@@ -71,7 +69,7 @@ namespace EvleNia.android
                             {
                                 con.UserID = userid;
                             }
-                            con.LastScan = DateTime.Now;
+                            con.LastActive = DateTime.Now;
                         }
                         // The connected event is raised for every call with a valid user id,
                         // including refreshes of an existing entry, unless skipRedirect is set.
@@ -105,7 +103,7 @@ namespace EvleNia.android
                     // refreshed.
                     if (state)
                     {
-                        con.LastScan = DateTime.Now;
+                        con.LastActive = DateTime.Now;
                     }
                 }
             }

@@ -11,9 +11,6 @@ using Android.Net.Wifi;
 using Xamarin.Essentials;
 
 using static bf.dr;
-// ServerConnection and ConnectionState are Server's Connection and Step.
-using ServerConnection = EvleNia.android.NearBy.Server.Connection;
-using ConnectionState = EvleNia.android.NearBy.Server.Step;
 
 [assembly: Xamarin.Forms.Dependency(typeof(EvleNia.android.NearBy))]
 namespace EvleNia.android
@@ -470,8 +467,8 @@ namespace EvleNia.android
             SemaphoreSlim semaphore = new SemaphoreSlim(1, 1);
 
 
-            ServerConnection CurrentConnection = new ServerConnection();
-            List<ServerConnection> Connections = new List<ServerConnection>();
+            Connection CurrentConnection = new Connection();
+            List<Connection> Connections = new List<Connection>();
             object cnxLock = new object();
 
 
@@ -1034,7 +1031,7 @@ namespace EvleNia.android
 
             #region nb server private func
 
-            private ServerConnection GetCnx(string nbid)
+            private Connection GetCnx(string nbid)
             {
                 // Every access to Connections goes through cnxLock, because connection events
                 // arrive on background threads.
@@ -1042,7 +1039,7 @@ namespace EvleNia.android
                     return Connections.FirstOrDefault(x => x.NBID == nbid);
             }
 
-            private ServerConnection GetCnx(string userid, string nbid)
+            private Connection GetCnx(string userid, string nbid)
             {
                 lock (cnxLock)
                 {
@@ -1053,7 +1050,7 @@ namespace EvleNia.android
                     {
                         // Creates the record on demand. This makes the method a get-or-add, and a
                         // record is never duplicated per NBID.
-                        cnx = new ServerConnection()
+                        cnx = new Connection()
                         {
                             UserID = userid,
                             NBID = nbid,

@@ -18,7 +18,7 @@ namespace EvleNia.android
     {
         public partial class Server : Java.Lang.Object, IDisposable
         {
-            internal enum Step { Idle, Connect, Connecting, RequestMTU, GetServices, GetCharacteristic, GetValue, WaitForValueRead, ReadyToSetValue, SetValue, WaitForValueSet, Error, Done }
+            enum ConnectionState { Idle, Connect, Connecting, RequestMTU, GetServices, GetCharacteristic, GetValue, WaitForValueRead, ReadyToSetValue, SetValue, WaitForValueSet, Error, Done }
 
             public async Task<bool> ConnectDevice(string userid, string nbid)
             {
@@ -35,8 +35,8 @@ namespace EvleNia.android
                 }
 
                 CurrentConnection.IsConnected = false;
-                CurrentConnection.Next = Step.Done;
-                CurrentConnection.State = Step.Connect;
+                CurrentConnection.Next = ConnectionState.Done;
+                CurrentConnection.State = ConnectionState.Connect;
                 if (await requestConnection(10000))
                 {
                     return true;
@@ -98,7 +98,7 @@ namespace EvleNia.android
 
             private Connection FindExistingConnection(string nbid)
             {
-                lock (oConnection)
+                lock (cnxLock)
                 {
                     return Connections.FirstOrDefault(o => o.NBID == nbid);
                 }
@@ -106,7 +106,7 @@ namespace EvleNia.android
 
             private void TakeOutGarbage()
             {
-                lock (oConnection)
+                lock (cnxLock)
                 {
                     var fail = Connections.Where(o => !ClientDB.IsValidUserID(o.UserID) && o.FailValidationCount >= 3)
                                             .Select(o => o.NBID).ToList();
@@ -120,7 +120,7 @@ namespace EvleNia.android
 
             private Connection RetrieveConnection(string userid, string nbid)
             {
-                lock (oConnection)
+                lock (cnxLock)
                 {
                     var connection = System.Linq.Enumerable.FirstOrDefault<Connection>(Connections, o => o.NBID == nbid);
                     if (connection == null)
@@ -176,7 +176,7 @@ namespace EvleNia.android
                 {
                     list = new List<ConnectedDevice>();
                 }
-                lock (oConnection)
+                lock (cnxLock)
                 {
                     foreach (var o in Connections)
                     {
@@ -192,9 +192,9 @@ namespace EvleNia.android
                     }
                 }
 
-                if (serverSocket != null)
+                if (BTSocket != null)
                 {
-                    await DeviceConnected.UpdateConnectedDevicesPair(serverSocket.GetConnections());
+                    await DeviceConnected.UpdateConnectedDevicesPair(BTSocket.GetConnections());
                 }
             }
             private async Task CheckConnection()
@@ -204,7 +204,7 @@ namespace EvleNia.android
                 if (list == null)
                     return;
 
-                lock (oConnection)
+                lock (cnxLock)
                 {
                     foreach (var o in list)
                     {
@@ -230,8 +230,6 @@ namespace EvleNia.android
                 TakeOutGarbage();
             }
 
-            object oConnection => cnxLock;
-
             class ConnectedDevice
             {
                 public string NBID { get; set; }
@@ -242,9 +240,6 @@ namespace EvleNia.android
             {
                 return Task.FromResult(apiConnecton?.ConnectedNBIDs.Select(n => new ConnectedDevice { NBID = n }).ToList());
             }
-
-            // The classic socket server's peers are the device pairs CleanConnection refreshes.
-            BtSocketServer serverSocket => BTSocket;
 
             static class DeviceConnected
             {
