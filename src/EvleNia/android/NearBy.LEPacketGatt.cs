@@ -235,7 +235,7 @@ namespace EvleNia.android
                     // The MTU reply arrives later through the GATT callback; until then the
                     // connection waits in WaitForMtuReply.
                     CurrentConnection.Gatt.RequestMtu(185);
-                    if (IsShow) System.Diagnostics.Debug.WriteLine("Wait 185 MTU~~~~" + CurrentConnection.BTID + "================================================");
+                    if (IsShow) System.Diagnostics.Debug.WriteLine("Wait 185 MTU~~~~" + CurrentConnection.LEID + "================================================");
                 }
             }
 
@@ -244,7 +244,7 @@ namespace EvleNia.android
             /// not among them, the peer is marked as not EvleNia, its fail count is set to 10, and
             /// the GATT is closed. No services at all is only an error, and the peer is kept.
             /// </summary>
-            void OnServicesDiscovered(BluetoothGatt? gatt)
+            void ApplyDiscoveredService(BluetoothGatt? gatt)
             {
                 if (gatt != null && gatt.Services != null && gatt.Services.Count > 0)
                 {

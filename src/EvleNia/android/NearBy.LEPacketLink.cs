@@ -27,7 +27,7 @@ namespace EvleNia.android
             /// Returns true once the link to address is ready. An empty address, a failed
             /// connection or an exception all return false.
             /// </summary>
-            private async Task<bool> ConnectAsync(string address)
+            public async Task<bool> ConnectSocketAsync(string address)
             {
                 bool result = false;
 
@@ -39,9 +39,9 @@ namespace EvleNia.android
                     await this.semaphore.WaitAsync();
                     try
                     {
-                        // A(address) returns the MTU. Any value above zero is taken to mean the
+                        // GetMTU(address) returns the MTU. Any value above zero is taken to mean the
                         // link is ready.
-                        if (await this.A(address) > 0)
+                        if (await this.GetMTU(address) > 0)
                         {
                             result = true;
                         }
@@ -61,7 +61,7 @@ namespace EvleNia.android
             /// <summary>
             /// Sends bytes as a single write, with no chunking, after the link is ready.
             /// </summary>
-            private async Task<bool> WriteDataAsync(string address, byte[] bytes)
+            public async Task<bool> WriteSocketAsync(string address, byte[] bytes)
             {
                 bool result = false;
 
@@ -70,7 +70,7 @@ namespace EvleNia.android
                     await this.semaphore.WaitAsync();
                     try
                     {
-                        if (await this.A(address) > 0)
+                        if (await this.GetMTU(address) > 0)
                         {
                             result = await this.WriteCID(bytes);
                         }
@@ -91,18 +91,18 @@ namespace EvleNia.android
             /// Wraps json in a packet of the given type and sends its serialized data in MTU-sized
             /// chunks.
             /// </summary>
-            private async Task<bool> WritePacketAsync(string address, PT packetType, byte[] json)
+            public async Task<bool> WriteSocketAsync(string address, PT packetType, byte[] json)
             {
-                bool Result = false;
+                bool result = false;
 
                 if (!string.IsNullOrEmpty(address))
                 {
                     await this.semaphore.WaitAsync();
-                    try // try/catch/finally
+                    try
                     {
                         // Length is 0 when json is null, so the packet can still be built without
                         // content.
-                        PACKET MTRD = new PACKET
+                        PACKET packet = new PACKET
                         {
                             Address = address,
                             Type = packetType,
@@ -111,44 +111,39 @@ namespace EvleNia.android
                         };
 
                         // The MTU is kept here because it determines the chunk size below.
-                        int mtu = await this.A(address);
+                        int mtu = await this.GetMTU(address);
                         if (mtu > 0)
                         {
-                            byte[] buffer = MTRD.Data;
-                            int num = buffer.Length;
-                            int numread = 0;
+                            byte[] buffer = packet.Data;
+                            int remaining = buffer.Length;
+                            int offset = 0;
                             // Payload per chunk is the negotiated MTU minus 22 bytes. With an MTU
                             // of 185 each chunk carries 163 bytes, so a 400-byte packet goes out
                             // as 163, 163 and 74. This relies on the MTU being above 22; otherwise
                             // the length is zero or negative and the remaining count never
                             // shrinks.
-                            int num2 = mtu - 22;
+                            int chunkSize = mtu - 22;
 
-                            while (num > 0)
+                            while (remaining > 0)
                             {
                                 // Pauses 50 ms before every chunk, including the first, so
                                 // consecutive writes are spaced out.
                                 await Task.Delay(50);
-                                int length = (num > num2) ? num2 : num;
-                                byte[] chunk = MTRD.Chunk(buffer, numread, length);
+                                int length = (remaining > chunkSize) ? chunkSize : remaining;
+                                byte[] chunk = packet.Chunk(buffer, offset, length);
 
-                                // Result holds only the outcome of the last chunk written. The
+                                // result holds only the outcome of the last chunk written. The
                                 // first failed chunk stops the loop and the method returns false,
                                 // even though earlier chunks were already sent. If the packet data
-                                // is empty the loop never runs and Result stays false.
-                                if (!(Result = await this.WriteCID(chunk)))
+                                // is empty the loop never runs and result stays false.
+                                if (!(result = await this.WriteCID(chunk)))
                                 {
                                     break;
                                 }
-                                num -= length;
-                                numread += length;
+                                remaining -= length;
+                                offset += length;
                             }
-
-                            buffer = null;
                         }
-
-                        MTRD = null;
-
                     }
                     catch (Exception)
                     {
@@ -160,10 +155,10 @@ namespace EvleNia.android
 
                 }
 
-                return Result;
+                return result;
             }
 
-            private async Task<bool> SetAddressAsync(string address)
+            public async Task<bool> DisconnectSocketAsync(string address)
             {
                 bool result = false;
 
@@ -172,9 +167,9 @@ namespace EvleNia.android
                     await this.semaphore.WaitAsync();
                     try
                     {
-                        // Only hands the address to a; no connection is attempted here. The method
-                        // reports true unless a throws.
-                        this.a(address);
+                        // Only hands the address to CloseConnection; no connection is attempted here.
+                        // The method reports true unless CloseConnection throws.
+                        this.CloseConnection(address);
                         result = true;
                     }
                     catch (Exception)
@@ -193,17 +188,16 @@ namespace EvleNia.android
             /// Drives the connection state machine in 50 ms steps until it reaches Done or Error,
             /// the timeout expires, or the object is disposed. It returns true only for Done.
             /// </summary>
-            private async Task<bool> waiting(double timeout) 
+            private async Task<bool> Communicating(double timeout)
             {
-                bool num = false;
+                bool result = false;
                 try
                 {
-                    bool flag = true;
-                    int num2 = 0;
-                    DateTime time = DateTime.Now;
+                    int elapsed = 0;
+                    DateTime mtuDeadline = DateTime.Now;
                     // Setting disposed stops the loop on its next check, and the method then
                     // returns false.
-                    while (flag && !this.disposed)
+                    while (!this.disposed)
                     {
                         // State and the Is* flags are read on every pass because GATT callbacks on
                         // this object update them between passes.
@@ -215,7 +209,7 @@ namespace EvleNia.android
                                 if (this.CurrentConnection.Device == null)
 
                                 {
-                                    this.A(this.CurrentConnection);
+                                    this.ResetConnection(this.CurrentConnection);
                                     this.CurrentConnection.Device = this._BluetoothAdapter.GetRemoteDevice(this.CurrentConnection.LEID);
                                 }
                                 if (this.CurrentConnection.Device != null)
@@ -225,7 +219,7 @@ namespace EvleNia.android
                                     // transport.
                                     if (this.CurrentConnection.Device.Type != BluetoothDeviceType.Classic)
                                     {
-                                        num2 = 0;
+                                        elapsed = 0;
                                         if (this.CurrentConnection.Gatt == null)
                                         {
                                             // autoConnect is false, so this is a direct connection
@@ -239,7 +233,7 @@ namespace EvleNia.android
                                             // Calls Gatt.Connect only when the device is not
                                             // already reported as connected, which reuses the
                                             // existing Gatt object.
-                                            this.CurrentConnection.IsConnected = this.A(this.CurrentConnection.Device);
+                                            this.CurrentConnection.IsConnected = this.IsDeviceConnected(this.CurrentConnection.Device);
                                             if (!this.CurrentConnection.IsConnected)
                                             {
                                                 this.CurrentConnection.IsConnected = this.CurrentConnection.Gatt.Connect();
@@ -260,7 +254,7 @@ namespace EvleNia.android
                             case NearbyLEPacket.STATE.Connecting:
                                 if (this.CurrentConnection.IsConnected)
                                 {
-                                    num2 = 0;
+                                    elapsed = 0;
                                     this.CurrentConnection.IsServiceDiscovered = false;
                                     // The state moves to WaitForServiceDiscovered before the
                                     // lookup. A service that is already cached is accepted at
@@ -282,8 +276,8 @@ namespace EvleNia.android
                             case NearbyLEPacket.STATE.WaitForServiceDiscovered:
                                 if (this.CurrentConnection.IsServiceDiscovered)
                                 {
-                                    this.B();
-                                    // B is expected to locate the characteristics. If
+                                    this.DiscoverCharacteristics();
+                                    // DiscoverCharacteristics is expected to locate the characteristics. If
                                     // IsCharacteristicDiscovered is still false afterwards, the
                                     // run ends in Error rather than waiting.
                                     if (this.CurrentConnection.IsCharacteristicDiscovered)
@@ -294,8 +288,7 @@ namespace EvleNia.android
                                         // timeout.
                                         if (!this.CurrentConnection.IsMTUReply || this.CurrentConnection.MTU < 158)
                                         {
-                                            DateTime now = DateTime.Now;
-                                            time = now.AddMilliseconds(5000.0);
+                                            mtuDeadline = DateTime.Now.AddMilliseconds(5000.0);
                                             this.CurrentConnection.State = NearbyLEPacket.STATE.WaitForMtuReply;
                                             this.CurrentConnection.Gatt.RequestMtu(185);
                                         }
@@ -313,7 +306,7 @@ namespace EvleNia.android
                             case NearbyLEPacket.STATE.WaitForCharacteristicDiscovered:
                                 if (this.CurrentConnection.IsCharacteristicDiscovered)
                                 {
-                                    num2 = 0;
+                                    elapsed = 0;
                                     // Resumes at whichever state was stored in Next once the
                                     // characteristics are known.
                                     this.CurrentConnection.State = this.CurrentConnection.Next;
@@ -322,14 +315,14 @@ namespace EvleNia.android
                             case NearbyLEPacket.STATE.WaitForMtuReply:
                                 // Reaching the deadline without a reply still ends in Done, so the
                                 // link continues with whatever MTU is currently stored.
-                                if (this.CurrentConnection.IsMTUReply || DateTime.Now > time)
+                                if (this.CurrentConnection.IsMTUReply || DateTime.Now > mtuDeadline)
                                 {
                                     this.CurrentConnection.State = NearbyLEPacket.STATE.Done;
                                 }
                                 break;
                             case NearbyLEPacket.STATE.GetServiceAvailable:
-                                this.A(this.CurrentConnection.Gatt);
-                                this.CurrentConnection.State = (this.CurrentConnection.IsServiceDiscovered ? NearbyLEPacket.STATE.Discovered : NearbyLEPacket.STATE.Error);
+                                this.ApplyDiscoveredService(this.CurrentConnection.Gatt);
+                                this.CurrentConnection.State = (this.CurrentConnection.IsServiceDiscovered ? NearbyLEPacket.STATE.WaitForServiceDiscovered : NearbyLEPacket.STATE.Error);
                                 break;
                             case NearbyLEPacket.STATE.GetValue:
                                 // The state changes before the read is issued, so a callback that
@@ -367,17 +360,17 @@ namespace EvleNia.android
                         // and any exception all return false.
                         if (this.CurrentConnection.State == NearbyLEPacket.STATE.Done || this.CurrentConnection.State == NearbyLEPacket.STATE.Error)
                         {
-                            num = (this.CurrentConnection.State == NearbyLEPacket.STATE.Done);
+                            result = (this.CurrentConnection.State == NearbyLEPacket.STATE.Done);
                             break;
                         }
-                        // num2 counts elapsed milliseconds in 50 ms steps and is compared against
+                        // elapsed counts milliseconds in 50 ms steps and is compared against
                         // timeout, which is therefore in milliseconds. Stages that make progress
                         // reset it to 0, so timeout limits how long one stage may stall, not the
                         // total run.
-                        num2 += 50;
-                        if (num2 >= timeout)
+                        elapsed += 50;
+                        if (elapsed >= timeout)
                         {
-                            num = false;
+                            result = false;
                             break;
                         }
                         await Task.Delay(50);
@@ -388,14 +381,14 @@ namespace EvleNia.android
                 }
 
 
-                return num;
+                return result;
             }
 
             /// <summary>
             /// Starts a read of the CID value on a ready link. Returns false for an empty address
             /// or on failure.
             /// </summary>
-            private async Task<bool> ReadCIDAsync(string address)
+            public async Task<bool> ReadSocketAsync(string address)
             {
                 bool result = false;
 
@@ -404,7 +397,7 @@ namespace EvleNia.android
                     await this.semaphore.WaitAsync();
                     try
                     {
-                        if (await this.A(address) > 0)
+                        if (await this.GetMTU(address) > 0)
                         {
                             result = await this.ReadCID();
                         }
@@ -425,7 +418,7 @@ namespace EvleNia.android
             /// Returns null for an empty address, when the connection fails, or when an exception
             /// is swallowed.
             /// </summary>
-            private async Task<byte[]> GetCIDByte(string address)
+            public async Task<byte[]> GetSocketAsync(string address)
             {
                 byte[] result = null;
 
@@ -434,10 +427,9 @@ namespace EvleNia.android
                     await this.semaphore.WaitAsync();
                     try
                     {
-                        if (await this.A(address) > 0)
+                        if (await this.GetMTU(address) > 0)
                         {
-                            byte[] buffer = await this.GetCIDByte();
-                            result = buffer;
+                            result = await this.GetCIDByte();
                         }
                     }
                     catch (Exception)
@@ -451,26 +443,6 @@ namespace EvleNia.android
 
                 return result;
             }
-
-            // The callers name these bodies differently: the state machine, the GATT callbacks and NearBy.
-            Task<bool> Communicating(double timeout) => waiting(timeout);
-            Task<int> A(string address) => GetMTU(address);
-            void A(Connection connection) => ResetConnection(connection);
-            bool A(BluetoothDevice device) => IsDeviceConnected(device);
-            void A(BluetoothGatt gatt) => OnServicesDiscovered(gatt);
-            void B() => DiscoverCharacteristics();
-            void a(string address) => CloseConnection(address);
-            bool ValidatedOnMtu(string address) => IsCurrentConnection(address);
-            void ApplyDiscoveredService(BluetoothGatt gatt) => OnServicesDiscovered(gatt);
-            Task<bool> WriteCID(byte[] bytes) => Write(bytes);
-            Task<bool> ReadCID() => ReadDID();
-            Task<byte[]> GetCIDByte() => Read();
-            public Task<bool> ConnectSocketAsync(string address) => ConnectAsync(address);
-            public Task<bool> DisconnectSocketAsync(string address) => SetAddressAsync(address);
-            public Task<byte[]> GetSocketAsync(string address) => GetCIDByte(address);
-            public Task<bool> ReadSocketAsync(string address) => ReadCIDAsync(address);
-            public Task<bool> WriteSocketAsync(string address, PT packetType, byte[] json) => WritePacketAsync(address, packetType, json);
-            public Task<bool> WriteSocketAsync(string address, byte[] bytes) => WriteDataAsync(address, bytes);
         }
 
     }

@@ -62,9 +62,6 @@ namespace EvleNia.android
 
                 VerificationError,
                 NotUse,
-
-                // Services found: the next step is the one WaitForServiceDiscovered takes.
-                Discovered = WaitForServiceDiscovered,
             }
 
             private async Task<int> GetMTU(string leid)
@@ -110,7 +107,7 @@ namespace EvleNia.android
                 return mtu;
             }
 
-            private async Task<bool> Write(byte[] bytes)
+            private async Task<bool> WriteCID(byte[] bytes)
             {
                 bool result = false;
                 if (CurrentConnection.CharacteristicCID != null)
@@ -141,7 +138,7 @@ namespace EvleNia.android
                 }
                 return false;
             }
-            private async Task<byte[]> Read()
+            private async Task<byte[]> GetCIDByte()
             {
                 if (CurrentConnection.CharacteristicCID != null)
                 {
@@ -162,7 +159,7 @@ namespace EvleNia.android
                 }
                 return null;
             }
-            private async Task<bool> ReadDID()
+            private async Task<bool> ReadCID()
             {
                 if (CurrentConnection.CharacteristicCID != null)
                 {

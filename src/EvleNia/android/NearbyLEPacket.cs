@@ -28,9 +28,9 @@ namespace EvleNia.android
             public override void OnMtuChanged(BluetoothGatt gatt, int mtu, [GeneratedEnum] GattStatus status)
             {
                 string address = gatt.Device.Address;
-                // All GATT callbacks first check that the address passes ValidatedOnMtu before
+                // All GATT callbacks first check that the address passes IsCurrentConnection before
                 // touching CurrentConnection.
-                if (ValidatedOnMtu(address))
+                if (IsCurrentConnection(address))
                     if (status == GattStatus.Success)
                     {
                         // The stored MTU is capped at 185, in the list entry too; GetNotVerify
@@ -54,7 +54,7 @@ namespace EvleNia.android
             {
                 
                     string address = gatt.Device.Address;
-                    if (ValidatedOnMtu(address))
+                    if (IsCurrentConnection(address))
                     {
                         if (status == GattStatus.Success)
                         {
@@ -79,7 +79,7 @@ namespace EvleNia.android
             {
                 
                     string address = gatt.Device.Address;
-                    if (ValidatedOnMtu(address))
+                    if (IsCurrentConnection(address))
                         if (status == GattStatus.Success)
                         {
 
@@ -121,7 +121,7 @@ namespace EvleNia.android
             {
                 
                     string address = gatt.Device.Address;
-                    if (ValidatedOnMtu(address))
+                    if (IsCurrentConnection(address))
                         if (status == GattStatus.Success)
                         {
                             if (characteristic.Uuid.Equals(CID))
@@ -327,7 +327,6 @@ namespace EvleNia.android
             	{
             	    public string UserID { get; set; } = BaseConverter.Empty;
             	    public string LEID { get; set; } = BaseConverter.Empty;
-            	    public string BTID => LEID;
                     public BluetoothDevice Device;
                     public BluetoothGatt Gatt;
                     public BluetoothGattService Service;
@@ -768,7 +767,7 @@ namespace EvleNia.android
                     if (CurrentConnection.Gatt == null)
                     {
                         // Passing this object as the callback sends the GATT results to the
-                        // overrides above, which act only when ValidatedOnMtu accepts the address.
+                        // overrides above, which act only when IsCurrentConnection accepts the address.
                         CurrentConnection.Gatt = CurrentConnection.Device.ConnectGatt(_BluetoothContext, false, this, BluetoothTransports.Le);
                         CurrentConnection.VerificationState = VERIFICATION_STATE.Connecting;
                     }
