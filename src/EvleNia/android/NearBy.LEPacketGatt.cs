@@ -450,7 +450,7 @@ namespace EvleNia.android
             /// Initial count 1, maximum 1: only one packet write may run at a time.
             /// </summary>
             SemaphoreSlim semaphore = new SemaphoreSlim(1, 1);
-            E BleScanCallback;
+            AndroidBLEScanCallback BleScanCallback;
             List<ScanFilter> BleScanFilters;
 
             bool IsShow { get; set; }

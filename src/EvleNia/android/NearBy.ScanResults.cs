@@ -14,7 +14,7 @@ namespace EvleNia.android
 {
     public partial class NearBy : INearBy
     {
-        private partial class E : ScanCallback
+        private partial class AndroidBLEScanCallback : ScanCallback
         {
             /// <summary>
             /// Handles each scan result at most once per address: once any branch reports the

@@ -387,14 +387,14 @@ namespace EvleNia.android
         }
         #endregion
 
-        private partial class E : ScanCallback
+        private partial class AndroidBLEScanCallback : ScanCallback
         {
             EventHandler<NearbyLEPacket.ScanEventArgs> OnScanCallBackRedirect;
 
             List<string> Addresses = new List<string>();
 
             AdvertisementParser Parser = new AdvertisementParser();
-            public E(EventHandler<NearbyLEPacket.ScanEventArgs> OnScanCallBack)
+            public AndroidBLEScanCallback(EventHandler<NearbyLEPacket.ScanEventArgs> OnScanCallBack)
             {
                 OnScanCallBackRedirect = OnScanCallBack;
             }

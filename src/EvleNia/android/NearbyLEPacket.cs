@@ -160,7 +160,7 @@ namespace EvleNia.android
             }
 
 
-            void E_OnScan(object s, NearbyLEPacket.ScanEventArgs e)
+            void BleScanCallback_OnScan(object s, NearbyLEPacket.ScanEventArgs e)
             {
                 UpdateConnection(e.UserID, e.ShortID, e.UserName, e.Device.Address, e.Device, e.IsConfirm, e.IsEvleNia, true);
             }
@@ -168,8 +168,8 @@ namespace EvleNia.android
             void SetScanModeAndScanSettings(bool IsOpportunistic)
             {
                 // A new scan callback is created for every scan start, and its results go to
-                // E_OnScan.
-                BleScanCallback = new E(E_OnScan);
+                // BleScanCallback_OnScan.
+                BleScanCallback = new AndroidBLEScanCallback(BleScanCallback_OnScan);
                 int SDKVers = (int)Android.OS.Build.VERSION.SdkInt;
                 try
                 {
