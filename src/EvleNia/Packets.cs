@@ -145,10 +145,4 @@ namespace EvleNia
     {
         None = 0,
     }
-
-    public static class BTCONNECTIONState
-    {
-        // BTCONNECTION.ChangeState: moves the connection to the given state.
-        public static void ChangeState(this android.NearBy.BTCONNECTION connection, android.NearBy.BTCONNECTION.STATE state) => connection.State = state;
-    }
 }

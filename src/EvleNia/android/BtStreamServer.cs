@@ -145,8 +145,7 @@ namespace EvleNia.android
                 {
                     try
                     {
-                        var temp = OutgoingSockets.FirstOrDefault(m => m.RemoteDevice.Address == address);
-                        return temp;
+                        return OutgoingSockets.FirstOrDefault(m => m.RemoteDevice.Address == address);
                     }
                     catch 
                     {
@@ -468,16 +467,9 @@ namespace EvleNia.android
                 }
             }
 
-            // The outgoing socket already made to the address, if any; ConnectBTStreamAsync reuses it
-            // while it is connected.
-            private BluetoothSocket CreateBTSocket(string address)
-            {
-                return GetOutgoingSocket(address);
-            }
-
             // Tracks a new outgoing socket in place of a stale one to the same address, so that
             // Disconnect and a failed write close it.
-            private void FixHook(BluetoothSocket socket)
+            private void ReplaceOutgoingSocket(BluetoothSocket socket)
             {
                 if (socket == null)
                     return;

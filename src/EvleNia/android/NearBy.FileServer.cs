@@ -415,7 +415,7 @@ namespace EvleNia.android
 
             async Task<SyncFilePacket> ReadNextAsync(BluetoothSocket socket, int timeout)
             {
-                SyncFilePacket syncSyncFilePacket = new SyncFilePacket();
+                SyncFilePacket packet = new SyncFilePacket();
                 int bytesRead = 0;
                 int bytesToRead = 0;
                 var headerBuffer = new byte[17];
@@ -442,46 +442,44 @@ namespace EvleNia.android
                         }
                         // Reading zero bytes means the peer closed the stream, so null is
                         // returned.
-                        syncSyncFilePacket.Type = (SyncFilePacketType)headerBuffer[0];
+                        packet.Type = (SyncFilePacketType)headerBuffer[0];
                         // A None packet type is treated like a closed stream, and the caller stops
                         // reading.
-                        if (syncSyncFilePacket.Type == SyncFilePacketType.None)
+                        if (packet.Type == SyncFilePacketType.None)
                         {
-                            syncSyncFilePacket = null;
-                            return syncSyncFilePacket;
+                            return null;
                         }
 
                         // Offsets follow the header layout: 1 for Index, 9 for Count and 13 for
                         // DataLength, so 1 + 8 + 4 + 4 = 17.
-                        syncSyncFilePacket.Index = BitConverter.ToInt64(headerBuffer, 1);
-                        syncSyncFilePacket.Count = BitConverter.ToInt32(headerBuffer, 9);
-                        syncSyncFilePacket.DataLength = BitConverter.ToInt32(headerBuffer, 13);
-                        if (syncSyncFilePacket.DataLength > 0)
+                        packet.Index = BitConverter.ToInt64(headerBuffer, 1);
+                        packet.Count = BitConverter.ToInt32(headerBuffer, 9);
+                        packet.DataLength = BitConverter.ToInt32(headerBuffer, 13);
+                        if (packet.DataLength > 0)
                         {
                             // DataLength comes from the peer, so it is checked before allocating.
                             // For example, with PACKET_SIZE 4096 and PACKET_SIZE_ADD 64, any
                             // length above 4160 yields null. A negative or zero length skips the
                             // body and returns a packet whose Data is not set.
-                            if (syncSyncFilePacket.DataLength > SYNCFILE_NB.PACKET_SIZE + SYNCFILE_NB.PACKET_SIZE_ADD)
+                            if (packet.DataLength > SYNCFILE_NB.PACKET_SIZE + SYNCFILE_NB.PACKET_SIZE_ADD)
                             {
-                                syncSyncFilePacket = null;
-                                return syncSyncFilePacket;
+                                return null;
                             }
                             int offset = 0;
-                            syncSyncFilePacket.Data = new byte[syncSyncFilePacket.DataLength];
+                            packet.Data = new byte[packet.DataLength];
                             // Reads repeat until the body is full, because one read may return
                             // only part of it.
-                            while (offset < syncSyncFilePacket.DataLength)
+                            while (offset < packet.DataLength)
                             {
                                 // Each read asks for at most PACKET_SIZE bytes. For example, a
                                 // 5000-byte body with PACKET_SIZE 4096 takes a 4096-byte read and
                                 // then a 904-byte read, or more if reads come back short.
-                                bytesToRead = System.Math.Min(syncSyncFilePacket.DataLength - offset, SYNCFILE_NB.PACKET_SIZE);
+                                bytesToRead = System.Math.Min(packet.DataLength - offset, SYNCFILE_NB.PACKET_SIZE);
                                 // Each chunk gets a fresh timeout, so the limit applies to each
                                 // read and not to the whole packet.
                                 using (var ctss = new CancellationTokenSource(timeout))
                                 {
-                                    bytesRead = await socket.InputStream.ReadAsync(syncSyncFilePacket.Data, offset, bytesToRead, ctss.Token);
+                                    bytesRead = await socket.InputStream.ReadAsync(packet.Data, offset, bytesToRead, ctss.Token);
                                 }
                                 
 
@@ -492,7 +490,7 @@ namespace EvleNia.android
                     }
                     else
                     {
-                        syncSyncFilePacket = null;
+                        packet = null;
                     }
 
                 }
@@ -508,10 +506,10 @@ namespace EvleNia.android
                 }
                 catch (System.Exception ex)
                 {
-                    syncSyncFilePacket = null;
+                    packet = null;
                 }
 
-                return syncSyncFilePacket;
+                return packet;
             }
 
             public bool IsConnected => CurrentSocket != null && CurrentSocket.IsConnected;
@@ -580,7 +578,6 @@ namespace EvleNia.android
             /// </summary>
             async Task<BTCONNECTION.RESULT> Certificate(string address, double timeout)
 			{
-              BTCONNECTION.RESULT btconnection_RESULT = BTCONNECTION.RESULT.FAILED;
               BluetoothDevice bluetoothDevice = Adapter.GetRemoteDevice(address);
               if (bluetoothDevice != null)
               {
@@ -589,12 +586,12 @@ namespace EvleNia.android
                 // on its worker after the timeout.
                 using (CancellationTokenSource cancellationTokenSource = new CancellationTokenSource(TimeSpan.FromMilliseconds(timeout)))
                 {
-                  Task task = Task.Run((Action) (() =>
+                  Task task = Task.Run(() =>
                   {
                     BluetoothSocket bluetoothSocket = bluetoothDevice.CreateRfcommSocketToServiceRecord(Java.Util.UUID.FromString(Xing.RFCOMMDID));
                     bluetoothSocket.Connect();
                     socket = bluetoothSocket;
-                  }), cancellationTokenSource.Token);
+                  }, cancellationTokenSource.Token);
                   try
                   {
                     task.Wait(cancellationTokenSource.Token);
@@ -616,8 +613,6 @@ namespace EvleNia.android
                     {
                         RemoveOutgoingSocket(address);
                         NearBy.Close(socket);
-                        // This local UUID hides the BTDID field but is built from the same value.
-                        UUID BTDID = UUID.FromString(Xing.BTDID);
                         using (CancellationTokenSource cts = new CancellationTokenSource(TimeSpan.FromSeconds(10)))
                         {
                             Task task = Task.Run(() =>
@@ -631,7 +626,7 @@ namespace EvleNia.android
                                 task.Wait(cts.Token);
                                 if (socket != null && socket.IsConnected)
                                 {
-                                    // The socket is listed, and the overload in BtFileServer.cs makes it current.
+                                    // The socket is listed, and Connect(address, timeout) makes it current.
                                     AddOutgoingSocket(socket);
                                     return await Connect(address, timeout);
                                 }
@@ -650,7 +645,7 @@ namespace EvleNia.android
                 {
                 }
               }
-              return btconnection_RESULT;
+              return BTCONNECTION.RESULT.FAILED;
 			}
             private void Close()
             {

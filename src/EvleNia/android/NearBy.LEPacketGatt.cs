@@ -10,7 +10,6 @@ using Android.Gms.Nearby.Connection;
 using Exception = System.Exception;
 using Android.Runtime;
 using Java.Lang;
-using Essentials = Xamarin.Essentials;
 using Android.OS;
 using Xamarin.Essentials;
 
@@ -153,7 +152,7 @@ namespace EvleNia.android
                     // A broken pipe is recognised only by the word "broken" in the exception
                     // message, in any case. Removing the connection here forces the retry in
                     // SendPacket to reconnect.
-                    if (e.Message.ToLower().IndexOf("broken") >= 0)
+                    if (e.Message.ToLower().IndexOf(IS_BROKEN_PIPE) >= 0)
                     {
                         RemoveConnection(CurrentConnection.BTID);
                         result = BTCONNECTION.RESULT.BrokenPipe;
@@ -177,7 +176,7 @@ namespace EvleNia.android
 
             public NearbyLEPacket(EventHandler<ServerEventArgs> onServerEventRedirect, EventHandler<SocketEventArgs> onSocketEventRedirect)
             {
-                _BluetoothContext = Essentials.Platform.AppContext;
+                _BluetoothContext = Platform.AppContext;
                 _BluetoothManager = _BluetoothContext.GetSystemService(Context.BluetoothService) as BluetoothManager;
                 _BluetoothAdapter = _BluetoothManager.Adapter;
                 _BluetoothLeScanner = _BluetoothAdapter.BluetoothLeScanner;

@@ -29,11 +29,11 @@ namespace EvleNia.android {
             async Task<BTCONNECTION.RESULT> ConnectBTStreamAsync(String address, double timeout = 5000) {
                 BTCONNECTION.RESULT re = BTCONNECTION.RESULT.General; BTCONNECTION.STATE stage = BTCONNECTION.STATE.Connect;
                 try {
-                    int t = 0; bool ok = true;
-                    while (ok) {
+                    int t = 0;
+                    while (true) {
                         switch (stage) {
                             case BTCONNECTION.STATE.Connect:
-                                CurrentSocket = this.CreateBTSocket(address);
+                                CurrentSocket = GetOutgoingSocket(address);
                                 if (CurrentSocket != null && CurrentSocket.IsConnected) {
                                     CurrentSocketFailNotificationCount = 0;
                                     re = BTCONNECTION.RESULT.Success;
@@ -43,7 +43,7 @@ namespace EvleNia.android {
                                 BluetoothDevice blueDevice = Adapter.GetRemoteDevice(address);
                                 if (blueDevice != null) {
                                     CurrentSocket = blueDevice.CreateInsecureRfcommSocketToServiceRecord(BTCID);
-                                    FixHook(CurrentSocket);
+                                    ReplaceOutgoingSocket(CurrentSocket);
                                     if (CurrentSocket != null) {
                                         if (CurrentSocket.IsConnected) {
                                             stage = BTCONNECTION.STATE.Done;
@@ -260,8 +260,8 @@ namespace EvleNia.android {
             public async Task<BTCONNECTION.RESULT> Communicating(double timeout) {
                 BTCONNECTION.RESULT re = BTCONNECTION.RESULT.General;
                 try {
-                    int t = 0; bool ok = true;
-                    while (ok) {
+                    int t = 0;
+                    while (true) {
                         switch (CurrentConnection.State) {
                             case BTCONNECTION.STATE.Connect:
                                 CurrentConnection.State = BTCONNECTION.STATE.Error;
@@ -305,10 +305,10 @@ namespace EvleNia.android {
                 // The callers (_Write, WritePacket) hold the semaphore; the link made is btid's listed one.
                 try {
                     if (Adapter.IsDiscovering) Adapter.CancelDiscovery();
-                    CurrentConnection = getConnection(btid);
+                    CurrentConnection = GetConnection(btid);
                     CurrentConnection.BTID = btid;
                     CurrentConnection.IsConnected = false;
-                    CurrentConnection.ChangeState(BTCONNECTION.STATE.Connect);
+                    CurrentConnection.State = BTCONNECTION.STATE.Connect;
                     re = await Task.Run(() => { return Communicating(5000); });
                 } catch {
                 }
@@ -317,8 +317,6 @@ namespace EvleNia.android {
 
             CancellationToken PacketTimeoutToken { get { return new CancellationTokenSource(TimeSpan.FromMilliseconds(500)).Token; } }
             CancellationToken ConnectTimeoutToken { get { return new CancellationTokenSource(TimeSpan.FromMilliseconds(5000)).Token; } }
-
-            BTCONNECTION GetConnection(string m) => getConnection(m);
 
             public List<BTCONNECTION> GetConnections() {
                 lock (cnxLock) return Connections.ToList();
@@ -334,7 +332,7 @@ namespace EvleNia.android {
                 }
             }
 
-            BTCONNECTION getConnection(string m) {
+            BTCONNECTION GetConnection(string m) {
                 lock (cnxLock) {
                     var connection = Connections.FirstOrDefault(c => c.BTID == m);
                     if (connection == null) {
@@ -393,7 +391,7 @@ namespace EvleNia.android {
                 NearBy.ShowMessage("_Write");
                 await semaphore.WaitAsync();
                 try {
-                    var connection = getConnection(address);
+                    var connection = GetConnection(address);
                     if (!connection.IsConnected) {
                         re = await Connect(connection.BTID);
                         if (re != BTCONNECTION.RESULT.Success) {
