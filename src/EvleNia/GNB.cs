@@ -373,8 +373,8 @@ namespace EvleNia
 
 			public bool RequestConnection(string userid, string endpointid)
 			{
-				ClientLifecycleCallback callbackServer = new ClientLifecycleCallback(ApiClient, OnConnectionEventRedirect, OnSocketEventRedirect);
-				ApiClient.RequestConnection(userid, endpointid, callbackServer);
+				ClientLifecycleCallback callbackClient = new ClientLifecycleCallback(ApiClient, OnConnectionEventRedirect, OnSocketEventRedirect);
+				ApiClient.RequestConnection(userid, endpointid, callbackClient);
 				return true;
 			}
 			public async Task<bool> RequestConnectionAsync(string userid, string endpointid)
@@ -383,8 +383,8 @@ namespace EvleNia
 				{
 					RequestedUserID = userid;
 					RequestedEndpointID = endpointid;
-					ClientLifecycleCallback callbackServer = new ClientLifecycleCallback(ApiClient, OnConnectionEventRedirect, OnSocketEventRedirect);
-					await ApiClient.RequestConnectionAsync(userid, endpointid, callbackServer);
+					ClientLifecycleCallback callbackClient = new ClientLifecycleCallback(ApiClient, OnConnectionEventRedirect, OnSocketEventRedirect);
+					await ApiClient.RequestConnectionAsync(userid, endpointid, callbackClient);
 					return true;
 				}
 				catch (Exception) { return false; }

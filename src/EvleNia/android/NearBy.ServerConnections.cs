@@ -272,7 +272,7 @@ namespace EvleNia.android
                         StopDiscovery();
                         ClearConnection();
 
-                        PassAdvert();
+                        StopLEAdvertising();
 
                         await stopCancelSequence();
  

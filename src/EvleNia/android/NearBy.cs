@@ -494,7 +494,7 @@ namespace EvleNia.android
             private bool IsReady { get; set; }
             private bool IsConnected { get; set; }
 
-            private void GC()
+            private void InitializeServers()
             {
                 // Creation happens only while apiConnecton is null, so repeated StartListening
                 // calls reuse the servers built the first time.
@@ -628,7 +628,7 @@ namespace EvleNia.android
                 {
                     // Builds apiConnecton and LEServer (none without an adapter) if StartListening has
                     // not run yet.
-                    GC();
+                    InitializeServers();
                     LEServer?.Packet.StartLeScan();
                     apiConnecton.StartDiscovery(Xing.NBSID);
                 }
@@ -777,9 +777,10 @@ namespace EvleNia.android
 
             public void StartListening(string userid)
             {
-                // GC must run before the service flag and user id are set. It creates apiConnecton
-                // and the sub-servers the first time only, and StartAsync relies on them existing.
-                GC();
+                // InitializeServers must run before the service flag and user id are set. It creates
+                // apiConnecton and the sub-servers the first time only, and StartAsync relies on them
+                // existing.
+                InitializeServers();
 
                 IsServiceRequested = true;
                 UserID = userid;

@@ -8,7 +8,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xml;
 using System.Threading.Tasks;
 using Xamarin.Essentials;
-using Xing = EvleNia.Xing;
 using System.Linq;
 
 namespace EvleNia.android
@@ -122,7 +121,7 @@ namespace EvleNia.android
             {
                 lock (cnxLock)
                 {
-                    var connection = System.Linq.Enumerable.FirstOrDefault<Connection>(Connections, o => o.NBID == nbid);
+                    var connection = Connections.FirstOrDefault(o => o.NBID == nbid);
                     if (connection == null)
                     {
                         if ((!string.IsNullOrEmpty(userid)))
@@ -288,7 +287,8 @@ namespace EvleNia.android
                 }
             }
 
-            // Starts the Bluetooth sub-servers GC built (none without an adapter), with the adapter on.
+            // Starts the Bluetooth sub-servers InitializeServers built (none without an adapter), with
+            // the adapter on.
             private void Listen()
             {
                 if (_BluetoothAdapter == null)
@@ -321,7 +321,7 @@ namespace EvleNia.android
             }
 
             // The LE advertisement is withdrawn together with the Nearby one.
-            private void PassAdvert()
+            private void StopLEAdvertising()
             {
                 try { LEServer?.StopAdvertising(); } catch { }
             }
@@ -375,7 +375,7 @@ namespace EvleNia.android
             {
                 IsAllStarted = false;
                 await stopAdvertising().ConfigureAwait(false);
-                PassAdvert();
+                StopLEAdvertising();
                 try { StopBTSocketServer(); } catch { }
                 try { StopBTStreamServer(); } catch { }
                 try { StopBTFileServer(); } catch { }
@@ -671,7 +671,7 @@ namespace EvleNia.android
             {
                 lock (oBluetoothLEDevice)
                 {
-                    var ble = System.Linq.Enumerable.FirstOrDefault(BluetoothLEDevices, o => o.Device.Address == device.Address);
+                    var ble = BluetoothLEDevices.FirstOrDefault(o => o.Device.Address == device.Address);
                     if (ble != null)
                     {
                         if (isOnline)
@@ -699,7 +699,7 @@ namespace EvleNia.android
             {
                 lock (oBluetoothLEDevice)
                 {
-                    var ble = System.Linq.Enumerable.FirstOrDefault(BluetoothLEDevices, o => o.Device.Address == device.Address);
+                    var ble = BluetoothLEDevices.FirstOrDefault(o => o.Device.Address == device.Address);
                     if (ble != null)
                     {
                         ble.LastActive = DateTime.Now;
