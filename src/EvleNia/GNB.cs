@@ -24,11 +24,11 @@ namespace EvleNia
 			EventHandler<ServerEventArgs> Redirect;
 			EventHandler<SocketEventArgs> OnSocketEventRedirect;
 
-			public ServerLifecycleCallback(IConnectionsClient client, EventHandler<ServerEventArgs> redirect, EventHandler<SocketEventArgs> onSocketEventtRedirect)
+			public ServerLifecycleCallback(IConnectionsClient client, EventHandler<ServerEventArgs> redirect, EventHandler<SocketEventArgs> onSocketEventRedirect)
 			{
 				apiClient = client;
 				Redirect = redirect;
-				OnSocketEventRedirect = onSocketEventtRedirect;
+				OnSocketEventRedirect = onSocketEventRedirect;
 			}
 
 			public void Dispose()
@@ -136,11 +136,11 @@ namespace EvleNia
 			EventHandler<ServerEventArgs> Redirect;
 			EventHandler<SocketEventArgs> OnSocketEventRedirect;
 
-			public ClientLifecycleCallback(IConnectionsClient client, EventHandler<ServerEventArgs> redirect, EventHandler<SocketEventArgs> onSocketEventtRedirect)
+			public ClientLifecycleCallback(IConnectionsClient client, EventHandler<ServerEventArgs> redirect, EventHandler<SocketEventArgs> onSocketEventRedirect)
 			{
 				apiClient = client;
 				Redirect = redirect;
-				OnSocketEventRedirect = onSocketEventtRedirect;
+				OnSocketEventRedirect = onSocketEventRedirect;
 			}
 
 			public void Dispose()
@@ -305,7 +305,7 @@ namespace EvleNia
 
 			/* ----------------- Google Advertising (SERVER) -------------- */
 			public bool IsAdvertised { get; set; }
-			public async Task<bool> SartAdvertising(string userid, string serviceid)
+			public async Task<bool> StartAdvertising(string userid, string serviceid)
 			{
 				try
 				{
@@ -629,14 +629,14 @@ namespace EvleNia
 								}
 								else
 								{
-									string DecriptorID = Xing.GetUserIDFromName(name, device.Address);
-									if (!string.IsNullOrEmpty(DecriptorID))
+									string descriptorID = Xing.GetUserIDFromName(name, device.Address);
+									if (!string.IsNullOrEmpty(descriptorID))
 									{
 										Redirect(this, new ServerEventArgs()
 										{
 											EventSource = ServerEventSource.BLE,
 											EventType = ServerEventTypes.Connection,
-											UserID = DecriptorID,
+											UserID = descriptorID,
 											LEID = device.Address,
 											Value = true
 										});

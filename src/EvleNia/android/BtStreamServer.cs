@@ -32,12 +32,12 @@ namespace EvleNia.android
             private string CurrentUserID { get; set; } = Strings.StringPool.GetString39();
             private string CurrentAddress { get; set; } = Strings.StringPool.GetString39();
 
-            private object oIncommingSockets = new object();
+            private object oIncomingSockets = new object();
             /// <summary>
             /// Holds at most one socket per remote address. Each list has its own lock object, so
             /// incoming and outgoing changes never block each other.
             /// </summary>
-            private List<BluetoothSocket> IncommingSockets = new List<BluetoothSocket>();
+            private List<BluetoothSocket> IncomingSockets = new List<BluetoothSocket>();
 
             private object oOutgoingSockets = new object();
             private List<BluetoothSocket> OutgoingSockets = new List<BluetoothSocket>();
@@ -67,16 +67,16 @@ namespace EvleNia.android
             /// not tracked here, though its listener thread still runs. Errors, such as reading
             /// RemoteDevice, are swallowed.
             /// </summary>
-            private void AddIncommingSocket(BluetoothSocket socket)
+            private void AddIncomingSocket(BluetoothSocket socket)
             {
 
-                lock (oIncommingSockets)
+                lock (oIncomingSockets)
                 {
                     try
                     {
-                        var temp = IncommingSockets.FirstOrDefault(m => m.RemoteDevice.Address == socket.RemoteDevice.Address);
+                        var temp = IncomingSockets.FirstOrDefault(m => m.RemoteDevice.Address == socket.RemoteDevice.Address);
                         if (temp == null)
-                            IncommingSockets.Add(socket);
+                            IncomingSockets.Add(socket);
                     }
                     catch
                     {
@@ -88,27 +88,27 @@ namespace EvleNia.android
             /// A null or empty address removes every incoming socket. Otherwise only the first
             /// socket with that address is removed.
             /// </summary>
-            private void RemoveIncommingSocket(string address = null)
+            private void RemoveIncomingSocket(string address = null)
             {
-                lock (oIncommingSockets)
+                lock (oIncomingSockets)
                 {
                     try
                     {
                         if (string.IsNullOrEmpty(address))
                         {
-                            foreach (var item in IncommingSockets)
+                            foreach (var item in IncomingSockets)
                             {
                                 NearBy.Close(item);
                             }
-                            IncommingSockets.Clear();
+                            IncomingSockets.Clear();
                         }
                         else
                         {
-                            var temp = IncommingSockets.FirstOrDefault(m => m.RemoteDevice.Address == address);
+                            var temp = IncomingSockets.FirstOrDefault(m => m.RemoteDevice.Address == address);
                             if (temp != null)
                             {
                                 NearBy.Close(temp);
-                                IncommingSockets.Remove(temp);
+                                IncomingSockets.Remove(temp);
                             }
                         }
                     }
@@ -226,7 +226,7 @@ namespace EvleNia.android
                     KeepAlive = false;
                     try
                     {
-                        RemoveIncommingSocket();
+                        RemoveIncomingSocket();
                         RemoveOutgoingSocket();
                         NearBy.Close(ServerSocket);
                     }
@@ -255,7 +255,7 @@ namespace EvleNia.android
             {
                 CurrentUserID = Strings.StringPool.GetString39();
                 CurrentAddress = Strings.StringPool.GetString39();
-                RemoveIncommingSocket();
+                RemoveIncomingSocket();
             }
 
             /// <summary>
@@ -324,7 +324,7 @@ namespace EvleNia.android
                     name = Client.RemoteDevice.Name;
                     System.Diagnostics.Debug.WriteLine("NEARBY: connected with: " + address);
 
-                    AddIncommingSocket(Client);
+                    AddIncomingSocket(Client);
 
                     try
                     {
@@ -388,7 +388,7 @@ namespace EvleNia.android
                     {
                         // The socket is removed from the list before Client is disposed below, so
                         // it is always untracked first.
-                        RemoveIncommingSocket(address);
+                        RemoveIncomingSocket(address);
                     }
                 }
                 finally

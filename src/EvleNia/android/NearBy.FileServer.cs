@@ -87,18 +87,18 @@ namespace EvleNia.android
                 OnServerEventRedirect = null;
                 OnSyncFileEventRedirect = null;
             }
-            object oIncommingSockets = new object();
-            List<BluetoothSocket> IncommingSockets = new List<BluetoothSocket>();
+            object oIncomingSockets = new object();
+            List<BluetoothSocket> IncomingSockets = new List<BluetoothSocket>();
 
-            void AddIncommingSocket(BluetoothSocket socket)
+            void AddIncomingSocket(BluetoothSocket socket)
             {
-                lock (oIncommingSockets)
+                lock (oIncomingSockets)
                 {
                     try
                     {
-                        BluetoothSocket found = IncommingSockets.FirstOrDefault(m => m.RemoteDevice.Address == socket.RemoteDevice.Address);
+                        BluetoothSocket found = IncomingSockets.FirstOrDefault(m => m.RemoteDevice.Address == socket.RemoteDevice.Address);
                         if (found == null)
-                            IncommingSockets.Add(socket);
+                            IncomingSockets.Add(socket);
                     }
                     catch { }
                 }
@@ -108,27 +108,27 @@ namespace EvleNia.android
             /// A null or empty address closes and clears every socket. Otherwise only the socket
             /// that matches the address is closed.
             /// </summary>
-            void RemoveIncommingSocket(string address = null)
+            void RemoveIncomingSocket(string address = null)
             {
-                lock (oIncommingSockets)
+                lock (oIncomingSockets)
                 {
                     try
                     {
                         if (string.IsNullOrEmpty(address))
                         {
-                            foreach (BluetoothSocket socket in IncommingSockets)
+                            foreach (BluetoothSocket socket in IncomingSockets)
                             {
                                 NearBy.Close(socket);
                             }
-                            IncommingSockets.Clear();
+                            IncomingSockets.Clear();
                         }
                         else
                         {
-                            BluetoothSocket found = IncommingSockets.FirstOrDefault(m => m.RemoteDevice.Address == address);
+                            BluetoothSocket found = IncomingSockets.FirstOrDefault(m => m.RemoteDevice.Address == address);
                             if (found != null)
                             {
                                 NearBy.Close(found);
-                                IncommingSockets.Remove(found);
+                                IncomingSockets.Remove(found);
                             }
 
                         }
@@ -242,7 +242,7 @@ namespace EvleNia.android
                         IsStarted = false;
                         KeepAlive = false;
                         RemoveOutgoingSocket();
-                        RemoveIncommingSocket();
+                        RemoveIncomingSocket();
                         NearBy.Close(ServerSocket);
                     }
 
@@ -326,7 +326,7 @@ namespace EvleNia.android
                         string add = client.RemoteDevice.Address;
                         // Only one socket per remote address is kept, so a second connection from
                         // the same address is not added.
-                        AddIncommingSocket(client);
+                        AddIncomingSocket(client);
                         try
                         {
                             // Setting this 10 seconds in the past makes the first packet raise
@@ -406,7 +406,7 @@ namespace EvleNia.android
                         {
                             // This always runs, so the address is removed from the incoming list
                             // however the loop ends.
-                            RemoveIncommingSocket(add);
+                            RemoveIncomingSocket(add);
                         }
                     }
                 });

@@ -122,7 +122,7 @@ namespace EvleNia.android
                         {
                             if (con.IsConnected)
                             {
-                                apiConnecton.DisconnectFromEndpoint(nbid);
+                                apiConnection.DisconnectFromEndpoint(nbid);
                             }
                             Connections.Remove(con);
                         }
@@ -146,7 +146,7 @@ namespace EvleNia.android
                         if (con != null)
                         {
                             con.IsConnected = false;
-                            apiConnecton.DisconnectFromEndpoint(nbid);
+                            apiConnection.DisconnectFromEndpoint(nbid);
                         }
                     }
                     catch
@@ -170,7 +170,7 @@ namespace EvleNia.android
                                 var con = Connections[i];
                                 if (con.IsConnected)
                                 {
-                                    apiConnecton.DisconnectFromEndpoint(con.NBID);
+                                    apiConnection.DisconnectFromEndpoint(con.NBID);
                                 }                               
                             }
                             catch (Exception e)
@@ -226,7 +226,7 @@ namespace EvleNia.android
                         // On success the cancel sequence starts only when Bluetooth is already on;
                         // otherwise another enable is requested. Either way, listeners are told
                         // advertising is on.
-                        if (await apiConnecton.SartAdvertising(UserID, Xing.NBSID))
+                        if (await apiConnection.StartAdvertising(UserID, Xing.NBSID))
                         {
                             if (_BluetoothAdapter != null)
                             {
@@ -276,7 +276,7 @@ namespace EvleNia.android
 
                         await stopCancelSequence();
  
-                        apiConnecton.StopAdvertising();                      
+                        apiConnection.StopAdvertising();                      
                         OnServerEventRedirect?.Invoke(this, new ServerEventArgs() { EventSource = ServerEventSource.LISTENING_STATE_CHANGED, EventType = ServerEventTypes.ADVERT_STATE_CHANGED, Value = false });
 
 
@@ -392,7 +392,7 @@ namespace EvleNia.android
                         {
                             case ConnectionState.Connect:
 
-                                if (await apiConnecton.RequestConnectionAsync(CurrentConnection.UserID, CurrentConnection.NBID))
+                                if (await apiConnection.RequestConnectionAsync(CurrentConnection.UserID, CurrentConnection.NBID))
                                 {
                                     elapsed = 0;
                                     CurrentConnection.State = ConnectionState.Connecting;

@@ -378,10 +378,10 @@ namespace EvleNia.android {
 
             async public Task<bool> WriteBTSocketAsync(string address, PT packetType, byte[] json = null) {
                 if (Adapter.IsDiscovering) Adapter.CancelDiscovery();
-                var rerult = await _Write(address, packetType, json);
-                if (rerult != BTCONNECTION.RESULT.Success) {
-                    rerult = await _Write(address, packetType, json);
-                    if (rerult != BTCONNECTION.RESULT.Success) return false;
+                var result = await _Write(address, packetType, json);
+                if (result != BTCONNECTION.RESULT.Success) {
+                    result = await _Write(address, packetType, json);
+                    if (result != BTCONNECTION.RESULT.Success) return false;
                 }
                 return true;
             }
@@ -423,7 +423,7 @@ namespace EvleNia.android {
 
             public bool IsScanning { get { return Adapter != null && Adapter.IsDiscovering; } }
 
-            public void StartScaning() {
+            public void StartScanning() {
                 if(!IsScanning && Adapter != null) {
                     Adapter.StartDiscovery();
                 }

@@ -438,7 +438,7 @@ namespace EvleNia.android
         // NB BT API를 다 가지고 있음
         public partial class Server : Java.Lang.Object, IDisposable
         {
-            public GNB.Connection apiConnecton;
+            public GNB.Connection apiConnection;
 
             #region Callback events
             EventHandler<ServerEventArgs> OnServerEventRedirect;
@@ -496,9 +496,9 @@ namespace EvleNia.android
 
             private void InitializeServers()
             {
-                // Creation happens only while apiConnecton is null, so repeated StartListening
+                // Creation happens only while apiConnection is null, so repeated StartListening
                 // calls reuse the servers built the first time.
-                if (apiConnecton == null)
+                if (apiConnection == null)
                 {
                     try
                     {
@@ -618,7 +618,7 @@ namespace EvleNia.android
             #endregion
 
             #region Nearby sharing API
-            public bool IsInDiscovery => apiConnecton != null && apiConnecton.IsInDiscovery;
+            public bool IsInDiscovery => apiConnection != null && apiConnection.IsInDiscovery;
 
             public void StartDiscovery()
             {
@@ -626,11 +626,11 @@ namespace EvleNia.android
                 // a second call while discovery is active does nothing.
                 if (!IsInDiscovery)
                 {
-                    // Builds apiConnecton and LEServer (none without an adapter) if StartListening has
+                    // Builds apiConnection and LEServer (none without an adapter) if StartListening has
                     // not run yet.
                     InitializeServers();
                     LEServer?.Packet.StartLeScan();
-                    apiConnecton.StartDiscovery(Xing.NBSID);
+                    apiConnection.StartDiscovery(Xing.NBSID);
                 }
             }
 
@@ -639,7 +639,7 @@ namespace EvleNia.android
                 // Nearby discovery is stopped before LE scanning, the reverse of the start order.
                 if (IsInDiscovery)
                 {
-                    apiConnecton.StopDiscovery();
+                    apiConnection.StopDiscovery();
                     LEServer?.Packet.StopLeScan();
                 }
             }
@@ -648,14 +648,14 @@ namespace EvleNia.android
             #region nearby connection
             private void InitializeNbConnection()
             {
-                apiConnecton = new GNB.Connection(OnServerEventRedirect, OnSocketEventRedirect, OnNearbyConnectionEvent);
-                apiConnecton.Initialize(Xing.NBSID);
+                apiConnection = new GNB.Connection(OnServerEventRedirect, OnSocketEventRedirect, OnNearbyConnectionEvent);
+                apiConnection.Initialize(Xing.NBSID);
             }
 
             private void UninitializeNbConnection()
             {
-                if (apiConnecton != null)
-                    apiConnecton.Uninitialize();
+                if (apiConnection != null)
+                    apiConnection.Uninitialize();
             }
             #endregion
 
@@ -778,7 +778,7 @@ namespace EvleNia.android
             public void StartListening(string userid)
             {
                 // InitializeServers must run before the service flag and user id are set. It creates
-                // apiConnecton and the sub-servers the first time only, and StartAsync relies on them
+                // apiConnection and the sub-servers the first time only, and StartAsync relies on them
                 // existing.
                 InitializeServers();
 
@@ -834,9 +834,9 @@ namespace EvleNia.android
                                             // limit, so a persistent failure keeps retrying for as
                                             // long as the events keep arriving.
                                             if(hasConnectBefore)
-                                                apiConnecton.Reconnect();
+                                                apiConnection.Reconnect();
                                             else
-                                                apiConnecton.Connect();
+                                                apiConnection.Connect();
                                         }
                                     }
                                     break;
@@ -961,7 +961,7 @@ namespace EvleNia.android
                                         // stop event shuts the service down unconditionally.
                                         if (started)
                                         {
-                                            if (IsServiceRequested && apiConnecton.IsAdvertised)
+                                            if (IsServiceRequested && apiConnection.IsAdvertised)
                                                 Task.Run(StartLocalFireServiceAsync);
                                         }
                                         else
@@ -983,7 +983,7 @@ namespace EvleNia.android
 
             public async Task<bool> WriteNBSocketAsync(string userid, string address, PT packetType, byte[] json = null)
             {
-                if (apiConnecton == null)
+                if (apiConnection == null)
                     return false;
 
                 return await Write(packetType, userid, json, address);
@@ -1012,7 +1012,7 @@ namespace EvleNia.android
 
             public async Task<bool> ConnectAsync(string userid, string nbid)
             {
-                if (apiConnecton == null)
+                if (apiConnection == null)
                     return false;
 
                 return await Connect(userid, nbid);

@@ -62,7 +62,7 @@ namespace EvleNia.android
                         }
                         else
                         {
-                            rc = await apiConnecton.RequestConnectionAsync(CurrentConnection.UserID, CurrentConnection.NBID).WaitAsync(cts.Token);
+                            rc = await apiConnection.RequestConnectionAsync(CurrentConnection.UserID, CurrentConnection.NBID).WaitAsync(cts.Token);
                             if (rc)
                             {
                                 CurrentConnection.IsConnected = true;
@@ -87,7 +87,7 @@ namespace EvleNia.android
                 {
                     try
                     {
-                        return await apiConnecton.SendPayloadAsync(CurrentConnection.NBID, bytes).WaitAsync(cts.Token);
+                        return await apiConnection.SendPayloadAsync(CurrentConnection.NBID, bytes).WaitAsync(cts.Token);
                     }
                     catch (TaskCanceledException) { }
                     catch (Exception) { }
@@ -207,7 +207,7 @@ namespace EvleNia.android
                 {
                     foreach (var o in list)
                     {
-                        if (apiConnecton.IsConnectedNearbyID(o.NBID))
+                        if (apiConnection.IsConnectedNearbyID(o.NBID))
                         {
                             if (Connections.FirstOrDefault(n => n.NBID == o.NBID) == null)
                             {
@@ -237,7 +237,7 @@ namespace EvleNia.android
             // The endpoints whose Nearby link is up.
             private Task<List<ConnectedDevice>> GetConnectedNBIDs()
             {
-                return Task.FromResult(apiConnecton?.ConnectedNBIDs.Select(n => new ConnectedDevice { NBID = n }).ToList());
+                return Task.FromResult(apiConnection?.ConnectedNBIDs.Select(n => new ConnectedDevice { NBID = n }).ToList());
             }
 
             static class DeviceConnected
