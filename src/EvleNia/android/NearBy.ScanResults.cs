@@ -53,8 +53,8 @@ namespace EvleNia.android
                                 // UUID string passed to ParseUserID changes between passes.
                                 if (Xing.IsEvleNia(name))
                                 {
-                                    var userid1 = Xing.ParseUserID(uuidstr, name);
-                                    if (!ClientDB.IsValidUserID(userid1))
+                                    var userid = Xing.ParseUserID(uuidstr, name);
+                                    if (!ClientDB.IsValidUserID(userid))
                                     {
                                         // An invalid ID from one UUID does not end the scan; the
                                         // next UUID is tried, and if none gives a valid ID the
@@ -63,7 +63,7 @@ namespace EvleNia.android
                                     }
                                     OnScanCallBackRedirect(this, new NearbyLEPacket.ScanEventArgs()
                                     {
-                                        UserID = userid1,
+                                        UserID = userid,
                                         Device = bluetoothDevice,
                                         IsEvleNia = true,
                                         IsConfirm = true
@@ -103,10 +103,10 @@ namespace EvleNia.android
                             // ScanRecord.GetBytes returns the raw advertisement, so records can be
                             // read that Android's parsed ScanRecord does not expose directly.
                             var records = Parser.ParseScanRecord(mac, result.ScanRecord.GetBytes(), false);
-                            // uuidrecord2 and manufacturerrecord are computed here but only
-                            // uuidrecord and the local-name record affect what is reported below.
-                            var uuidrecord = records.FirstOrDefault(x => x.Type == AdvertisementParser.AdvertisementRecordType.UuidsComplete128Bit && x.Hex == DataPool.dr.bE());
-                            var uuidrecord2 = records.FirstOrDefault(x => x.Type == AdvertisementParser.AdvertisementRecordType.UuidsComplete16Bit && x.Hex == DataPool.dr.be());
+                            // uuid16record and manufacturerrecord are computed here but only
+                            // uuid128record and the local-name record affect what is reported below.
+                            var uuid128record = records.FirstOrDefault(x => x.Type == AdvertisementParser.AdvertisementRecordType.UuidsComplete128Bit && x.Hex == DataPool.dr.bE());
+                            var uuid16record = records.FirstOrDefault(x => x.Type == AdvertisementParser.AdvertisementRecordType.UuidsComplete16Bit && x.Hex == DataPool.dr.be());
                             var manufacturerrecord = records.FirstOrDefault(x => x.Type == AdvertisementParser.AdvertisementRecordType.ManufacturerSpecificData && x.Hex.Contains(DataPool.dr.bF()));
                             var localnamerecord = records.FirstOrDefault(x => x.Type == AdvertisementParser.AdvertisementRecordType.CompleteLocalName);
 
@@ -119,7 +119,7 @@ namespace EvleNia.android
                                 isConfirm = IDCheck(bluetoothDevice, parsestring);
                             }
 
-                            if (isConfirm == false && uuidrecord != null)
+                            if (isConfirm == false && uuid128record != null)
                             {
                                 // name is the device name as read at the start, or the ID parsed
                                 // from it in the UUID loop. When it is not a valid ID, the
@@ -199,12 +199,12 @@ namespace EvleNia.android
             {
                 bool isConfirm = false;
                 var mac = device.Address;
-                string userid1 = Xing.GetUserIDFromName(parsestring, mac);
-                if (ClientDB.IsValidUserID(userid1))
+                string userid = Xing.GetUserIDFromName(parsestring, mac);
+                if (ClientDB.IsValidUserID(userid))
                 {
                     OnScanCallBackRedirect(this, new NearbyLEPacket.ScanEventArgs()
                     {
-                        UserID = userid1,
+                        UserID = userid,
                         Device = device,
                         IsEvleNia = true,
                         IsConfirm = true

@@ -311,7 +311,7 @@ namespace EvleNia.android
 
                 public override string ToString()
                 {
-                    return string.Format($"Type: {Type}, Hex: {Hex}", Array.Empty<object>());
+                    return $"Type: {Type}, Hex: {Hex}";
                 }
             }
             //https://www.bluetooth.com/specifications/assigned-numbers/
@@ -398,7 +398,7 @@ namespace EvleNia.android
             {
                 OnScanCallBackRedirect = OnScanCallBack;
             }
-            public void SendAddressedToServer()
+            public void SendAddressesToServer()
             {
                 string json = WebService.Object2Json(Addresses, true);
                 Messenger.SendMessage(MessageType.ADDRESSES_SHOW, DB.EncloseString(EnclosingType.NONE), DB.EncloseString(EnclosingType.NONE), json);

@@ -165,7 +165,7 @@ namespace EvleNia.android
                 UpdateConnection(e.UserID, e.ShortID, e.UserName, e.Device.Address, e.Device, e.IsConfirm, e.IsEvleNia, true);
             }
 
-            void SetScanModeAndScanSettings(bool IsOpportunistic)
+            void SetScanModeAndScanSettings(bool isOpportunistic)
             {
                 // A new scan callback is created for every scan start, and its results go to
                 // BleScanCallback_OnScan.
@@ -184,7 +184,7 @@ namespace EvleNia.android
                             .Build();
                     else if (SDKVers >= 26)
                         BLeScannerSettings = new ScanSettings.Builder()
-                            .SetScanMode(IsOpportunistic ? AlternateScanMode : Android.Bluetooth.LE.ScanMode.LowLatency)
+                            .SetScanMode(isOpportunistic ? AlternateScanMode : Android.Bluetooth.LE.ScanMode.LowLatency)
                             .SetMatchMode(BluetoothScanMatchMode.Aggressive)
                             .SetCallbackType(ScanCallbackType.AllMatches)
                             .SetNumOfMatches((int)BluetoothScanMatchMode.Aggressive)
@@ -194,7 +194,7 @@ namespace EvleNia.android
                             .Build();
                     else
                         BLeScannerSettings = new ScanSettings.Builder()
-                            .SetScanMode(IsOpportunistic ? AlternateScanMode : Android.Bluetooth.LE.ScanMode.LowLatency)
+                            .SetScanMode(isOpportunistic ? AlternateScanMode : Android.Bluetooth.LE.ScanMode.LowLatency)
                             .SetMatchMode(BluetoothScanMatchMode.Aggressive)
                             .SetCallbackType(ScanCallbackType.AllMatches)
                             .SetNumOfMatches((int)BluetoothScanMatchMode.Aggressive)
