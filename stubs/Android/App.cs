@@ -412,7 +412,7 @@ namespace Android.App
         public void Notify(int id, Notification notification)
         {
             if (notification.Icon == 0) throw new Java.Lang.IllegalArgumentException("Invalid notification (no valid small icon): " + notification);
-            if ((int)device.SdkInt >= 26 && GetNotificationChannel(notification.ChannelId) == null)
+            if (device.SdkInt >= BuildVersionCodes.O && GetNotificationChannel(notification.ChannelId) == null)
             {
                 Android.Util.Log.Error("NotificationService", "No Channel found for pkg=" + device.PackageName + ", channelId=" + notification.ChannelId + ", id=" + id);
                 return;

@@ -45,7 +45,7 @@ namespace Android.Content
         public virtual void UnregisterReceiver(BroadcastReceiver receiver) => HostDevice.UnregisterReceiver(receiver);
         // From API 23; below it the method is missing.
         public virtual Permission CheckSelfPermission(string permission) =>
-            (int)HostDevice.SdkInt < 23 ? throw new Java.Lang.NoSuchMethodError("checkSelfPermission") : HostDevice.CheckPermission(permission);
+            HostDevice.SdkInt < BuildVersionCodes.M ? throw new Java.Lang.NoSuchMethodError("checkSelfPermission") : HostDevice.CheckPermission(permission);
     }
 
     public partial class ContextWrapper : Context

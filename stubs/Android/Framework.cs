@@ -388,8 +388,7 @@ namespace Android.Host
 
         internal void StartActivity(Context from, Intent intent)
         {
-            int api = (int)SdkInt;
-            if (!(from is Activity) && (intent.Flags & ActivityFlags.NewTask) == 0 && (api < 24 || api >= 28))
+            if (!(from is Activity) && (intent.Flags & ActivityFlags.NewTask) == 0 && (SdkInt < BuildVersionCodes.N || SdkInt >= BuildVersionCodes.P))
                 throw new Android.Util.AndroidRuntimeException("Calling startActivity() from outside of an Activity context requires the FLAG_ACTIVITY_NEW_TASK flag. Is this really what you want?");
             lock (fwStarted) fwStarted.Add(new StartedActivity { From = from, Intent = intent });
         }
@@ -420,7 +419,7 @@ namespace Android.Host
         // Below API 23 the manifest grants everything at install.
         public Permission CheckPermission(string permission)
         {
-            if ((int)SdkInt < 23) return Permission.Granted;
+            if (SdkInt < BuildVersionCodes.M) return Permission.Granted;
             lock (GrantedPermissions) return permission != null && GrantedPermissions.Contains(permission) ? Permission.Granted : Permission.Denied;
         }
 

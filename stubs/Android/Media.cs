@@ -483,7 +483,7 @@ namespace Android.Media
             // Added in API 26.
             public Builder SetPerformanceMode(AudioTrackPerformanceMode performanceMode)
             {
-                if ((int)Device.Current.SdkInt < 26) throw new Java.Lang.NoSuchMethodError("setPerformanceMode");
+                if (Device.Current.SdkInt < Android.OS.BuildVersionCodes.O) throw new Java.Lang.NoSuchMethodError("setPerformanceMode");
                 this.performanceMode = performanceMode;
                 return this;
             }

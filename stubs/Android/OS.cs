@@ -33,12 +33,12 @@ namespace Android.OS
         public static string Manufacturer => Device.Current.Manufacturer;
 
         // Apps see "unknown" from Android 8 on; GetSerial needs READ_PHONE_STATE and is closed to apps from Android 10.
-        public static string Serial => (int)Device.Current.SdkInt >= 26 ? Unknown : Device.Current.SerialNumber;
+        public static string Serial => Device.Current.SdkInt >= BuildVersionCodes.O ? Unknown : Device.Current.SerialNumber;
 
         public static string GetSerial()
         {
             var d = Device.Current;
-            if ((int)d.SdkInt >= 29 || d.CheckPermission(Android.Manifest.Permission.ReadPhoneState) != Android.Content.PM.Permission.Granted)
+            if (d.SdkInt >= BuildVersionCodes.Q || d.CheckPermission(Android.Manifest.Permission.ReadPhoneState) != Android.Content.PM.Permission.Granted)
                 throw new Java.Lang.SecurityException("getSerial: The user " + d.Name + " does not meet the requirements to access device identifiers.");
             return d.SerialNumber;
         }

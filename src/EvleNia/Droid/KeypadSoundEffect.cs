@@ -29,7 +29,7 @@ namespace EvleNia.Droid
         public void Initialize()
         {
             // AudioAttributes is the newer way of setting the stream type since API 21
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Lollipop)
             {
                 var audioAttributes = new AudioAttributes.Builder()
                     .SetContentType(AudioContentType.Music)

@@ -58,7 +58,7 @@ namespace EvleNia.android
             {
                 // Android 10 (API 29) adds BlendModeColorFilter; older versions take the
                 // PorterDuff overload.
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 29)
+                if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Q)
                 {
                     // Tinting the background with transparent in SrcIn mode hides the native
                     // underline while keeping the drawable and its padding.
@@ -113,7 +113,7 @@ namespace EvleNia.android
             {
                 if (Control.Background != null)
                 {
-                    if ((int)Android.OS.Build.VERSION.SdkInt >= 29)
+                    if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Q)
                     {
                         Control.Background.SetColorFilter(new BlendModeColorFilter(AColor.Transparent, BlendMode.SrcIn));
                     }
@@ -148,7 +148,7 @@ namespace EvleNia.android
             {
                 if (Control.Background != null)
                 {
-                    if ((int)Android.OS.Build.VERSION.SdkInt >= 29)
+                    if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Q)
                     {
                         Control.Background.SetColorFilter(new BlendModeColorFilter(AColor.Transparent, BlendMode.SrcIn));
 
@@ -206,7 +206,7 @@ namespace EvleNia.android
         /// The API level and theme colours are read once at construction, so a theme change made
         /// later does not reach switches that already exist.
         /// </summary>
-        int version = (int)Android.OS.Build.VERSION.SdkInt;
+        Android.OS.BuildVersionCodes version = Android.OS.Build.VERSION.SdkInt;
         XColor offColor = UI.CurrentTheme == UI.UITheme.Raltarex ? Theme.Raltarex.Dull : Theme.EvleNia.SandDuneFaint;
         XColor onColor = UI.CurrentTheme == UI.UITheme.Raltarex ? Theme.Raltarex.Mist : Theme.EvleNia.SandDuneDarker;
         public MyCustomSwitchRenderer(Context context) : base(context)
@@ -231,7 +231,7 @@ namespace EvleNia.android
             if (Control != null)
                 try
                 {
-                    if (version >= 29)
+                    if (version >= Android.OS.BuildVersionCodes.Q)
                     {
                         if (Control.Checked)
                         {
@@ -278,7 +278,7 @@ namespace EvleNia.android
         private void UpdateDrawableTint(object sender, global::Android.Widget.CompoundButton.CheckedChangeEventArgs e)
         {
             ((IElementController)Element).SetValueFromRenderer(Switch.IsToggledProperty, Control.Checked);
-            if (version >= 29)
+            if (version >= Android.OS.BuildVersionCodes.Q)
             {
                 if (Control.Checked)
                 {
@@ -419,7 +419,7 @@ namespace EvleNia.android
 
                 if (Control.Background != null)
                 {
-                    if ((int)Android.OS.Build.VERSION.SdkInt >= 29)
+                    if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Q)
                     {
                         Control.Background.SetColorFilter(new BlendModeColorFilter(AColor.Transparent, BlendMode.SrcIn));
                     }
@@ -531,7 +531,7 @@ namespace EvleNia.android
 
                 if (Control.Background != null)
                 {
-                    if ((int)Android.OS.Build.VERSION.SdkInt >= 29)
+                    if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.Q)
                     {
                         Control.Background.SetColorFilter(new BlendModeColorFilter(AColor.Transparent, BlendMode.SrcIn));
                     }

@@ -323,7 +323,7 @@ namespace EvleNia.android
                     // From API 23 the name comes from the active network's ExtraInfo instead of
                     // WifiManager. A null value throws, and the catch leaves SSID at its initial
                     // value.
-                    if ((int)Android.OS.Build.VERSION.SdkInt >= 23)
+                    if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.M)
                     {
                         var network = connManager.ActiveNetwork;
                         var infoG = connManager.ActiveNetworkInfo;

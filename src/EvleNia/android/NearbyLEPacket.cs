@@ -170,19 +170,19 @@ namespace EvleNia.android
                 // A new scan callback is created for every scan start, and its results go to
                 // BleScanCallback_OnScan.
                 BleScanCallback = new AndroidBLEScanCallback(BleScanCallback_OnScan);
-                int SDKVers = (int)Android.OS.Build.VERSION.SdkInt;
+                Android.OS.BuildVersionCodes SDKVers = Android.OS.Build.VERSION.SdkInt;
                 try
                 {
                     // Below API 22 only scan mode and match mode are set. From API 26 extended
                     // advertising is scanned too (SetLegacy(false)), on every PHY the device
                     // supports, so legacy adverts on the 1M PHY still arrive. In between, legacy
                     // advertising is kept.
-                    if (SDKVers < 22)
+                    if (SDKVers < Android.OS.BuildVersionCodes.LollipopMr1)
                         BLeScannerSettings = new ScanSettings.Builder()
                             .SetScanMode(Android.Bluetooth.LE.ScanMode.LowLatency)
                             .SetMatchMode(BluetoothScanMatchMode.Aggressive)
                             .Build();
-                    else if (SDKVers >= 26)
+                    else if (SDKVers >= Android.OS.BuildVersionCodes.O)
                         BLeScannerSettings = new ScanSettings.Builder()
                             .SetScanMode(isOpportunistic ? AlternateScanMode : Android.Bluetooth.LE.ScanMode.LowLatency)
                             .SetMatchMode(BluetoothScanMatchMode.Aggressive)

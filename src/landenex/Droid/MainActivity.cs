@@ -105,7 +105,7 @@ namespace landenex.Droid
             // it is not treated as a watch.
             App.IsSmartWatch = UI.CurrentScreenHeight <= 400 && UI.CurrentScreenWidth <= 400;
 
-            if ((int)Build.VERSION.SdkInt < 21) { UI.IsSupportPDF = false; }
+            if (Build.VERSION.SdkInt < BuildVersionCodes.Lollipop) { UI.IsSupportPDF = false; }
 
             // Create the WakeLock
             mPowerManager = (PowerManager)GetSystemService(PowerService);
@@ -486,7 +486,7 @@ namespace landenex.Droid
         {
             try
             {
-                if ((int)Build.VERSION.SdkInt >= 23)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                 {
                     if (CheckSelfPermission(Manifest.Permission.Bluetooth) != Permission.Granted) { RequestPermissions(new String[] { Manifest.Permission.Bluetooth }, 0); return; }
                 }
@@ -498,7 +498,7 @@ namespace landenex.Droid
         {
             try
             {
-                if ((int)Build.VERSION.SdkInt >= 23)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                 {
                     if (CheckSelfPermission(Manifest.Permission.BluetoothAdmin) != Permission.Granted) { RequestPermissions(new String[] { Manifest.Permission.BluetoothAdmin }, 0); return; }
                 }
@@ -514,7 +514,7 @@ namespace landenex.Droid
         {
             try
             {
-                if ((int)Build.VERSION.SdkInt >= 23)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
                 {
                     if (CheckSelfPermission(Manifest.Permission.AccessFineLocation) != Permission.Granted)
                     {
@@ -556,7 +556,7 @@ namespace landenex.Droid
         {
             if (IsTV) return true;
 
-            if ((int)Build.VERSION.SdkInt >= 23)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.M)
             {
                 try
                 {
@@ -595,7 +595,7 @@ namespace landenex.Droid
             // visible and does not depend on the wake lock.
             this.Window.SetFlags(WindowManagerFlags.KeepScreenOn, WindowManagerFlags.KeepScreenOn);
 
-            if ((int)Build.VERSION.SdkInt >= 21)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 this.Window.SetStatusBarColor(Android.Graphics.Color.DarkGray);
                 this.Window.SetNavigationBarColor(Android.Graphics.Color.DarkGray);
@@ -635,7 +635,7 @@ namespace landenex.Droid
                 {
                     string serial = null;
 
-                    if ((int)Build.VERSION.SdkInt >= 26)
+                    if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                     {
                         serial = Build.GetSerial();
                     }
@@ -827,7 +827,7 @@ namespace landenex.Droid
         {
             try
             {
-                if ((int)Build.VERSION.SdkInt < (int)BuildVersionCodes.O)
+                if (Build.VERSION.SdkInt < BuildVersionCodes.O)
                 {
                     return;
                 }

@@ -85,7 +85,7 @@ namespace landenex.Droid
 
                 // From API 26 a notification must name an existing channel; creating one with an
                 // id that already exists does not add a second.
-                if ((int)Build.VERSION.SdkInt >= 26)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     NotificationChannel chan = new NotificationChannel(IdChannel,
                     "Sync with OBDAVIO",
