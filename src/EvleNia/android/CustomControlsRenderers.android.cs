@@ -196,7 +196,7 @@ namespace EvleNia.android
             CustomPicker element = (CustomPicker)Element;
 
             if (e.PropertyName == CustomPicker.CustomFontSizeProperty.PropertyName)
-                Control.TextSize = (Element as CustomPicker).CustomFontSize;
+                Control.TextSize = element.CustomFontSize;
         }
     }
 
@@ -413,7 +413,6 @@ namespace EvleNia.android
             base.OnElementChanged(e);
             if (Control != null)
             {
-                Editor editor = e.NewElement;
                 // Assumes the element is a CustomEditor; the cast result is not null-checked.
                 Control.TextSize = (Element as CustomEditor).CustomFontSize;
 
@@ -454,7 +453,7 @@ namespace EvleNia.android
             CustomEditor element = (CustomEditor)Element;
 
             if (e.PropertyName == CustomEditor.CustomFontSizeProperty.PropertyName)
-                Control.TextSize = (Element as CustomEditor).CustomFontSize;
+                Control.TextSize = element.CustomFontSize;
 
             if (e.PropertyName == CustomEditor.CustomCursorPositionProperty.PropertyName)
                 Control.SetSelection(0);
@@ -526,7 +525,6 @@ namespace EvleNia.android
             base.OnElementChanged(e);
             if (Control != null)
             {
-                Editor editor = e.NewElement;
                 Control.TextSize = (Element as CustomNumericEditor).CustomFontSize;
 
                 if (Control.Background != null)
@@ -546,7 +544,7 @@ namespace EvleNia.android
 
                 // Set before KeyListener: setting the input type replaces the key listener, so the
                 // other order would drop the accepted characters.
-                Control.InputType = global::Android.Text.InputTypes.ClassNumber | global::Android.Text.InputTypes.NumberFlagDecimal;
+                Control.InputType = ATextInputs.ClassNumber | ATextInputs.NumberFlagDecimal;
                 Control.KeyListener = DigitsKeyListener.GetInstance(Dr.b());
                 // The keyboard's action key moves on to the next field.
                 Control.ImeOptions = Android.Views.InputMethods.ImeAction.Next;
@@ -560,7 +558,7 @@ namespace EvleNia.android
             CustomNumericEditor element = (CustomNumericEditor)Element;
 
             if (e.PropertyName == CustomNumericEditor.CustomFontSizeProperty.PropertyName)
-                Control.TextSize = (Element as CustomNumericEditor).CustomFontSize;
+                Control.TextSize = element.CustomFontSize;
         }
 
         public global::Android.Graphics.Drawables.Drawable GetBorderBackground(XColor borderColor, XColor backgroundColor, float borderWidth, float borderRadius)

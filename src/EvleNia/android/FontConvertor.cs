@@ -36,12 +36,12 @@ namespace EvleNia.android
                 var drawable = new FontDrawable(_Context, fontIcon, size, color, trueType == TrueType.FontAwesome ? Strings.StringPool.GetString19() : Strings.StringPool.GetString16());
                 // size sets both sides, so the result is square, e.g. size 32 gives a 32x32 PNG.
                 // PNG is lossless, so the quality 100 has no effect.
-                using (var bitmap = BitmapFromDrawble(drawable, size, size))
+                using (var bitmap = BitmapFromDrawable(drawable, size, size))
                     bitmap.Compress(Android.Graphics.Bitmap.CompressFormat.Png, 100, stream);
                 return stream.ToArray();
             }
         }
-        private Bitmap BitmapFromDrawble(Drawable drawable, int width, int height)
+        private Bitmap BitmapFromDrawable(Drawable drawable, int width, int height)
         {
             // Argb8888 keeps alpha, so the area around the glyph stays transparent.
             var bitmap = Bitmap.CreateBitmap(width, height, Bitmap.Config.Argb8888);

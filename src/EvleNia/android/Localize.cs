@@ -202,8 +202,7 @@ namespace EvleNia.android
                 try
                 {
                     // A null setting makes ToUpper throw, and the catch then returns GetString38.
-                    String android_id = Android.Provider.Settings.Secure.GetString(Android.App.Application.Context.ContentResolver, StringPool.GetString37()).ToUpper();
-                    return android_id;
+                    return Android.Provider.Settings.Secure.GetString(Android.App.Application.Context.ContentResolver, StringPool.GetString37()).ToUpper();
                 }
                 catch
                 {
@@ -296,11 +295,11 @@ namespace EvleNia.android
 
         private string GatewayGetter()
         {
-            WifiManager d = (WifiManager)Android.App.Application.Context.GetSystemService(StringPool.GetString40());
-            var wfmi = d.ConnectionInfo;
+            WifiManager wifiManager = (WifiManager)Android.App.Application.Context.GetSystemService(StringPool.GetString40());
+            var wfmi = wifiManager.ConnectionInfo;
             // p4 is the lowest byte and is emitted first. For example, 0x0100A8C0 gives 192, 168,
             // 0, 1 joined by GetString42.
-            int ip = d.DhcpInfo.Gateway;
+            int ip = wifiManager.DhcpInfo.Gateway;
             // The & 0xff mask keeps each part in 0..255 even when ip is negative and the shift
             // carries the sign.
             int p1 = (ip >> 24) & 0xff;
@@ -326,22 +325,21 @@ namespace EvleNia.android
                     if (Android.OS.Build.VERSION.SdkInt >= Android.OS.BuildVersionCodes.M)
                     {
                         var network = connManager.ActiveNetwork;
-                        var infoG = connManager.ActiveNetworkInfo;
+                        var networkInfo = connManager.ActiveNetworkInfo;
                         // Only a Wi-Fi network's ExtraInfo is its SSID; mobile data's is the
                         // access point name.
-                        if (infoG.Type != ConnectivityType.Wifi) return SSID;
+                        if (networkInfo.Type != ConnectivityType.Wifi) return SSID;
 
                         // Applies the same GetString45 replacement as the older path, plus
                         // GetString44.
-                        string targetSSID = infoG.ExtraInfo.Replace(StringPool.GetString44(), StringPool.GetString39()).Replace(StringPool.GetString45(), StringPool.GetString39());
-                        return targetSSID;
+                        return networkInfo.ExtraInfo.Replace(StringPool.GetString44(), StringPool.GetString39()).Replace(StringPool.GetString45(), StringPool.GetString39());
                     }
                     var wifiNetwork = connManager.GetNetworkInfo(ConnectivityType.Wifi);
                     if (wifiNetwork.IsConnected)
                     {
-                        WifiManager d = (WifiManager)Android.App.Application.Context.GetSystemService(StringPool.GetString40());
-                        var wfmi = d.ConnectionInfo;
-                        int ip = d.DhcpInfo.Gateway;
+                        WifiManager wifiManager = (WifiManager)Android.App.Application.Context.GetSystemService(StringPool.GetString40());
+                        var wfmi = wifiManager.ConnectionInfo;
+                        int ip = wifiManager.DhcpInfo.Gateway;
                         SSID = wfmi.SSID.Replace(StringPool.GetString45(), StringPool.GetString39());
                     }
                 }
