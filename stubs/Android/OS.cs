@@ -386,7 +386,7 @@ namespace Android.Provider
 
             public partial class Thumbnails : Java.Lang.Object
             {
-                public const string _Id = "_id";
+                public static partial class InterfaceConsts { public const string Id = "_id"; }
                 public const string ImageId = "image_id";
 
                 public static Android.Net.Uri ExternalContentUri => ContentUri("external", "images/thumbnails");
@@ -424,7 +424,7 @@ namespace Android.Provider
 
             public partial class Thumbnails : Java.Lang.Object
             {
-                public const string _Id = "_id";
+                public static partial class InterfaceConsts { public const string Id = "_id"; }
                 public const string VideoId = "video_id";
 
                 public static Android.Net.Uri ExternalContentUri => ContentUri("external", "video/thumbnails");

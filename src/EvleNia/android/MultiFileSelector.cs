@@ -166,7 +166,7 @@ namespace EvleNia.android
                                         contentInternalUri = MediaStore.Video.Media.InternalContentUri;
                                         contentExternalUri = MediaStore.Video.Media.ExternalContentUri;
                                         selection = MainActivity.sFILESELECTED07;
-                                        columns = new string[] { MainActivity.sFILESELECTED05, MainActivity.sFILESELECTED02 }; ;
+                                        columns = new string[] { MainActivity.sFILESELECTED05, MainActivity.sFILESELECTED02 };
                                         break;
                                     }
                                 case MainActivity.sFILESELECTED10:
@@ -608,7 +608,7 @@ namespace EvleNia.android
         {
             var contentResolver = global::Android.App.Application.Context.ContentResolver;
             var thumbnailUri = MediaStore.Images.Thumbnails.ExternalContentUri;
-            var column = MediaStore.Images.Thumbnails._Id;
+            var column = MediaStore.Images.Thumbnails.InterfaceConsts.Id;
             var cursor = contentResolver.Query(thumbnailUri, null, MediaStore.Images.Thumbnails.ImageId + MainActivity.sFILERESPONSE03, new string[] { image_id.ToString() }, null);
             if (cursor == null)
             {
@@ -632,12 +632,12 @@ namespace EvleNia.android
         }
 
 
-        void removeThumbnail2(long image_id)
+        void removeVideoThumbnail(long video_id)
         {
             var contentResolver = global::Android.App.Application.Context.ContentResolver;
             var thumbnailUri = MediaStore.Video.Thumbnails.ExternalContentUri;
-            var column = MediaStore.Video.Thumbnails._Id;
-            var cursor = contentResolver.Query(thumbnailUri, null, MediaStore.Video.Thumbnails.VideoId + MainActivity.sFILERESPONSE03, new string[] { image_id.ToString() }, null);
+            var column = MediaStore.Video.Thumbnails.InterfaceConsts.Id;
+            var cursor = contentResolver.Query(thumbnailUri, null, MediaStore.Video.Thumbnails.VideoId + MainActivity.sFILERESPONSE03, new string[] { video_id.ToString() }, null);
             if (cursor == null)
             {
                 return;
@@ -658,7 +658,7 @@ namespace EvleNia.android
             cursor.Close();
         }
 
-        Android.Net.Uri getImageId(string path)
+        Android.Net.Uri getImageUri(string path)
         {
             var cr = Platform.AppContext.ContentResolver;
             var cursor = cr.Query(MediaStore.Images.Media.ExternalContentUri,
@@ -689,7 +689,7 @@ namespace EvleNia.android
 
         int getVideoIDFromPath(string path)
         {
-            int imgId = -1;
+            int videoId = -1;
 
             var cr = Platform.AppContext.ContentResolver;
             // Returns -1 when nothing in the video table matches.
@@ -700,10 +700,10 @@ namespace EvleNia.android
 
             if (cursor != null && cursor.MoveToFirst())
             {
-                imgId = cursor.GetInt(cursor.GetColumnIndex(MainActivity.sFILESELECTED02));
+                videoId = cursor.GetInt(cursor.GetColumnIndex(MainActivity.sFILESELECTED02));
             }
             cursor?.Close();
-            return imgId;
+            return videoId;
         }
 
         List<string> getFilePathsFromIntent(Intent data)
