@@ -49,8 +49,8 @@ namespace EvleNia.android
         }
 
         private int[] mSampleRates = new int[] { 8000, 11025, 22050, 44100 };
-        private int[] mSamplSize = new int[] { 128, 256, 512, 1024, 2048, 4096 };
-        private Encoding[] mBitrate = new Encoding[] { Encoding.Pcm8bit, Encoding.Pcm16bit };
+        private int[] mSampleSizes = new int[] { 128, 256, 512, 1024, 2048, 4096 };
+        private Encoding[] mEncodings = new Encoding[] { Encoding.Pcm8bit, Encoding.Pcm16bit };
         private ChannelIn[] mChannelIn = new ChannelIn[] { ChannelIn.Mono, ChannelIn.Stereo, ChannelIn.Default };
         int PollSize = Xing.AudioStreamSampleSize;
         ChannelIn channels = ChannelIn.Mono;
@@ -223,22 +223,8 @@ namespace EvleNia.android
                     }
                     else
                     {
-                        switch (readLength)
-                        {
-                            case AudioRecord.ErrorInvalidOperation:
-                                // Every error code counts as a failure, so a record that keeps
-                                // failing (e.g. a dead object) ends the loop.
-                                break;
-                            case AudioRecord.ErrorBadValue:
-                                break;
-                            case AudioRecord.ErrorDeadObject:
-                                break;
-                            case AudioRecord.Error:
-                                break;
-                            default:
-                                break;
-                        }
-
+                        // Every error code counts as a failure, so a record that keeps failing
+                        // (e.g. a dead object) ends the loop.
                         failCount++;
                     }
                 }
@@ -275,7 +261,7 @@ namespace EvleNia.android
             foreach (int rate in mSampleRates)
             {
 
-                foreach (Encoding encoding in mBitrate)
+                foreach (Encoding encoding in mEncodings)
                 {
 
                     foreach (ChannelIn channel in mChannelIn)

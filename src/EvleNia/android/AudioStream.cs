@@ -220,7 +220,7 @@ namespace EvleNia.android
                 mSamples[i + 1] = sample;
             }
 
-            // The tone's own buffer holds the 16-bit samples written; the voice buffer stays as it was.
+            // The tone's own buffer holds the 16-bit samples written.
             var toneByteSize = mNumSamples * 2;
             toneTrack?.Release();
             //creating an AudioTrack object

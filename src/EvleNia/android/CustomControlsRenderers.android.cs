@@ -652,7 +652,7 @@ namespace EvleNia.android
                 }
                 else if (view.Uri.Contains(Dr.D()))
                 {
-                    // The viewer is remote, so network loads stay allowed.
+                    // The viewer is remote, so network loads are allowed.
                     Control.Settings.BlockNetworkLoads = false;
                     Control.Settings.DisplayZoomControls = true;
                     // The page address is URL-encoded and wrapped inside a viewer address.

@@ -222,7 +222,7 @@ namespace EvleNia.android
         public Android.Net.Uri Uri(string sound)
         {
             var st = Media.GetSoundType(sound);
-            // The Uri of the sound's asset in the app, not a sound-pool id.
+            // The Uri of the sound's asset in the app.
             return Android.Net.Uri.Parse("file:///android_asset/" + Media.GetSoundFile(st));
         }
         #endregion PlaySound
