@@ -48,7 +48,7 @@ namespace landenex
         string GetPictureFromDisk(string imageName);
         void DeletePictureFromDisk(string imageName);
         void RenamePictureFile(string src, string dst);
-        Task<List<FileElement>> GetFilesInfo(FILE_FOLDER folder, string wildcard = "*.*");
+        Task<List<FileElement>> GetFilesInfo(FILE_FOLDER folder, string wildcard = Constants.WILDCARD);
         Task<FileElement> SaveFile(FILE_FOLDER folder, string fileName, byte[] bytes);
         Task<byte[]> ReadFile(FILE_FOLDER folder, string fileName);
         Task<bool> DeleteFile(FILE_FOLDER folder, string fileName);

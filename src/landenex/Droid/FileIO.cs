@@ -154,7 +154,7 @@ namespace landenex.Droid
             }
         }
 
-        public async Task<List<FileElement>> GetFilesInfo(FILE_FOLDER folder, string wildcard = "*.*")
+        public async Task<List<FileElement>> GetFilesInfo(FILE_FOLDER folder, string wildcard = Constants.WILDCARD)
         {
 
             try
@@ -341,7 +341,7 @@ namespace landenex.Droid
 
         List<string> GetFilesFromDownload()
         {
-            List<string> result = new List<string>();
+            List<string> result;
             // Despite its name, this lists the app's public folder and its subfolders, not
             // Downloads.
             result = Directory.GetFiles(GetPublicFolder(), Constants.WILDCARD, SearchOption.AllDirectories).ToList();
@@ -367,9 +367,8 @@ namespace landenex.Droid
             {
                 try
                 {
-                    string docs = path;
-                    var filePath = System.IO.Path.Combine(docs, fileName);
-                    var folder = new Java.IO.File(docs);
+                    var filePath = System.IO.Path.Combine(path, fileName);
+                    var folder = new Java.IO.File(path);
                     if (!folder.Exists())
                     {
                         folder.Mkdirs();
@@ -425,8 +424,8 @@ namespace landenex.Droid
             // the second element.
             float ratio = bmp.Width / targetWidth;
             float proportion = (sourceHeight / ratio);
-            float width = (float)targetWidth;
-            float height = (float)proportion;
+            float width = targetWidth;
+            float height = proportion;
 
 
             byte[] data = null;

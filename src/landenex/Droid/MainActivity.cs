@@ -68,7 +68,7 @@ namespace landenex.Droid
         public static bool IsLaunch = false;
         static bool falseflag = false;
 
-        void OnLoadGeneral(Bundle m)
+        void OnLoadGeneral(Bundle savedInstanceState)
         {
             var s = Xamarin.Essentials.Platform.AppContext;
             var s2 = Xamarin.Essentials.Platform.CurrentActivity;
@@ -85,8 +85,8 @@ namespace landenex.Droid
             // Popup, Essentials and Forms are initialised before the App.*Init calls below, since
             // those hand this activity to shared code that may use these libraries straight away.
             Rg.Plugins.Popup.Popup.Init(this);
-            Xamarin.Essentials.Platform.Init(this, m);
-            Xamarin.Forms.Forms.Init(this, m);
+            Xamarin.Essentials.Platform.Init(this, savedInstanceState);
+            Xamarin.Forms.Forms.Init(this, savedInstanceState);
             App.IPushNotificationInit(this);
             // The channel is created here, ahead of any CreateNotification call; on Android 8 and
             // later a notification posted to a channel that does not exist is not shown.
@@ -141,14 +141,14 @@ namespace landenex.Droid
             base.OnActivityResult(requestCode, resultCode, data);
             // Result.Ok becomes ADDED_TO_WHITELIST and any other result becomes REJECTED. The
             // shared app reuses this pair as a yes/no flag for every request code below.
-            EvleNia.KEEPALIVE m = resultCode == Result.Ok ? KEEPALIVE.ADDED_TO_WHITELIST : KEEPALIVE.REJECTED;
+            EvleNia.KEEPALIVE result = resultCode == Result.Ok ? KEEPALIVE.ADDED_TO_WHITELIST : KEEPALIVE.REJECTED;
 
             switch (requestCode)
             {
-                case ActivityRequest.KEEPALIVE: { Messenger.SendMessage(MessageType.RETURN_RESULT, String.Empty, String.Empty, m); return; }
-                case 7071: { Messenger.SendMessage(MessageType.BRIGHTNESS_CHANGED, String.Empty, String.Empty, m); return; }
-                case ActivityRequest.APPLICATION_DETAILS_SETTINGS: { Messenger.SendMessage(MessageType.APPLICATION_SETTINGS_RESULT, String.Empty, String.Empty, m); return; }
-                case 7073: { Messenger.SendMessage(MessageType.MULTIFILE, String.Empty, String.Empty, m); return; }
+                case ActivityRequest.KEEPALIVE: { Messenger.SendMessage(MessageType.RETURN_RESULT, String.Empty, String.Empty, result); return; }
+                case 7071: { Messenger.SendMessage(MessageType.BRIGHTNESS_CHANGED, String.Empty, String.Empty, result); return; }
+                case ActivityRequest.APPLICATION_DETAILS_SETTINGS: { Messenger.SendMessage(MessageType.APPLICATION_SETTINGS_RESULT, String.Empty, String.Empty, result); return; }
+                case 7073: { Messenger.SendMessage(MessageType.MULTIFILE, String.Empty, String.Empty, result); return; }
                 // Only this code breaks out of the switch to the file-selection handling below.
                 // Every other case returns, and an unknown code is ignored.
                 case 7075: { break; }
@@ -158,7 +158,7 @@ namespace landenex.Droid
 
             // Cancelling the picker, or an empty selection, still sends OnMultiFileRESPONSE with
             // null, so a listener waiting for the response always gets one.
-            if(m == KEEPALIVE.ADDED_TO_WHITELIST)
+            if(result == KEEPALIVE.ADDED_TO_WHITELIST)
             {
                 MultiFileSelector fp = new MultiFileSelector();
 
