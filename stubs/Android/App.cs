@@ -344,12 +344,11 @@ namespace Android.App
 
             public Notification Build()
             {
-                var copy = new Notification
+                return new Notification
                 {
                     Number = n.Number, Flags = n.Flags, ChannelId = n.ChannelId, Icon = n.Icon, TickerText = n.TickerText,
                     ContentIntent = n.ContentIntent, When = n.When, Extras = new Bundle(n.Extras),
                 };
-                return copy;
             }
         }
     }

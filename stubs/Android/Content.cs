@@ -114,12 +114,12 @@ namespace Android.Content
         public bool HasCategory(string category) => categories.Contains(category);
         public Intent SetComponent(ComponentName component) { Component = component; return this; }
 
-        Bundle X => extras ??= new Bundle();
-        public Intent PutExtra(string name, string value) { X.Put(name, value); return this; }
-        public Intent PutExtra(string name, string[] value) { X.Put(name, value); return this; }
-        public Intent PutExtra(string name, bool value) { X.Put(name, value); return this; }
-        public Intent PutExtra(string name, int value) { X.Put(name, value); return this; }
-        public Intent PutExtra(string name, IParcelable value) { X.Put(name, value); return this; }
+        Bundle WritableExtras => extras ??= new Bundle();
+        public Intent PutExtra(string name, string value) { WritableExtras.Put(name, value); return this; }
+        public Intent PutExtra(string name, string[] value) { WritableExtras.Put(name, value); return this; }
+        public Intent PutExtra(string name, bool value) { WritableExtras.Put(name, value); return this; }
+        public Intent PutExtra(string name, int value) { WritableExtras.Put(name, value); return this; }
+        public Intent PutExtra(string name, IParcelable value) { WritableExtras.Put(name, value); return this; }
 
         public string[] GetStringArrayExtra(string name) => extras?.Get(name) as string[];
         public int GetIntExtra(string name, int defaultValue) => extras?.Get(name) is int i ? i : defaultValue;

@@ -79,7 +79,7 @@ namespace Xamarin.Forms.Platform.Android
         public bool IsInvokeRequired => false;
         public string RuntimePlatform => Device.Android;
         public OSAppTheme RequestedTheme =>
-            ((int)HostDevice.Current.Resources.Configuration.UiMode & 0x30) == 0x20 ? OSAppTheme.Dark : OSAppTheme.Light;
+            (HostDevice.Current.Resources.Configuration.UiMode & global::Android.Content.Res.UiMode.NightMask) == global::Android.Content.Res.UiMode.NightYes ? OSAppTheme.Dark : OSAppTheme.Light;
 
         public void BeginInvokeOnMainThread(Action action) => HostDevice.Current.RunOnMainThread(action);
 
@@ -163,7 +163,7 @@ namespace Xamarin.Forms.Platform.Android
             });
         }
 
-        public void QuitApplication() => (Xamarin.Essentials.Platform.CurrentActivity)?.Finish();
+        public void QuitApplication() => Xamarin.Essentials.Platform.CurrentActivity?.Finish();
 
         public SizeRequest GetNativeSize(VisualElement view, double widthConstraint, double heightConstraint)
         {

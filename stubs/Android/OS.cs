@@ -553,7 +553,7 @@ namespace Android.Provider
             }
             System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path));
             if (!System.IO.File.Exists(path)) System.IO.File.WriteAllBytes(path, new byte[0]);
-            return Android.Net.Uri.WithAppendedPath(uri, IdOf(System.IO.Path.GetFullPath(path) == path ? path : System.IO.Path.GetFullPath(path)).ToString());
+            return Android.Net.Uri.WithAppendedPath(uri, IdOf(System.IO.Path.GetFullPath(path)).ToString());
         }
 
         public override int Delete(Android.Net.Uri uri, string selection, string[] selectionArgs)

@@ -492,10 +492,10 @@ namespace Android.Views
         readonly List<IOnGlobalLayoutListener> globalLayout = new List<IOnGlobalLayoutListener>();
 
         // A listener added twice is called twice, as Android's list allows.
-        public void AddOnGlobalLayoutListener(IOnGlobalLayoutListener victim)
+        public void AddOnGlobalLayoutListener(IOnGlobalLayoutListener listener)
         {
-            if (victim == null) throw new Java.Lang.IllegalArgumentException("listener");
-            lock (globalLayout) globalLayout.Add(victim);
+            if (listener == null) throw new Java.Lang.IllegalArgumentException("listener");
+            lock (globalLayout) globalLayout.Add(listener);
         }
 
         public void DispatchOnGlobalLayout()

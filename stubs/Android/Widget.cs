@@ -71,7 +71,7 @@ namespace Android.Widget
             {
                 KeyListener = ((int)value & 0xf) == (int)InputTypes.ClassNumber
                     ? DigitsKeyListener.GetInstance((value & InputTypes.NumberFlagSigned) != 0, (value & InputTypes.NumberFlagDecimal) != 0)
-                    : (IKeyListener)TextKeyListener.Instance;
+                    : TextKeyListener.Instance;
                 inputType = value;
             }
         }
