@@ -323,7 +323,7 @@ namespace EvleNia.android
                 System.Threading.Tasks.Task.Run(async () => {
                     using (BluetoothSocket client = (BluetoothSocket)connection)
                     {
-                        string add = client.RemoteDevice.Address;
+                        string address = client.RemoteDevice.Address;
                         // Only one socket per remote address is kept, so a second connection from
                         // the same address is not added.
                         AddIncomingSocket(client);
@@ -398,7 +398,7 @@ namespace EvleNia.android
                             OnSyncFileEventRedirect?.Invoke(this, new SyncFileEventArgs()
                             {
                                 TypeOfEvent = SyncFileEventTypes.ConnectionLost,
-                                Address = add,
+                                Address = address,
                                 Packet = null
                             });
                         }
@@ -406,7 +406,7 @@ namespace EvleNia.android
                         {
                             // This always runs, so the address is removed from the incoming list
                             // however the loop ends.
-                            RemoveIncomingSocket(add);
+                            RemoveIncomingSocket(address);
                         }
                     }
                 });
@@ -520,9 +520,9 @@ namespace EvleNia.android
                
                 // The whole two-step connect is given 5000 ms for its first step. Any result other
                 // than Success raises a BtConnection event with Value false.
-                BTCONNECTION.RESULT connected = await Certificate(btid, 5000);
+                BTCONNECTION.RESULT result = await Certificate(btid, 5000);
 
-                if(connected != BTCONNECTION.RESULT.Success)
+                if(result != BTCONNECTION.RESULT.Success)
                 {
                     OnServerEventRedirect?.Invoke(this, new ServerEventArgs()
                     {
@@ -532,7 +532,7 @@ namespace EvleNia.android
                     });
 
                 }
-                return connected;
+                return result;
             }
 
             public void Disconnect(string address)

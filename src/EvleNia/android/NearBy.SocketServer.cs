@@ -170,8 +170,8 @@ namespace EvleNia.android {
                     if (!KeepAlive) NearBy.Close(ServerSocket);
                 }
             }
-            async void ClientJob(object m) {
-                Android.Bluetooth.BluetoothSocket Client = (Android.Bluetooth.BluetoothSocket)m;
+            async void ClientJob(object socket) {
+                Android.Bluetooth.BluetoothSocket Client = (Android.Bluetooth.BluetoothSocket)socket;
                 try {
                     try {
                         String name = Empty;
@@ -225,14 +225,14 @@ namespace EvleNia.android {
                                             packet.Position = 0;
                                             using (var content = new MemoryStream()) {
                                                 var chunk = new byte[640];
-                                                int c = 0, d = 0;
+                                                int bytesToRead = 0, bytesRead = 0;
                                                 while (packet.Position < packet.Length) {
-                                                    c = Math.Min(packet.Length - packet.Position, chunk.Length);
+                                                    bytesToRead = Math.Min(packet.Length - packet.Position, chunk.Length);
                                                     using (var chunkCts = new CancellationTokenSource(500))
-                                                        d = await Client.InputStream.ReadAsync(chunk, 0, c, chunkCts.Token).ConfigureAwait(false);
-                                                    if (d <= 0) throw new EndOfStreamException();
-                                                    content.Write(chunk, 0, d);
-                                                    packet.Position += d;
+                                                        bytesRead = await Client.InputStream.ReadAsync(chunk, 0, bytesToRead, chunkCts.Token).ConfigureAwait(false);
+                                                    if (bytesRead <= 0) throw new EndOfStreamException();
+                                                    content.Write(chunk, 0, bytesRead);
+                                                    packet.Position += bytesRead;
                                                 }
                                                 packet.Content = content.ToArray();
                                             }
@@ -332,22 +332,22 @@ namespace EvleNia.android {
                 }
             }
 
-            BTCONNECTION GetConnection(string m) {
+            BTCONNECTION GetConnection(string btid) {
                 lock (cnxLock) {
-                    var connection = Connections.FirstOrDefault(c => c.BTID == m);
+                    var connection = Connections.FirstOrDefault(c => c.BTID == btid);
                     if (connection == null) {
-                        connection = new BTCONNECTION { BTID = m };
+                        connection = new BTCONNECTION { BTID = btid };
                         Connections.Add(connection);
                     }
                     return connection;
                 }
             }
 
-            void setSocket(string m, BluetoothSocket n) {
+            void setSocket(string btid, BluetoothSocket socket) {
                 lock (cnxLock) {
-                    var connection = Connections.FirstOrDefault(c => c.BTID == m);
+                    var connection = Connections.FirstOrDefault(c => c.BTID == btid);
                     if (connection != null) {
-                        connection.Socket = n;
+                        connection.Socket = socket;
                     }
                 }
             }
